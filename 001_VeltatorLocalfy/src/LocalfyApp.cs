@@ -65,7 +65,7 @@ namespace Veltator.Localfy
                 {
                     ListViewItem item = new ListViewItem(queue.Name ?? Localized("defaultQueueName", "Queue"));
                     // DateTime.MinValue is treated as an unknown date and shown as a dash.
-                    item.SubItems.Add(queue.PlayedAt == DateTime.MinValue ? "-" : queue.PlayedAt.ToLocalTime().ToString("d", CultureInfo.CurrentUICulture));
+                    item.SubItems.Add(queue.SavedUtc == DateTime.MinValue ? "-" : queue.SavedUtc.ToLocalTime().ToString("d", CultureInfo.CurrentUICulture));
                     item.SubItems.Add((queue.TrackIds == null ? 0 : queue.TrackIds.Count).ToString(CultureInfo.CurrentUICulture));
                     item.SubItems.Add(queue.IsUserSaved ? Localized("queueSaved", "Saved") : Localized("queueRecent", "Recent"));
                     item.Tag = queue;
@@ -93,36 +93,7 @@ namespace Veltator.Localfy
                 restore.Click += delegate(object sender, EventArgs args)
                 {
                     SavedQueueRecord chosen = items.SelectedItems.Count == 0 ? null : items.SelectedItems[0].Tag as SavedQueueRecord;
-                    if (chosen == null) return;
-                    int requestedIndex;
-                    // QueueHistoryPolicy.Restore builds the track list and the start index. An
-                    // empty result means nothing can be played, so the live queue is left alone.
-                    List<Track> restored = QueueHistoryPolicy.Restore(chosen, catalog.Tracks, out requestedIndex);
-                    if (restored.Count == 0)
-                    {
-                        MessageBox.Show(dialog, "None of the tracks in this queue are currently available. Reconnect the music folder, then try again.", "Queue unavailable", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                        return;
-                    }
-                    int requested = chosen.TrackIds == null ? 0 : chosen.TrackIds.Count;
-                    // This is called while currentQueue still holds the outgoing queue, so that
-                    // queue is recorded before it is replaced. An identical queue is not recorded
-                    // again.
-                    if (!QueuesEqual(currentQueue, restored)) CaptureRecentQueue(true);
-                    currentQueue = restored;
-                    // A negative index from the restore is clamped to the first track.
-                    queueIndex = Math.Max(0, requestedIndex);
-                    shuffle = chosen.Shuffle;
-                    // A stored mode number that is not a defined RepeatMode value falls back to
-                    // Off.
-                    repeatMode = Enum.IsDefined(typeof(RepeatMode), chosen.RepeatMode) ? (RepeatMode)chosen.RepeatMode : RepeatMode.Off;
-                    ApplyPlaybackModes();
-                    StartCurrent();
-                    SaveCatalog();
-                    // For example, if 12 ids were stored and 9 tracks came back, the status reads
-                    // "3 unavailable tracks skipped".
-                    status.Text = restored.Count == requested
-                        ? "Queue restored · " + chosen.Name
-                        : "Queue restored · " + (requested - restored.Count) + " unavailable tracks skipped";
+                    if (chosen == null || !RestoreSavedQueue(chosen)) return;
                     dialog.DialogResult = DialogResult.OK;
                     dialog.Close();
                 };
@@ -333,8 +304,10 @@ namespace Veltator.Localfy
     {
         private sealed partial class cm
         {
+            public List<Track> cardTracks; public MainForm apk;
             internal sealed partial class cn
             {
+                public cm aqb; public Playlist target;
                 /// <summary>
                 /// Each track id in aqb.cardTracks is appended to target.TrackIds unless the list
                 /// already holds it. The check is case-sensitive, and a repeated id in the source

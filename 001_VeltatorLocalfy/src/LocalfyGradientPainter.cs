@@ -525,7 +525,7 @@ namespace Veltator.Localfy
     /// After each text change the text is drawn shifted down by up to 3 px and moves back up over
     /// 150 ms.
     /// </summary>
-    internal sealed class AnimatedHeadingLabel : Label
+    internal class AnimatedHeadingLabel : Label
     {
         private const int DurationMs = 150;
         private Color startColor;
@@ -613,7 +613,8 @@ namespace Veltator.Localfy
             bounds.Offset(0, lift);
             TextRenderer.DrawText(e.Graphics, Text, Font, bounds,
                 color,
-                TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+                TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter |
+                (AutoEllipsis ? TextFormatFlags.EndEllipsis : 0));
         }
 
         protected override void Dispose(bool disposing)
@@ -625,5 +626,12 @@ namespace Veltator.Localfy
             }
             base.Dispose(disposing);
         }
+    }
+
+    /// <summary>
+    /// The toolbar status line: the same nudge-and-settle on every new message as the heading.
+    /// </summary>
+    internal sealed class AnimatedFeedbackLabel : AnimatedHeadingLabel
+    {
     }
 }

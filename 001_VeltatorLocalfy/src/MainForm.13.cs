@@ -333,7 +333,7 @@ namespace Veltator.Localfy
                 online.Click += delegate { LookupAlbumOnline(track); };
                 m.Items.Add(online);
             }
-            if (track != null) m.Items.Add("Edit track details", null, delegate { EditTrack(track); });
+            if (track != null) m.Items.Add("Edit track details", null, delegate { EditTrackDetails(track); });
             ToolStripMenuItem add = new ToolStripMenuItem("Add to playlist");
             // Same playlist submenu rebuild as the track menu, but the item is never disabled, so
             // it may open empty.

@@ -13,29 +13,12 @@ namespace Veltator.Localfy
 {
     internal sealed partial class MainForm : Form
     {
-        private Catalog catalog;
-        private readonly ListView tracksView;
-        private readonly ListBox playlistList;
-        private bool homeNeedsRefresh;
-        private readonly AnimatedFeedbackLabel status;
-        private List<Track> currentQueue = new List<Track>();
-        /// <summary>
-        /// -1 means no current position, so the queueing methods append instead of inserting after
-        /// the current track.
-        /// </summary>
-        private int queueIndex = -1;
-        private string selectedPlaylistId = "";
-        private bool shuffle;
-        private RepeatMode repeatMode = RepeatMode.Off;
-        private string pendingBookmarkTrackId = "";
-        private bool showingStatistics;
-        private ListView collectionDetailList;
         /// <summary>
         /// The dotted file extensions that IsSupportedAudioDropPath accepts for dropped files.
         /// </summary>
-        private static readonly HashSet<string> SupportedAudioDropExtensions = new HashSet<string>(
-            StringComparer.OrdinalIgnoreCase, ".mp3", ".wav", ".aif", ".aiff", ".m4a",
+        private static readonly HashSet<string> SupportedAudioDropExtensions = new HashSet<string>(new[] {
+            ".mp3", ".wav", ".aif", ".aiff", ".m4a",
             ".mp4", ".aac", ".flac", ".ogg", ".oga", ".wma", ".mpa", ".opus", ".alac",
-            ".caf", ".mka");
+            ".caf", ".mka" }, StringComparer.OrdinalIgnoreCase);
     }
 }

@@ -21,6 +21,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using NAudio.Wave;
+using PlaybackState = Veltator.Localfy.Persistence.PlaybackState;
 using Concentus;
 
 namespace Veltator.Localfy

@@ -11,9 +11,8 @@ using System.IO;
 
 namespace Veltator.Localfy
 {
-    internal sealed class MainForm : System.Windows.Forms.Form
+    internal sealed partial class MainForm : System.Windows.Forms.Form
     {
-        private Catalog catalog;
         /// <summary>
         /// These properties keep no colour of their own; each read returns the value from whichever
         /// theme is current, so a theme switch shows on the next read.

@@ -114,11 +114,6 @@ namespace Veltator.Localfy
         {
             return track.Title;
         }
-        /// <summary>
-        /// The set is built with OrdinalIgnoreCase, so ".FLAC" and ".flac" both match.
-        /// </summary>
-        private static readonly HashSet<string> SupportedAudioDropExtensions = new HashSet<string>(new[] { ".mp3", ".m4a", ".aac", ".wav", ".flac", ".ogg", ".opus", ".wma" }, StringComparer.OrdinalIgnoreCase);
-
         private sealed class ArtworkCacheEntry
         {
             public string Key;

@@ -416,7 +416,8 @@ namespace Veltator.Localfy
             // The cue banner is set in HandleCreated because EM_SETCUEBANNER needs a window handle
             // and must be sent again if the handle is recreated. A wParam of 1 keeps the cue
             // visible while the box has focus.
-            searchBox.HandleCreated += delegate { SendMessage(searchBox.Handle, EM_SETCUEBANNER, new IntPtr(1), "Search · genre:rock"); };
+            // Where user32 lacks the message (Mono), the box simply shows no cue.
+            searchBox.HandleCreated += delegate { try { SendMessage(searchBox.Handle, EM_SETCUEBANNER, new IntPtr(1), "Search · genre:rock"); } catch (EntryPointNotFoundException) { } catch (DllNotFoundException) { } };
             searchShell.Controls.Add(searchGlyph);
             searchShell.Controls.Add(searchBox);
             headerPanel.Controls.Add(searchShell);
@@ -1593,19 +1594,8 @@ namespace Veltator.Localfy
             EnableMusicDrop(homeEmptyCard);
             foreach (Control card in homeEmptyCard.Controls) { EnableMusicDrop(card); }
             Resize += delegate { ResizeChrome(); };
-            DpiChanged += delegate(object sender, DpiChangedEventArgs e) {
-                if (IsHandleCreated && !IsDisposed) {
-                    // The relayout is posted with BeginInvoke so it runs after the current
-                    // DPI-change message has been handled. Home or collection content is then
-                    // rebuilt for the new scale. The handle and disposal check skips this during
-                    // teardown.
-                    BeginInvoke(new MethodInvoker(delegate {
-                        ResizeChrome();
-                        if (showingHome) { RefreshHome(); }
-                        else if (showingCollection) { RefreshCollection(); }
-                    }));
-                }
-            };
+            // Mono's WinForms has no DpiChanged event; there the layout follows Resize alone.
+            try { SubscribeDpiChanged(); } catch (Exception) { }
             // One more layout runs once the form is shown at its final size.
             Shown += delegate { ResizeChrome(); };
             this.KeyDown += new KeyEventHandler(OnShortcut);
@@ -1715,6 +1705,24 @@ namespace Veltator.Localfy
                     MessageBox.Show(this, recoveryNotice, "Localfy recovered library data", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 };
             }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void SubscribeDpiChanged()
+        {
+            DpiChanged += delegate(object sender, DpiChangedEventArgs e) {
+                if (IsHandleCreated && !IsDisposed) {
+                    // The relayout is posted with BeginInvoke so it runs after the current
+                    // DPI-change message has been handled. Home or collection content is then
+                    // rebuilt for the new scale. The handle and disposal check skips this during
+                    // teardown.
+                    BeginInvoke(new MethodInvoker(delegate {
+                        ResizeChrome();
+                        if (showingHome) { RefreshHome(); }
+                        else if (showingCollection) { RefreshCollection(); }
+                    }));
+                }
+            };
         }
     }
 }

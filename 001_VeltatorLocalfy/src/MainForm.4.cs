@@ -23,57 +23,6 @@ namespace Veltator.Localfy
 {
     internal sealed partial class MainForm : Form
     {
-        private const int CollectionCardBatchSize = 48;
-        private readonly bool isPortableMode;
-        private readonly string root;
-        private readonly string musicRoot;
-        /// <summary>
-        /// Whether this file exists is what ShowLibraryProtection treats as protection being on. It
-        /// is created before anything else when enabling and deleted last when disabling.
-        /// </summary>
-        private readonly string libraryProtectionMarker;
-        /// <summary>
-        /// Null except while RewriteProfileCatalogs runs, when it holds the requested protection
-        /// state; its finally block resets it even if a write throws.
-        /// </summary>
-        private bool? catalogProtectionOverride;
-        private Catalog catalog;
-        private ProfileRegistry profileRegistry;
-        private LocalProfile activeProfile;
-        private readonly ListBox playlistList;
-        private readonly Panel sidebarPanel;
-        private readonly Label playlistSectionTitle;
-        private readonly Button newPlaylistButton;
-        private readonly Panel settingsPanel;
-        private readonly Panel settingsContentPanel;
-        private readonly DarkScrollBar settingsScrollBar;
-        private readonly Label settingsTitle;
-        private readonly Label settingsSubtitle;
-        private readonly List<Label> settingsSectionHeaders;
-        private readonly List<Panel> settingsCards;
-        /// <summary>
-        /// Holds, for each entry of settingsSectionHeaders, how many consecutive entries of
-        /// settingsCards follow that header. It must have at least as many entries as there are
-        /// headers, and cards past the sum of the counts are never positioned.
-        /// </summary>
-        private readonly int[] settingsSectionCardCounts;
-        private readonly NavigationButton homeButton, searchButton, libraryButton, likedSongsButton;
-        private readonly NavigationButton albumsButton, artistsButton, playlistsButton, statisticsButton, settingsButton;
-        private readonly System.Windows.Forms.Timer timer;
-        private bool isPlaying;
-        private float uiScale;
-
-        /// <summary>
-        /// Each access reads LocalfyThemeEngine.Current, so code that runs after a theme switch
-        /// picks up the new colors. Used as an expression, Panel here means this color property; in
-        /// new Panel it still names the control type.
-        /// </summary>
-        private static Color Black => LocalfyThemeEngine.Current.Background;
-        private static Color Panel => LocalfyThemeEngine.Current.Panel;
-        private static Color Surface => LocalfyThemeEngine.Current.Surface;
-        private static Color UiText => LocalfyThemeEngine.Current.Text;
-        private static Color Muted => LocalfyThemeEngine.Current.MutedText;
-
         /// <summary>
         /// Converts a design-pixel value to the current scale, rounding and never returning less
         /// than 1. For example, with uiScale 1.25, S(38) gives 47.5, which rounds to 48, and S(0)

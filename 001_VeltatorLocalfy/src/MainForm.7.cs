@@ -18,6 +18,7 @@ using System.Xml.Serialization;
 using NAudio.CoreAudioApi;
 using NAudio.Vorbis;
 using NAudio.Wave;
+using PlaybackState = Veltator.Localfy.Persistence.PlaybackState;
 
 namespace Veltator.Localfy
 {

@@ -158,22 +158,22 @@ namespace Veltator.Localfy {
         private readonly DarkScrollBar settingsScrollBar;
         private readonly Label settingsTitle;
         private readonly Label settingsSubtitle;
-        private readonly List<Label> settingsSectionHeaders;
+        private readonly List<Label> settingsSectionHeaders = new List<Label>();
         private readonly Panel statisticsPanel;
         private readonly Label statisticsSubtitle;
         private readonly Button statisticsClearButton;
-        private readonly Panel[] statisticsMetrics;
-        private readonly Label[] statisticsMetricValues;
+        private readonly Panel[] statisticsMetrics = new Panel[3];
+        private readonly Label[] statisticsMetricValues = new Label[3];
         private readonly Panel statisticsTrendCard;
         private readonly Label statisticsTrendHeading;
         private readonly Panel statisticsTrendGraph;
-        private readonly Button[] statisticsTrendButtons;
+        private readonly Button[] statisticsTrendButtons = new Button[4];
         private readonly Panel statisticsTopCard;
         private readonly Panel statisticsRecentCard;
         private readonly Label statisticsTopHeading;
         private readonly Label statisticsRecentHeading;
-        private readonly Button[] statisticsTopModeButtons;
-        private readonly Button[] statisticsRecentModeButtons;
+        private readonly Button[] statisticsTopModeButtons = new Button[3];
+        private readonly Button[] statisticsRecentModeButtons = new Button[2];
         private readonly Label statisticsTopEmpty;
         private readonly Label statisticsRecentEmpty;
         private readonly Panel statisticsTopContent;
@@ -182,9 +182,9 @@ namespace Veltator.Localfy {
         private readonly DarkScrollBar statisticsRecentScrollBar;
         private readonly ArtworkBackdropPanel nowPlayingPanel;
         private readonly PictureBox nowPlayingArtwork;
-        private readonly Label nowPlayingTitle;
-        private readonly Label nowPlayingArtist;
-        private readonly Label nowPlayingAlbum;
+        private readonly FittedMetadataLabel nowPlayingTitle;
+        private readonly FittedMetadataLabel nowPlayingArtist;
+        private readonly FittedMetadataLabel nowPlayingAlbum;
         private readonly Button nowPlayingFavoriteButton;
         private readonly Button nowPlayingShuffleButton;
         private readonly Button nowPlayingPreviousButton;
@@ -203,8 +203,8 @@ namespace Veltator.Localfy {
         private readonly Label nowPlayingElapsedLabel;
         private readonly Label nowPlayingDurationLabel;
         private readonly Panel lyricsPanel;
-        private readonly Label lyricsTrackTitle;
-        private readonly Label lyricsTrackArtist;
+        private readonly FittedMetadataLabel lyricsTrackTitle;
+        private readonly FittedMetadataLabel lyricsTrackArtist;
         private readonly Panel lyricsViewport;
         private readonly Panel lyricsContent;
         private readonly DarkScrollBar lyricsScrollBar;
@@ -213,10 +213,10 @@ namespace Veltator.Localfy {
         private readonly Label lyricsEmptyCopy;
         private readonly Button lyricsChooseButton;
         private readonly Button lyricsEditButton;
-        private readonly List<Panel> settingsCards;
+        private readonly List<Panel> settingsCards = new List<Panel>();
         private Panel? weeklyListeningGoalSettingsCard;
         private Panel? productMetricsSettingsCard;
-        private readonly int[] settingsSectionCardCounts;
+        private readonly int[] settingsSectionCardCounts = new int[] { 2, 3, 3, 3, 7 };
         private readonly NavigationButton homeButton;
         private readonly NavigationButton searchButton;
         private readonly NavigationButton libraryButton;
@@ -237,7 +237,7 @@ namespace Veltator.Localfy {
         private readonly Label toolbarKind;
         private readonly AnimatedHeadingLabel heading;
         private readonly AnimatedFeedbackLabel status;
-        private readonly Label nowTitle;
+        private readonly FittedMetadataLabel nowTitle;
         private readonly Label nowArtist;
         private readonly Label nowAlbum;
         private readonly PlaybackActivityMark playbackActivityMark;
@@ -264,10 +264,10 @@ namespace Veltator.Localfy {
         /// </summary>
         private readonly System.Windows.Forms.Timer timer;
         private MiniPlayerForm? miniPlayer;
-        private readonly System.Windows.Forms.Timer volumeSaveTimer;
-        private readonly System.Windows.Forms.Timer sleepTimerClock;
-        private readonly System.Windows.Forms.Timer trackSelectionTimer;
-        private readonly System.Windows.Forms.Timer playlistSelectionTimer;
+        private readonly System.Windows.Forms.Timer volumeSaveTimer = new System.Windows.Forms.Timer();
+        private readonly System.Windows.Forms.Timer sleepTimerClock = new System.Windows.Forms.Timer();
+        private readonly System.Windows.Forms.Timer trackSelectionTimer = new System.Windows.Forms.Timer();
+        private readonly System.Windows.Forms.Timer playlistSelectionTimer = new System.Windows.Forms.Timer();
         /// <summary>
         /// Selection highlight state: the start time plus the from and to indices describe a move
         /// between rows; DateTime.MinValue and -1 are the unset values.
@@ -377,7 +377,7 @@ namespace Veltator.Localfy {
         private Label? collectionEmpty;
         private Panel? collectionDetailHeader;
         private PictureBox? collectionDetailArtwork;
-        private Label? collectionDetailName;
+        private FittedMetadataLabel? collectionDetailName;
         private Label? collectionDetailMeta;
         private Button? collectionDetailBackButton;
         private Button? collectionDetailPlayButton;
@@ -406,11 +406,11 @@ namespace Veltator.Localfy {
         /// <summary>
         /// Font objects wrap GDI handles, so each of these must be disposed with the form.
         /// </summary>
-        private readonly Font lyricInactiveFont;
-        private readonly Font lyricActiveFont;
+        private readonly Font lyricInactiveFont = new Font("Segoe UI", 16F, FontStyle.Regular);
+        private readonly Font lyricActiveFont = new Font("Segoe UI", 18F, FontStyle.Bold);
         private readonly List<LyricStyleTransition> lyricStyleTransitions = new List<LyricStyleTransition>();
-        private readonly System.Windows.Forms.Timer lyricsAnimationTimer;
-        private readonly System.Windows.Forms.Timer lyricsPlaybackTimer;
+        private readonly System.Windows.Forms.Timer lyricsAnimationTimer = new System.Windows.Forms.Timer();
+        private readonly System.Windows.Forms.Timer lyricsPlaybackTimer = new System.Windows.Forms.Timer();
         private Track lyricsTrack;
         /// <summary>
         /// -1 means no lyric line is active, e.g. before the first timed line.

@@ -597,17 +597,8 @@ namespace Veltator.Localfy
             // Deferred with BeginInvoke so the work runs after the current message is handled and
             // S reads the DeviceDpi in effect then; skipped when there is no handle or the form is
             // disposed, because BeginInvoke would throw.
-            DpiChanged += delegate
-            {
-                if (IsHandleCreated && !IsDisposed)
-                {
-                    BeginInvoke((MethodInvoker)delegate
-                    {
-                        LayoutMiniPlayer();
-                        UpdateRoundedRegion();
-                    });
-                }
-            };
+            // Mono's WinForms has no DpiChanged event; there Resize alone relays the form out.
+            try { SubscribeDpiChanged(); } catch (Exception) { }
             KeyDown += OnMiniPlayerKeyDown;
             // Commits a seek that is still open at close, so the owner is never left inside a
             // begun seek.
@@ -717,7 +708,8 @@ namespace Veltator.Localfy
         /// </summary>
         private int S(int value)
         {
-            return Math.Max(1, (int)Math.Round(value * (DeviceDpi > 0 ? DeviceDpi / 96F : 1F)));
+            int deviceDpi = PlaybackSeekBar.DeviceDpiOf(this);
+            return Math.Max(1, (int)Math.Round(value * (deviceDpi > 0 ? deviceDpi / 96F : 1F)));
         }
 
         /// <summary>
@@ -1113,6 +1105,22 @@ namespace Veltator.Localfy
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             base.OnFormClosed(e);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void SubscribeDpiChanged()
+        {
+            DpiChanged += delegate
+            {
+                if (IsHandleCreated && !IsDisposed)
+                {
+                    BeginInvoke((MethodInvoker)delegate
+                    {
+                        LayoutMiniPlayer();
+                        UpdateRoundedRegion();
+                    });
+                }
+            };
         }
     }
 }

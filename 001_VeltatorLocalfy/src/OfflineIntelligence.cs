@@ -439,8 +439,8 @@ namespace Veltator.Localfy
 
         /// <summary>
         /// Returns null when the track has no Id or the position fails IsValidPosition. A null
-        /// label or note becomes empty before trimming. Only the track Id and the position are
-        /// stored, not the duration.
+        /// label or note becomes empty before trimming. Only the track Id, its title and the position
+        /// are stored, not the duration.
         /// </summary>
         public static PlaybackBookmark Create(Track track,
             double position,
@@ -454,6 +454,7 @@ namespace Veltator.Localfy
             return new PlaybackBookmark
             {
                 TrackId = track.Id,
+                TrackTitle = track.Title ?? "",
                 PositionSeconds = position,
                 Label = (label ?? "").Trim(),
                 Note = (note ?? "").Trim(),

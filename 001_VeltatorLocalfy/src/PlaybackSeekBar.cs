@@ -7,6 +7,7 @@
  * filled part, the thumb and a focus frame in theme colours scaled for the monitor DPI.
  */
 using System;
+using System.Runtime.CompilerServices;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -93,7 +94,23 @@ namespace Veltator.Localfy
         /// </summary>
         private int TrackInset
         {
-            get { return Math.Max(6, (int)Math.Round(6 * Math.Max(1f, DeviceDpi / 96f))); }
+            get { return Math.Max(6, (int)Math.Round(6 * Math.Max(1f, DeviceDpiOf(this) / 96f))); }
+        }
+
+        /// <summary>
+        /// The control's DeviceDpi; Mono's WinForms has no such property, and there the 96 DPI
+        /// design size is used.
+        /// </summary>
+        internal static int DeviceDpiOf(Control control)
+        {
+            try { return ReadDeviceDpi(control); }
+            catch (MissingMethodException) { return 96; }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int ReadDeviceDpi(Control control)
+        {
+            return control.DeviceDpi;
         }
 
         /// <summary>
@@ -124,7 +141,7 @@ namespace Veltator.Localfy
             // non-degenerate track.
             int right = Math.Max(left + 1, ClientSize.Width - left);
             int centerY = ClientSize.Height / 2;
-            float scale = Math.Max(1f, DeviceDpi / 96f);
+            float scale = Math.Max(1f, DeviceDpiOf(this) / 96f);
             float trackHeight = Math.Max(2f, 3f * scale);
             // The thumb radius grows slightly while the control is hovered, dragged or focused.
             float thumb = hovered || dragging || Focused ? 6f * scale : 5f * scale;

@@ -43,6 +43,10 @@ namespace Veltator.Localfy
         public bool ReplayGainTagsScanned = false;
         public DateTime Added = DateTime.Now;
         public DateTime LastPlayed = DateTime.MinValue;
+        /// <summary>
+        /// The length last reported by playback, in seconds; 0 until the track has been played.
+        /// </summary>
+        public double DurationSeconds = 0;
     }
 
     internal sealed class TrackSearchQuery

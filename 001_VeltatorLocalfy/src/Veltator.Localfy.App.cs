@@ -841,7 +841,7 @@ namespace Veltator.Localfy
             int totalRead = 0;
             while (totalRead < count)
             {
-                if (packetOffset >= packet.Length)
+                if (packet == null || packetOffset >= packet.Length)
                 {
                     packet = opus.DecodeNextPacket();
                     packetOffset = 0;

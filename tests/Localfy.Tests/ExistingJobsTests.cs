@@ -1,0 +1,889 @@
+/*
+ * Jobs whose code the first commit already held: embedded audio libraries (A1), crash reports and
+ * their viewer (A5, F4), listening statistics and clearing them (B10, B11), the sleep timer (C8),
+ * play next / add to queue (C10), Local Radio (C13), liking (C14), removing a track (D5), the
+ * online album lookup without network (D6), relinking (D7), backup and restore (D11, D12) and
+ * the weekly goal (F6). MainForm jobs run on a shown MainForm whose data lives under a private
+ * XDG_DATA_HOME (Mono's LocalApplicationData); modal dialogs are answered by a UI timer.
+ */
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml.Serialization;
+using Xunit;
+
+namespace Veltator.Localfy.Tests
+{
+    public sealed class ExistingJobsTests : IDisposable
+    {
+        private readonly string temp = Path.Combine(Path.GetTempPath(), "localfy-jobtests-" + Guid.NewGuid().ToString("N"));
+        private readonly string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        private readonly List<Form> forms = new List<Form>();
+        private readonly Queue<Func<Form, bool>> answers = new Queue<Func<Form, bool>>();
+        private readonly List<string> unexpectedDialogs = new List<string>();
+        private readonly Dictionary<Form, DateTime> waiting = new Dictionary<Form, DateTime>();
+        private readonly System.Windows.Forms.Timer dialogTimer = new System.Windows.Forms.Timer { Interval = 50 };
+
+        public ExistingJobsTests()
+        {
+            Directory.CreateDirectory(temp);
+            UseDataHome("home");
+            dialogTimer.Tick += delegate { AnswerOpenDialogs(); };
+            dialogTimer.Start();
+        }
+
+        public void Dispose()
+        {
+            dialogTimer.Stop();
+            foreach (Form form in forms) { try { form.Close(); form.Dispose(); } catch { } }
+            dialogTimer.Dispose();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+            try { Directory.Delete(temp, true); } catch { }
+        }
+
+        // ---------- A1 embedded audio libraries ----------
+
+        [Fact]
+        public void BundledAudioLibrariesAreEmbeddedAndResolvedOncePerName()
+        {
+            string[] names = typeof(Program).Assembly.GetManifestResourceNames();
+            foreach (string library in new[] { "NAudio.Core", "NAudio.Wasapi", "Concentus", "NVorbis", "NLayer" })
+                Assert.Contains("Localfy.AudioDependencies." + library + ".dll", names);
+
+            var first = (Assembly)Resolve("NAudio.Core, Version=2.2.1.0, Culture=neutral, PublicKeyToken=e279aa5131008a41");
+            Assert.Equal("NAudio.Core", first.GetName().Name);
+            Assert.NotNull(first.GetType("NAudio.Wave.WaveFormat"));
+            Assert.Same(first, Resolve("naudio.core"));
+        }
+
+        [Theory]
+        [InlineData("NoSuch.Audio, Version=1.0.0.0")]
+        [InlineData("")]
+        public void BundledAudioResolverLeavesUnknownOrMalformedNamesToTheRuntime(string name)
+        {
+            Assert.Null(Resolve(name));
+        }
+
+        // ---------- A5 crash capture, F4 viewer ----------
+
+        [Fact]
+        public void CrashCaptureWritesAReadableScrubbedReportOnlyWithConsent()
+        {
+            WithCrashStore(directory =>
+            {
+                string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                var error = new InvalidOperationException("boom in " + Path.Combine(profile, "Music", "a.mp3"));
+                CrashReportStore.Capture(error, "Unit source");
+                Assert.Empty(CrashReportStore.ListReports());
+
+                CrashReportStore.SetEnabled(true);
+                CrashReportStore.Capture(null, "Unit source");
+                CrashReportStore.Capture(error, "Unit source");
+                string report = Assert.Single(CrashReportStore.ListReports());
+                Assert.DoesNotContain("boom", Encoding.UTF8.GetString(File.ReadAllBytes(report)));
+                string text = CrashReportStore.Read(report);
+                Assert.Contains("Source: Unit source", text);
+                Assert.Contains("boom in %USERPROFILE%" + Path.DirectorySeparatorChar + "Music", text);
+
+                CrashReportStore.SetEnabled(false);
+                Assert.False(File.Exists(Path.Combine(directory, "enabled")));
+                Assert.Single(CrashReportStore.ListReports());
+            });
+        }
+
+        [Fact]
+        public void CrashCaptureKeepsTheTwentyNewestReports()
+        {
+            WithCrashStore(directory =>
+            {
+                for (int index = 0; index < 21; index++)
+                    File.WriteAllBytes(Path.Combine(directory, "20000101-000000-0" + index.ToString("00") + "-00000000.lcr"), new byte[] { 1 });
+                CrashReportStore.SetEnabled(true);
+                CrashReportStore.Capture(new Exception("newest"), "Unit source");
+                List<string> kept = CrashReportStore.ListReports();
+                Assert.Equal(20, kept.Count);
+                Assert.Contains("newest", CrashReportStore.Read(kept[0]));
+                Assert.False(File.Exists(Path.Combine(directory, "20000101-000000-000-00000000.lcr")));
+                Assert.False(File.Exists(Path.Combine(directory, "20000101-000000-001-00000000.lcr")));
+                Assert.True(File.Exists(Path.Combine(directory, "20000101-000000-002-00000000.lcr")));
+            });
+        }
+
+        [Theory]
+        [InlineData("../outside.lcr", true)]
+        [InlineData("report.txt", true)]
+        [InlineData("../CrashReports2/x.lcr", true)]
+        [InlineData("big.lcr", false)]
+        public void CrashReportStoreRefusesFilesOutsideItsFolderAndOversizedReports(string relative, bool outside)
+        {
+            WithCrashStore(directory =>
+            {
+                string path = Path.GetFullPath(Path.Combine(directory, relative));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllBytes(path, new byte[outside ? 16 : 1048577]);
+                try
+                {
+                    if (!outside) { Assert.Throws<InvalidDataException>(() => CrashReportStore.Read(path)); return; }
+                    Assert.Throws<InvalidOperationException>(() => CrashReportStore.Read(path));
+                    Assert.Throws<InvalidOperationException>(() => CrashReportStore.Delete(path));
+                    Assert.True(File.Exists(path));
+                }
+                finally { File.Delete(path); }
+            });
+        }
+
+        [Fact]
+        public void CrashReportViewerShowsTheNewestReportAndExplainsOneThatCannotBeOpened()
+        {
+            WithCrashStore(directory =>
+            {
+                CrashReportStore.SetEnabled(true);
+                CrashReportStore.Capture(new Exception("viewer check"), "Viewer source");
+                File.WriteAllBytes(Path.Combine(directory, "29991231-235959-999-ffffffff.lcr"), new byte[] { 1, 2, 3 });
+                MainForm form = Open(null);
+                string newest = null, older = null;
+                Answer(dialog =>
+                {
+                    if (dialog.Text != "Localfy crash reports") return false;
+                    ListBox reports = All(dialog).OfType<ListBox>().Single();
+                    TextBox details = All(dialog).OfType<TextBox>().Single();
+                    newest = details.Text;
+                    reports.SelectedIndex = 1;
+                    older = details.Text;
+                    dialog.Close();
+                    return true;
+                });
+                Call(form, "ShowCrashReports");
+                Assert.StartsWith("This report could not be opened", newest);
+                Assert.Contains("Source: Viewer source", older);
+                Assert.Empty(unexpectedDialogs);
+            });
+        }
+
+        // ---------- B10, B11 listening statistics ----------
+
+        [Fact]
+        public void StatisticsShowPlaysTimeAndUniqueTracksAndClearingEmptiesThem()
+        {
+            var alpha = NewTrack("Alpha", "Ann", "First");
+            var seed = new Catalog { TrackedPlayCount = 3, TotalListenedSeconds = 3725 };
+            alpha.PlayCount = 3;
+            seed.Tracks.Add(alpha);
+            seed.ListeningHistory.Add(new ListeningRecord { TrackId = alpha.Id, Title = "Alpha", ListenedSeconds = 60 });
+            seed.ListeningHistory.Add(new ListeningRecord { TrackId = alpha.Id.ToUpperInvariant(), Title = "Alpha", ListenedSeconds = 60 });
+            seed.ListeningHistory.Add(new ListeningRecord { TrackId = Guid.NewGuid().ToString("N"), Title = "Gone", ListenedSeconds = 60 });
+            seed.FavoriteHistory.Add(new FavoriteEventRecord { TrackId = alpha.Id, IsFavorite = true });
+            MainForm form = Open(seed);
+            Call(form, "ShowStatistics");
+            Label[] values = Get<Label[]>(form, "statisticsMetricValues");
+            Assert.Equal(new[] { "3", "1 hr 02 min", "2" }, values.Select(label => label.Text).ToArray());
+            var clear = Get<Control>(form, "statisticsClearButton");
+            Assert.True(clear.Enabled);
+
+            Answer(CloseWith(DialogResult.No));
+            Call(form, "ClearListeningHistory");
+            Assert.Equal(3, Get<Catalog>(form, "catalog").ListeningHistory.Count);
+
+            Answer(CloseWith(DialogResult.Yes));
+            Call(form, "ClearListeningHistory");
+            Assert.Equal(new[] { "0", "0 min", "0" }, values.Select(label => label.Text).ToArray());
+            Assert.False(clear.Enabled);
+            Catalog saved = ReadCatalog(Get<string>(form, "catalogPath"));
+            Assert.Empty(saved.ListeningHistory);
+            Assert.Empty(saved.FavoriteHistory);
+            Assert.Equal((0L, 0, DateTime.MinValue), (saved.TrackedPlayCount, saved.Tracks[0].PlayCount, saved.Tracks[0].LastPlayed));
+            Assert.Empty(unexpectedDialogs);
+        }
+
+        // ---------- C8 sleep timer ----------
+
+        [Fact]
+        public void SleepTimerFromTheDialogCountsDownAndStopsAtTheDeadline()
+        {
+            MainForm form = Open(null);
+            Answer(dialog =>
+            {
+                if (!(dialog is SleepTimerForm)) return false;
+                All(dialog).OfType<ComboBox>().Single().SelectedIndex = 5;
+                All(dialog).OfType<NumericUpDown>().Single().Value = 1;
+                dialog.DialogResult = DialogResult.OK;
+                return true;
+            });
+            Call(form, "ShowSleepTimer");
+            Assert.Equal("Sleep timer set · 1 minutes", Get<Control>(form, "status").Text);
+            Assert.True(Get<System.Windows.Forms.Timer>(form, "sleepTimerClock").Enabled);
+            Assert.Equal("1 min", Call(form, "SleepTimerRemainingLabel"));
+
+            Set(form, "sleepTimerDeadlineUtc", DateTime.UtcNow.AddSeconds(-1));
+            Call(form, "OnSleepTimerTick", null, EventArgs.Empty);
+            Assert.False(Get<System.Windows.Forms.Timer>(form, "sleepTimerClock").Enabled);
+            Assert.Equal(DateTime.MinValue, Get<DateTime>(form, "sleepTimerDeadlineUtc"));
+            Assert.Equal("Sleep timer finished · playback stopped", Get<Control>(form, "status").Text);
+            Assert.Equal("", Call(form, "SleepTimerRemainingLabel"));
+            Assert.Empty(unexpectedDialogs);
+        }
+
+        [Theory]
+        [InlineData(0, true, 1, 60)]
+        [InlineData(3, true, 3, 180)]
+        [InlineData(30, true, 30, 300)]
+        [InlineData(5000, false, 720, 0)]
+        public void SleepTimerDurationIsClampedAndTheFadeRampIsAtMostFiveMinutes(int minutes, bool fade, int expectedMinutes, int expectedRamp)
+        {
+            MainForm form = Open(null);
+            Call(form, "StartDurationSleepTimer", minutes, fade);
+            double left = (Get<DateTime>(form, "sleepTimerDeadlineUtc") - DateTime.UtcNow).TotalMinutes;
+            Assert.InRange(left, expectedMinutes - 0.1, expectedMinutes);
+            Assert.Equal(expectedRamp, Get<int>(form, "sleepTimerFadeRampSeconds"));
+            Assert.Equal(fade, Get<bool>(form, "sleepTimerFadeEnabled"));
+        }
+
+        [Theory]
+        [InlineData(80, 5.0, 10, 40)]
+        [InlineData(80, 10.0, 10, 80)]
+        [InlineData(80, 5.0, 0, 80)]
+        [InlineData(80, double.NaN, 10, 0)]
+        [InlineData(150, 0.0, 10, 0)]
+        [InlineData(150, 20.0, 10, 100)]
+        public void SleepTimerFadeScalesTheLastSecondsOfTheRamp(int volume, double remaining, int ramp, int expected)
+        {
+            Assert.Equal(expected, SleepTimerFadePolicy.Apply(volume, remaining, ramp));
+        }
+
+        [Theory]
+        [InlineData("Blue", "X", "blue", "", "x", false, true)]
+        [InlineData("Blue", "X", "Blue", "Y", "X", false, false)]
+        [InlineData("Unknown album", "X", "Unknown album", "", "X", false, false)]
+        [InlineData("Unknown album", "X", "Unknown album", "", "Z", true, true)]
+        public void EndOfAlbumTimerMatchesAlbumAndEffectiveArtistOrTheStartingTrack(string album, string artist, string trackAlbum, string trackAlbumArtist, string trackArtist, bool sameId, bool expected)
+        {
+            MainForm form = Open(null);
+            var track = NewTrack("T", trackArtist, trackAlbum);
+            track.AlbumArtist = trackAlbumArtist;
+            Set(form, "sleepTimerStopAtAlbumEnd", true);
+            Set(form, "sleepTimerAlbumName", album);
+            Set(form, "sleepTimerAlbumArtist", artist);
+            Set(form, "sleepTimerAlbumTrackId", sameId ? track.Id : Guid.NewGuid().ToString("N"));
+            Assert.Equal(expected, Call(form, "SleepTimerMatchesAlbum", track));
+        }
+
+        // ---------- C10 queue ----------
+
+        [Theory]
+        [InlineData(1, "Play next", 2)]
+        [InlineData(2, "Play next", 3)]
+        [InlineData(-1, "Play next", 3)]
+        [InlineData(0, "Add to queue", 3)]
+        public void CardMenuPlacesATrackAfterTheCurrentOneOrAtTheEnd(int queueIndex, string item, int expectedIndex)
+        {
+            MainForm form = Open(null);
+            List<Track> queue = Get<List<Track>>(form, "currentQueue");
+            queue.AddRange(new[] { NewTrack("A", "Ann", "X"), NewTrack("B", "Ann", "X"), NewTrack("C", "Ann", "X") });
+            Set(form, "queueIndex", queueIndex);
+            var added = NewTrack("New", "Bo", "Y");
+            var menu = (ContextMenuStrip)Call(form, "CreateCardMenu", "New", added, null);
+            menu.Items.Cast<ToolStripItem>().Single(entry => entry.Text == item).PerformClick();
+            Assert.Equal(4, queue.Count);
+            Assert.Same(added, queue[expectedIndex]);
+        }
+
+        [Fact]
+        public void QueueingSeveralTracksKeepsThemTogetherInOrder()
+        {
+            MainForm form = Open(null);
+            List<Track> queue = Get<List<Track>>(form, "currentQueue");
+            Track a = NewTrack("A", "Ann", "X"), b = NewTrack("B", "Ann", "X"), x = NewTrack("x", "Bo", "Y"), y = NewTrack("y", "Bo", "Y");
+            queue.AddRange(new[] { a, b });
+            Set(form, "queueIndex", 0);
+            Call(form, "QueueTracks", new List<Track> { x, y }, true);
+            Assert.Equal(new[] { a, x, y, b }, queue);
+            Call(form, "QueueTracks", new List<Track> { y }, false);
+            Assert.Same(y, queue.Last());
+        }
+
+        // ---------- C13 Local Radio ----------
+
+        [Fact]
+        public void LocalRadioRanksAlbumArtistGenreAndHistoryLinksAndDropsTheRest()
+        {
+            var catalog = new Catalog();
+            Track seed = Existing(catalog, "Alpha", "Ann", "First", "Rock");
+            Existing(catalog, "Beta", "Ann", "First", "Rock");
+            Existing(catalog, "Gamma", "Ann", "Second", "Pop").PlayCount = 40;
+            Existing(catalog, "Theta", "Zed", "First", "Rock");
+            Track liked = Existing(catalog, "Eps", "Cy", "Y", "Jazz");
+            liked.IsFavorite = true;
+            Existing(catalog, "Zeta", "Dee", "Z", "Folk");
+            Existing(catalog, "Eta", "Ann", "First", "Rock").Path = Path.Combine(temp, "gone.wav");
+            for (int index = 0; index < 3; index++) catalog.ListeningHistory.Add(new ListeningRecord { TrackId = liked.Id });
+
+            List<RadioPick> picks = LocalRadioEngine.Build(catalog, "track", seed.Id.ToUpperInvariant(), 40);
+            Assert.Equal(new[] { "Beta:78:From the same album", "Gamma:52:More by Ann", "Theta:18:Similar genre: Rock", "Eps:12:From your listening history" },
+                picks.Select(pick => pick.Track.Title + ":" + pick.Score + ":" + pick.Reason).ToArray());
+        }
+
+        [Theory]
+        [InlineData("Artist", "ann", "Dee")]
+        [InlineData("Album", "First", "Ann2")]
+        [InlineData("Playlist", "mix", "Ann1")]
+        [InlineData("Mood", "Ann", "")]
+        public void LocalRadioSeedKindsNeverSuggestTheirOwnSeeds(string kind, string id, string expected)
+        {
+            var catalog = new Catalog();
+            Track first = Existing(catalog, "Ann1", "Ann", "First", "Rock");
+            Existing(catalog, "Ann2", "Ann", "Second", "Rock");
+            Existing(catalog, "Dee", "Dee", "First", "Rock");
+            Existing(catalog, "Far", "Far", "Far", "Folk");
+            Existing(catalog, "Near", "Ann", "Second", "Pop").Path = "";
+            catalog.Playlists.Add(new Playlist { Id = "mix", Name = "Mix", TrackIds = catalog.Tracks.Where(track => track != first).Select(track => track.Id).ToList() });
+            string titles = string.Join(",", LocalRadioEngine.Build(catalog, kind, id, 40).Select(pick => pick.Track.Title).OrderBy(title => title).ToArray());
+            Assert.Equal(expected, titles);
+        }
+
+        [Fact]
+        public void LocalRadioOffersFreshPicksWhenEveryLinkedFileIsMissingAndReturnsAtLeastOne()
+        {
+            var catalog = new Catalog();
+            Track seed = Existing(catalog, "Alpha", "Ann", "First", "Rock");
+            Existing(catalog, "Beta", "Ann", "First", "Rock").Path = Path.Combine(temp, "missing.wav");
+            Existing(catalog, "Far", "Far", "Far", "Folk");
+            Existing(catalog, "Away", "Away", "Away", "Jazz");
+            List<RadioPick> picks = LocalRadioEngine.Build(catalog, "Track", seed.Id, 0);
+            RadioPick pick = Assert.Single(picks);
+            Assert.Equal((0, "A fresh pick from your library"), (pick.Score, pick.Reason));
+            Assert.Equal("Away", pick.Track.Title);
+            Assert.Equal(2, LocalRadioEngine.Build(catalog, "Track", seed.Id, 40).Count);
+        }
+
+        // ---------- C14 like / unlike ----------
+
+        [Fact]
+        public void LikeFromTheCardMenuTogglesTheTrackAndLogsEachChange()
+        {
+            var seed = new Catalog();
+            seed.Tracks.Add(NewTrack("Alpha", "Ann", "First"));
+            MainForm form = Open(seed);
+            Catalog catalog = Get<Catalog>(form, "catalog");
+            Track track = catalog.Tracks[0];
+            var menu = (ContextMenuStrip)Call(form, "CreateCardMenu", "Alpha", track, null);
+            ToolStripItem like = menu.Items.Cast<ToolStripItem>().Single(entry => entry.Text == "Add to Liked Songs");
+            like.PerformClick();
+            Assert.True(track.IsFavorite);
+            Assert.True(ReadCatalog(Get<string>(form, "catalogPath")).Tracks[0].IsFavorite);
+            Assert.False((bool)Call(form, "SetTrackFavorite", track, true, true));
+            like.PerformClick();
+            Assert.False(track.IsFavorite);
+            Assert.Equal(new[] { true, false }, catalog.FavoriteHistory.Select(item => item.IsFavorite).ToArray());
+            Assert.All(catalog.FavoriteHistory, item => Assert.Equal((track.Id, "Alpha", "Ann"), (item.TrackId, item.Title, item.Artist)));
+        }
+
+        [Fact]
+        public void FavoriteHistoryKeepsTheNewestTenThousandChanges()
+        {
+            MainForm form = Open(null);
+            Catalog catalog = Get<Catalog>(form, "catalog");
+            DateTime start = DateTime.UtcNow.AddDays(-30);
+            for (int index = 0; index < 10000; index++)
+                catalog.FavoriteHistory.Add(new FavoriteEventRecord { Title = "old" + index, ChangedUtc = start.AddSeconds(index) });
+            var track = NewTrack("Newest", "Ann", "First");
+            Assert.True((bool)Call(form, "SetTrackFavorite", track, true, false));
+            Assert.Equal(10000, catalog.FavoriteHistory.Count);
+            Assert.Equal("old1", catalog.FavoriteHistory[0].Title);
+            Assert.Equal("Newest", catalog.FavoriteHistory.Last().Title);
+        }
+
+        // ---------- D5 remove from Localfy ----------
+
+        [Theory]
+        [InlineData(true, false, true)]
+        [InlineData(true, true, false)]
+        [InlineData(false, false, false)]
+        public void RemoveDeletesOnlyUnsharedAudioInsideTheManagedMusicFolder(bool managed, bool usedByAnotherProfile, bool deleted)
+        {
+            string music = Path.Combine(DataRoot, "Music");
+            string audio = WriteFile(Path.Combine(managed ? music : Path.Combine(temp, "outside"), "a.wav"), "audio");
+            var track = NewTrack("Alpha", "Ann", "First");
+            track.Path = track.SourcePath = audio;
+            var seed = new Catalog();
+            seed.Tracks.Add(track);
+            seed.Playlists.Add(new Playlist { Name = "Mix", TrackIds = { track.Id } });
+            MainForm form = Open(seed);
+            if (usedByAnotherProfile)
+            {
+                var other = new LocalProfile { Name = "Other" };
+                Get<ProfileRegistry>(form, "profileRegistry").Profiles.Add(other);
+                var otherCatalog = new Catalog();
+                otherCatalog.Tracks.Add(new Track { Title = "Shared", Path = audio });
+                WriteCatalog((string)Call(form, "ProfileCatalogPath", other.Id), otherCatalog);
+            }
+            Call(form, "ShowLibrary", "Your Library");
+            ListView list = Get<ListView>(form, "tracksView");
+            list.Items.Cast<ListViewItem>().Single(item => ((Track)item.Tag).Id == track.Id).Selected = true;
+            Answer(CloseWith(DialogResult.Yes));
+            Call(form, "RemoveSelected");
+            Assert.Equal(!deleted, File.Exists(audio));
+            Catalog saved = ReadCatalog(Get<string>(form, "catalogPath"));
+            Assert.Empty(saved.Tracks);
+            Assert.Empty(saved.Playlists[0].TrackIds);
+            Assert.Empty(unexpectedDialogs);
+        }
+
+        // ---------- D6 online album lookup (local data only) ----------
+
+        [Fact]
+        public void AlbumLookupMatchUpdatesTheWholeLocalAlbumAndSavesTheCover()
+        {
+            var seed = new Catalog();
+            Track one = NewTrack("One", "Ann", "First"), two = NewTrack("Two", "ann", "first"), other = NewTrack("Other", "Zed", "First");
+            seed.Tracks.AddRange(new[] { one, two, other });
+            MainForm form = Open(seed);
+            Catalog catalog = Get<Catalog>(form, "catalog");
+            OnlineAlbumMatch match = Parse(SearchReply(ReleaseGroup("0F2C5D33-9A67-4B8E-8C5B-1D2E3F405162", "First Light", "1997-05-21", "Album",
+                "<name-credit joinphrase=\" &amp; \"><artist><name>Ann</name></artist></name-credit><name-credit><name>Bo</name><artist><name>Robert</name></artist></name-credit>")))[0];
+            var albumTracks = (List<Track>)Call(form, "GetAlbumTracks", catalog.Tracks[0]);
+            Call(form, "ApplyOnlineAlbumMatch", albumTracks, match, Png(ImageFormat.Png), ".jpg");
+
+            foreach (Track track in catalog.Tracks.Take(2))
+            {
+                Assert.Equal(("First Light", "Ann & Bo", 1997, "Album", "1997-05-21", "0f2c5d33-9a67-4b8e-8c5b-1d2e3f405162"),
+                    (track.Album, track.AlbumArtist, track.Year, track.AlbumType, track.AlbumFirstReleaseDate, track.MusicBrainzReleaseGroupId));
+                Assert.Equal(Path.Combine(DataRoot, "Artwork"), Path.GetDirectoryName(track.ArtworkPath));
+                Assert.EndsWith(".png", track.ArtworkPath);
+                Assert.True(File.Exists(track.ArtworkPath));
+            }
+            Assert.Equal(("First", ""), (catalog.Tracks[2].Album, catalog.Tracks[2].ArtworkPath));
+            Assert.Equal("First Light", ReadCatalog(Get<string>(form, "catalogPath")).Tracks[1].Album);
+
+            Answer(dialog => dialog.Text == "Album update failed" && CloseWith(DialogResult.OK)(dialog));
+            match.Title = "Never applied";
+            Call(form, "ApplyOnlineAlbumMatch", albumTracks, match, Encoding.ASCII.GetBytes("not an image"), ".jpg");
+            Assert.Equal("First Light", catalog.Tracks[0].Album);
+            Assert.Single(Directory.GetFiles(Path.Combine(DataRoot, "Artwork")));
+            Assert.Empty(unexpectedDialogs);
+        }
+
+        [Fact]
+        public void SearchReplyParsingSkipsBadIdsTitlesAndRepeatsKeepsTenAndRefusesADocumentType()
+        {
+            string id = "0f2c5d33-9a67-4b8e-8c5b-1d2e3f405162";
+            var groups = new StringBuilder();
+            groups.Append(ReleaseGroup("not-a-guid", "Bad id", "", "", ""));
+            groups.Append(ReleaseGroup(Guid.NewGuid().ToString(), "  ", "", "", ""));
+            groups.Append(ReleaseGroup(id.ToUpperInvariant(), " Kept ", "1997-05-21T00:00", "Album", "<name-credit><name>Ann</name></name-credit>"));
+            groups.Append(ReleaseGroup(id, "Repeat", "", "", ""));
+            groups.Append("<release-group xmlns=\"urn:other\" id=\"" + Guid.NewGuid() + "\"><title>Foreign</title></release-group>");
+            groups.Append(ReleaseGroup(Guid.NewGuid().ToString(), "Short date", "97", "", ""));
+            for (int index = 0; index < 12; index++) groups.Append(ReleaseGroup(Guid.NewGuid().ToString(), "Extra " + index, "2001", "", ""));
+
+            List<OnlineAlbumMatch> matches = Parse(SearchReply(groups.ToString()));
+            Assert.Equal(10, matches.Count);
+            Assert.Equal((id, "Kept", "", 0, "Ann", "Album"), (matches[0].ReleaseGroupId, matches[0].Title, matches[0].FirstReleaseDate, matches[0].FirstReleaseYear, matches[0].Artist, matches[0].PrimaryType));
+            Assert.Equal(("Short date", 0), (matches[1].Title, matches[1].FirstReleaseYear));
+            Assert.Equal(("Extra 0", 2001, "2001"), (matches[2].Title, matches[2].FirstReleaseYear, matches[2].Summary));
+
+            string withDtd = "<?xml version=\"1.0\"?><!DOCTYPE metadata [<!ENTITY x SYSTEM \"file:///etc/passwd\">]>" + SearchReply("");
+            Assert.ThrowsAny<System.Xml.XmlException>(() => Parse(withDtd));
+        }
+
+        [Theory]
+        [InlineData("https://musicbrainz.org/ws/2/release-group/", false, true)]
+        [InlineData("https://musicbrainz.org./ws/2/", false, true)]
+        [InlineData("http://musicbrainz.org/ws/2/", false, false)]
+        [InlineData("https://user@musicbrainz.org/ws/2/", false, false)]
+        [InlineData("https://coverartarchive.org/release-group/x", false, false)]
+        [InlineData("https://coverartarchive.org/release-group/x", true, true)]
+        [InlineData("https://ia800.us.archive.org/x.jpg", true, true)]
+        [InlineData("https://notarchive.org/x.jpg", true, false)]
+        [InlineData("https://archive.org.example.com/x.jpg", true, false)]
+        public void OnlineRequestsAndRedirectsStayOnHttpsApprovedHosts(string address, bool coverDownload, bool allowed)
+        {
+            Action check = () => Call(typeof(OnlineAlbumLookupService), null, "ValidateRemoteUri", new Uri(address), coverDownload);
+            if (allowed) check();
+            else Assert.Throws<InvalidOperationException>(check);
+        }
+
+        [Theory]
+        [InlineData("png", ".png")]
+        [InlineData("jpeg", ".jpg")]
+        [InlineData("bmp", "")]
+        [InlineData("text", "")]
+        [InlineData("empty", "")]
+        public void CoverCheckAcceptsOnlyDecodableJpegAndPng(string kind, string expected)
+        {
+            byte[] bytes = kind == "png" ? Png(ImageFormat.Png) : kind == "jpeg" ? Png(ImageFormat.Jpeg) : kind == "bmp" ? Png(ImageFormat.Bmp)
+                : kind == "text" ? Encoding.ASCII.GetBytes("not an image") : new byte[0];
+            string extension, error;
+            int width, height;
+            bool valid = OnlineAlbumLookupService.TryValidateCover(bytes, out extension, out width, out height, out error);
+            Assert.Equal((expected != "", expected), (valid, extension));
+            Assert.Equal(valid, error == "");
+        }
+
+        // ---------- D7 relink ----------
+
+        [Theory]
+        [InlineData(true, true, 1)]
+        [InlineData(false, true, 0)]
+        [InlineData(true, false, 0)]
+        public void RelinkAppliesOnlyASelectedSourceWhoseContentHashMatches(bool sameContent, bool selected, int expectedLinked)
+        {
+            string original = WriteFile(Path.Combine(temp, "original.wav"), "original audio");
+            string chosen = WriteFile(Path.Combine(temp, "found", "chosen.wav"), sameContent ? "original audio" : "other audio");
+            var track = NewTrack("Alpha", "Ann", "First");
+            track.Hash = Sha(original);
+            track.Path = track.SourcePath = Path.Combine(temp, "gone.wav");
+            var seed = new Catalog();
+            seed.Tracks.Add(track);
+            MainForm form = Open(seed);
+            Track loaded = Get<Catalog>(form, "catalog").Tracks[0];
+            var plan = new RecoveryPreviewPlan();
+            plan.Rows.Add(new RecoveryPreviewRow { Track = loaded, SourcePath = chosen, IsMatch = true });
+            var args = new object[] { plan, selected ? new List<string> { loaded.Id } : new List<string> { "other" }, null };
+            Assert.Equal(expectedLinked, Call(form, "ApplyRecoveryPreview", args));
+            Assert.Equal(sameContent || !selected ? "" : "A selected source changed after preview. Run the scan again before repairing.", args[2]);
+            Assert.Equal(expectedLinked == 1 ? chosen : track.Path, loaded.Path);
+            Assert.Equal(expectedLinked == 1 ? "chosen.wav" : track.FileName, ReadCatalog(Get<string>(form, "catalogPath")).Tracks[0].FileName);
+        }
+
+        // ---------- D11 backup, D12 restore ----------
+
+        [Fact]
+        public void BackupHoldsTheCatalogWithArchivePathsAndEachAudioFileOnce()
+        {
+            MainForm form = Open(LibraryOfThree(out string sharedHash, out string otherHash));
+            string zip = Path.Combine(temp, "out", "b.zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(zip));
+            Call(form, "CreateBackupArchive", zip);
+            using (ZipArchive archive = ZipFile.OpenRead(zip))
+            {
+                Assert.Equal(new[] { "catalog.xml", "Music/" + otherHash + ".wav", "Music/" + sharedHash + ".wav" }.OrderBy(name => name, StringComparer.Ordinal),
+                    archive.Entries.Select(entry => entry.FullName).Where(name => name != "playback-state.xml").OrderBy(name => name, StringComparer.Ordinal));
+                Catalog inside;
+                using (Stream stream = archive.GetEntry("catalog.xml").Open()) inside = (Catalog)new XmlSerializer(typeof(Catalog)).Deserialize(stream);
+                Assert.Equal(new[] { sharedHash, sharedHash, otherHash }.Select(hash => "Music/" + hash + ".wav"), inside.Tracks.Select(track => track.Path));
+                Assert.All(inside.Tracks, track => Assert.Equal(track.Path, track.SourcePath));
+            }
+            Assert.False(Get<Catalog>(form, "catalog").Tracks[0].Path.StartsWith("Music/"));
+            Assert.Equal(new[] { "b.zip" }, Directory.GetFiles(Path.GetDirectoryName(zip)).Select(Path.GetFileName));
+        }
+
+        [Theory]
+        [InlineData("missing")]
+        [InlineData("changed")]
+        public void BackupRefusesATrackWithoutItsVerifiedAudioAndLeavesNoFile(string fault)
+        {
+            Catalog seed = LibraryOfThree(out _, out _);
+            if (fault == "missing") seed.Tracks[2].Path = seed.Tracks[2].SourcePath = Path.Combine(temp, "gone.wav");
+            else File.WriteAllText(seed.Tracks[2].Path, "edited since import");
+            MainForm form = Open(seed);
+            string zip = Path.Combine(temp, "out", "b.zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(zip));
+            var error = Assert.Throws<FileNotFoundException>(() => Call(form, "CreateBackupArchive", zip));
+            Assert.Contains("Gamma", error.Message);
+            Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(zip)));
+        }
+
+        [Fact]
+        public void RestorePutsTheAudioIntoTheManagedFolderAndKeepsASafetyBackup()
+        {
+            MainForm source = Open(LibraryOfThree(out string sharedHash, out string otherHash));
+            string zip = Path.Combine(temp, "b.zip");
+            Call(source, "CreateBackupArchive", zip);
+
+            UseDataHome("restore");
+            var existing = new Catalog();
+            existing.Tracks.Add(NewTrack("Before", "Old", "Old"));
+            string musicBefore = WriteFile(Path.Combine(DataRoot, "Music", "before.wav"), "kept audio");
+            existing.Tracks[0].Path = existing.Tracks[0].SourcePath = musicBefore;
+            existing.Tracks[0].Hash = Sha(musicBefore);
+            string squatter = WriteFile(Path.Combine(DataRoot, "Music", otherHash + ".wav"), "same name, other audio");
+            MainForm target = Open(existing);
+            Call(target, "RestoreFromArchive", zip);
+
+            Catalog restored = Get<Catalog>(target, "catalog");
+            Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, restored.Tracks.Select(track => track.Title));
+            string music = Path.Combine(DataRoot, "Music");
+            foreach (Track track in restored.Tracks)
+            {
+                Assert.Equal(music, Path.GetDirectoryName(track.Path));
+                Assert.Equal(track.Hash, Sha(track.Path), StringComparer.OrdinalIgnoreCase);
+            }
+            Assert.Equal(("kept audio", "same name, other audio"), (File.ReadAllText(musicBefore), File.ReadAllText(squatter)));
+            Assert.NotEqual(squatter, restored.Tracks[2].Path);
+            Assert.Equal(4, Directory.GetFiles(music).Length);
+            string safety = Assert.Single(Directory.GetFiles(DataRoot, "safety-backup-*.zip"));
+            using (ZipArchive archive = ZipFile.OpenRead(safety)) Assert.NotNull(archive.GetEntry("Music/" + Sha(musicBefore) + ".wav"));
+            Assert.Equal("Beta", ReadCatalog(Get<string>(target, "catalogPath")).Tracks[1].Title);
+            Assert.Empty(unexpectedDialogs);
+        }
+
+        [Theory]
+        [InlineData("traversal", "unsafe path")]
+        [InlineData("backslash", "unsafe path")]
+        [InlineData("nested", "unexpected file")]
+        [InlineData("unexpected", "unexpected file")]
+        [InlineData("folder", "unexpected folder")]
+        [InlineData("duplicate", "duplicate file names")]
+        [InlineData("ratio", "unsafe compression ratio")]
+        [InlineData("no-catalog", "not a Localfy backup")]
+        [InlineData("missing-audio", "missing from the backup and this PC")]
+        [InlineData("hash-mismatch", "does not match the catalog")]
+        [InlineData("outside-music", "outside Localfy's managed music folder")]
+        public void RestoreRefusesUnsafeOrInconsistentArchivesBeforeTouchingTheLibrary(string fault, string reason)
+        {
+            MainForm form = Open(null);
+            string zip = Path.Combine(temp, "bad.zip");
+            var track = new Track { Title = "Alpha", Path = "Music/a.wav", Hash = Sha256Text("audio") };
+            if (fault == "hash-mismatch") track.Hash = Sha256Text("different");
+            if (fault == "outside-music") track.Path = WriteFile(Path.Combine(temp, "elsewhere", "a.wav"), "audio");
+            var catalog = new Catalog();
+            catalog.Tracks.Add(track);
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                if (fault != "no-catalog")
+                    using (Stream stream = archive.CreateEntry("catalog.xml").Open()) new XmlSerializer(typeof(Catalog)).Serialize(stream, catalog);
+                if (fault != "missing-audio" && fault != "outside-music") Entry(archive, "Music/a.wav", "audio");
+                string extra = fault == "traversal" ? "Music/../evil.wav" : fault == "backslash" ? "Music\\b.wav" : fault == "nested" ? "Music/sub/b.wav"
+                    : fault == "unexpected" ? "notes.txt" : fault == "folder" ? "Extra/" : fault == "duplicate" ? "music/A.wav" : null;
+                if (extra != null) Entry(archive, extra, extra.EndsWith("/") ? null : "x");
+                if (fault == "ratio") using (Stream stream = archive.CreateEntry("Artwork/zero.png", CompressionLevel.Optimal).Open()) stream.Write(new byte[4 << 20], 0, 4 << 20);
+            }
+            string stage = Path.Combine(temp, "stage");
+            Directory.CreateDirectory(stage);
+            Exception error = Record.Exception(() => Call(form, "ExtractAndValidateBackup", zip, stage));
+            Assert.Contains(reason, error == null ? "(no error)" : error.Message);
+            Assert.Empty(Directory.GetFiles(Path.Combine(DataRoot, "Music")));
+        }
+
+        // ---------- F6 weekly listening goal ----------
+
+        [Fact]
+        public void WeeklyGoalFromTheDialogIsSavedAndShownInTheStatus()
+        {
+            MainForm form = Open(null);
+            Answer(dialog =>
+            {
+                if (!(dialog is ListeningGoalForm)) return false;
+                All(dialog).OfType<NumericUpDown>().Single().Value = 120;
+                dialog.DialogResult = DialogResult.OK;
+                return true;
+            });
+            Call(form, "ShowListeningGoalSettings");
+            Assert.Equal(120, ReadCatalog(Get<string>(form, "catalogPath")).WeeklyListeningGoalMinutes);
+            Assert.Equal("Weekly listening goal updated · 120 minutes", Get<Control>(form, "status").Text);
+            Assert.Empty(unexpectedDialogs);
+        }
+
+        [Theory]
+        [InlineData(0, 1)]
+        [InlineData(20000, 10080)]
+        public void WeeklyGoalDialogKeepsTheGoalWithinOneMinuteToOneWeek(int stored, int shown)
+        {
+            using (var dialog = new ListeningGoalForm(stored, null)) Assert.Equal(shown, dialog.GoalMinutes);
+        }
+
+        [Fact]
+        public void WeeklyGoalCountsOnlyThisMondayBasedWeekInWholeMinutes()
+        {
+            DateTime wednesday = new DateTime(2026, 12, 16, 15, 0, 0, DateTimeKind.Local);
+            var catalog = new Catalog { WeeklyListeningGoalMinutes = 0 };
+            catalog.ListeningHistory.Add(new ListeningRecord { StartedUtc = new DateTime(2026, 12, 14, 0, 30, 0, DateTimeKind.Local).ToUniversalTime(), ListenedSeconds = 999, AccountedSeconds = 100 });
+            catalog.ListeningHistory.Add(new ListeningRecord { StartedUtc = new DateTime(2026, 12, 16, 9, 0, 0, DateTimeKind.Local).ToUniversalTime(), ListenedSeconds = 19 });
+            catalog.ListeningHistory.Add(new ListeningRecord { StartedUtc = new DateTime(2026, 12, 13, 23, 30, 0, DateTimeKind.Local).ToUniversalTime(), ListenedSeconds = 6000 });
+            catalog.ListeningHistory.Add(new ListeningRecord { StartedUtc = new DateTime(2026, 12, 21, 0, 0, 0, DateTimeKind.Local).ToUniversalTime(), ListenedSeconds = 6000 });
+            catalog.ListeningHistory.Add(null);
+            WeeklyGoalProgress progress = ListeningGoalPolicy.Calculate(catalog, wednesday);
+            Assert.Equal((new DateTime(2026, 12, 14), 1, 1, 100), (progress.WeekStartLocal, progress.GoalMinutes, progress.ListenedMinutes, progress.Percent));
+            Assert.Equal(new DateTime(2026, 12, 14), ListeningGoalPolicy.GetWeekStartLocal(new DateTime(2026, 12, 20, 23, 59, 0)));
+        }
+
+        // ---------- helpers ----------
+
+        private string DataRoot { get { return Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "Tallelin", "Localfy"); } }
+
+        private void UseDataHome(string name) { Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, name)); }
+
+        private MainForm Open(Catalog seed)
+        {
+            if (seed != null) WriteCatalog(Path.Combine(DataRoot, "catalog.xml"), seed);
+            var form = new MainForm();
+            forms.Add(form);
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        /// <summary>Queues a one-shot answer for the next modal dialog it recognises.</summary>
+        private void Answer(Func<Form, bool> answer) { answers.Enqueue(answer); }
+
+        /// <summary>
+        /// Hands each modal dialog to the first queued answer; a dialog nobody answers within three
+        /// seconds is recorded and cancelled so a wrong branch fails instead of hanging.
+        /// </summary>
+        private void AnswerOpenDialogs()
+        {
+            foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (!open.Visible || !open.Modal) continue;
+                if (answers.Count > 0 && answers.Peek()(open)) { answers.Dequeue(); waiting.Remove(open); continue; }
+                if (!waiting.ContainsKey(open)) waiting[open] = DateTime.UtcNow;
+                else if (DateTime.UtcNow - waiting[open] > TimeSpan.FromSeconds(3)) { unexpectedDialogs.Add(open.Text); waiting.Remove(open); open.DialogResult = DialogResult.Cancel; }
+            }
+        }
+
+        private static Func<Form, bool> CloseWith(DialogResult result) { return dialog => { dialog.DialogResult = result; return true; }; }
+
+        private void WithCrashStore(Action<string> body)
+        {
+            // The store's folder is fixed when the class first loads; reports and consent already
+            // there are moved aside and put back so a developer's own reports survive.
+            string directory = (string)typeof(CrashReportStore).GetField("DirectoryPath", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            string aside = Path.Combine(temp, "crash-aside");
+            Directory.CreateDirectory(directory);
+            Directory.CreateDirectory(aside);
+            foreach (string file in Directory.GetFiles(directory)) File.Move(file, Path.Combine(aside, Path.GetFileName(file)));
+            try { body(directory); }
+            finally
+            {
+                foreach (string file in Directory.GetFiles(directory)) File.Delete(file);
+                foreach (string file in Directory.GetFiles(aside)) File.Move(file, Path.Combine(directory, Path.GetFileName(file)));
+            }
+        }
+
+        private static object Resolve(string name)
+        {
+            return Call(typeof(Program), null, "ResolveBundledAudioAssembly", null, new ResolveEventArgs(name));
+        }
+
+        private static List<OnlineAlbumMatch> Parse(string xml)
+        {
+            return (List<OnlineAlbumMatch>)Call(typeof(OnlineAlbumLookupService), null, "ParseSearchResults", Encoding.UTF8.GetBytes(xml));
+        }
+
+        private static string SearchReply(string groups)
+        {
+            return "<metadata xmlns=\"http://musicbrainz.org/ns/mmd-2.0#\"><release-group-list>" + groups + "</release-group-list></metadata>";
+        }
+
+        private static string ReleaseGroup(string id, string title, string date, string type, string credits)
+        {
+            return "<release-group id=\"" + id + "\"><title>" + title + "</title><first-release-date>" + date + "</first-release-date><primary-type>" + type
+                + "</primary-type><artist-credit>" + credits + "</artist-credit></release-group>";
+        }
+
+        private static byte[] Png(ImageFormat format)
+        {
+            using (var image = new Bitmap(4, 3))
+            using (var stream = new MemoryStream())
+            {
+                image.Save(stream, format);
+                return stream.ToArray();
+            }
+        }
+
+        /// <summary>Alpha and Beta share one audio file's content, Gamma has its own.</summary>
+        private Catalog LibraryOfThree(out string sharedHash, out string otherHash)
+        {
+            var catalog = new Catalog();
+            string[] contents = { "shared audio", "shared audio", "other audio" };
+            string[] titles = { "Alpha", "Beta", "Gamma" };
+            for (int index = 0; index < 3; index++)
+            {
+                var track = NewTrack(titles[index], "Ann", "First");
+                track.Path = track.SourcePath = WriteFile(Path.Combine(temp, "lib", titles[index] + ".wav"), contents[index]);
+                track.FileName = titles[index] + ".wav";
+                track.Hash = Sha(track.Path);
+                catalog.Tracks.Add(track);
+            }
+            sharedHash = catalog.Tracks[0].Hash;
+            otherHash = catalog.Tracks[2].Hash;
+            return catalog;
+        }
+
+        private Track Existing(Catalog catalog, string title, string artist, string album, string genre)
+        {
+            var track = NewTrack(title, artist, album);
+            track.Genre = genre;
+            track.Path = WriteFile(Path.Combine(temp, "radio", title + ".wav"), title);
+            catalog.Tracks.Add(track);
+            return track;
+        }
+
+        private static Track NewTrack(string title, string artist, string album)
+        {
+            return new Track { Title = title, Artist = artist, Album = album, FileName = title + ".wav" };
+        }
+
+        private static void Entry(ZipArchive archive, string name, string content)
+        {
+            ZipArchiveEntry entry = archive.CreateEntry(name);
+            if (content != null) using (var writer = new StreamWriter(entry.Open())) writer.Write(content);
+        }
+
+        private static string WriteFile(string path, string content)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, content);
+            return path;
+        }
+
+        private static void WriteCatalog(string path, Catalog catalog)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var stream = File.Create(path)) new XmlSerializer(typeof(Catalog)).Serialize(stream, catalog);
+        }
+
+        private static Catalog ReadCatalog(string path)
+        {
+            using (var stream = File.OpenRead(path)) return (Catalog)new XmlSerializer(typeof(Catalog)).Deserialize(stream);
+        }
+
+        private static string Sha(string path) { return Sha256(File.ReadAllBytes(path)); }
+
+        private static string Sha256Text(string text) { return Sha256(Encoding.UTF8.GetBytes(text)); }
+
+        private static string Sha256(byte[] bytes)
+        {
+            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "");
+        }
+
+        private static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control child in root.Controls)
+            {
+                yield return child;
+                foreach (Control inner in All(child)) yield return inner;
+            }
+        }
+
+        private static T Get<T>(object target, string field)
+        {
+            return (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+        }
+
+        private static void Set(object target, string field, object value)
+        {
+            typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+        }
+
+        private static object Call(MainForm form, string method, params object[] args) { return Call(typeof(MainForm), form, method, args); }
+
+        private static object Call(Type type, object target, string method, params object[] args)
+        {
+            MethodInfo info = type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .Single(candidate => candidate.Name == method && candidate.GetParameters().Length == args.Length);
+            try { return info.Invoke(target, args); }
+            catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
+        }
+    }
+}

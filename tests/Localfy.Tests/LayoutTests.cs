@@ -1,0 +1,262 @@
+/*
+ * Main-window layout (jobs B1-B17): every view switched to through the window's own navigation
+ * gets a non-empty area under the header inside the content panel, the track list keeps its
+ * drawn column header on top of its rows, the player bar and header keep their zones apart at the
+ * minimum and a wide size, album detail stacks its parts, the track selection fades between
+ * rows, and a home refresh deferred behind Now Playing runs once home shows again. A shown
+ * MainForm runs under a private XDG_DATA_HOME (Mono's LocalApplicationData).
+ */
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml.Serialization;
+using Xunit;
+
+namespace Veltator.Localfy.Tests
+{
+    public sealed class LayoutTests : IDisposable
+    {
+        private readonly string temp = Path.Combine(Path.GetTempPath(), "localfy-layouttests-" + Guid.NewGuid().ToString("N"));
+        private readonly string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        private MainForm form;
+
+        public LayoutTests()
+        {
+            Directory.CreateDirectory(temp);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data"));
+        }
+
+        public void Dispose()
+        {
+            if (form != null) { try { form.Close(); form.Dispose(); } catch { } }
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+            try { Directory.Delete(temp, true); } catch { }
+        }
+
+        [Fact]
+        public void EveryViewFillsTheAreaUnderTheHeader()
+        {
+            Open(1220, 800);
+            var views = new List<Tuple<string, Action, string>>
+            {
+                Tuple.Create<string, Action, string>("Home", () => Click("homeButton"), "homePanel"),
+                Tuple.Create<string, Action, string>("Your Library", () => Click("libraryButton"), "tracksView"),
+                Tuple.Create<string, Action, string>("Liked Songs", () => Click("likedSongsButton"), "tracksView"),
+                Tuple.Create<string, Action, string>("Search", () => Click("searchButton"), "tracksView"),
+                Tuple.Create<string, Action, string>("Albums", () => Click("albumsButton"), "collectionPanel"),
+                Tuple.Create<string, Action, string>("Artists", () => Click("artistsButton"), "collectionPanel"),
+                Tuple.Create<string, Action, string>("Playlists", () => Click("playlistsButton"), "collectionPanel"),
+                Tuple.Create<string, Action, string>("Listening Stats", () => Click("statisticsButton"), "statisticsPanel"),
+                Tuple.Create<string, Action, string>("Settings", () => Click("settingsButton"), "settingsPanel"),
+                Tuple.Create<string, Action, string>("Now Playing", () => Click("nowPlayingButton"), "nowPlayingPanel"),
+                Tuple.Create<string, Action, string>("Lyrics", () => Invoke("ToggleLyricsView"), "lyricsPanel"),
+            };
+            foreach (Size size in new[] { new Size(1220, 800), new Size(900, 620) })
+            {
+                form.Size = size;
+                Pump();
+                foreach (var view in views)
+                {
+                    Click("homeButton");
+                    view.Item2();
+                    Pump();
+                    Control content = Field<Control>(view.Item3);
+                    Control main = Field<Control>("mainPanel");
+                    Control header = Field<Control>("headerPanel");
+                    string where = view.Item1 + " at " + size;
+                    Assert.True(content.Visible, where + ": " + view.Item3 + " hidden");
+                    Assert.True(content.Width > 200 && content.Height > 150, where + ": " + content.Bounds);
+                    Assert.True(content.Top >= header.Bottom && content.Right <= main.ClientSize.Width && content.Bottom <= main.ClientSize.Height, where + ": " + content.Bounds + " header " + header.Bounds + " main " + main.ClientSize);
+                    // Every other view's panel is either hidden or behind an overlay brought to the front.
+                    foreach (string other in new[] { "homePanel", "tracksView", "collectionPanel", "statisticsPanel", "settingsPanel", "nowPlayingPanel", "lyricsPanel", "emptyPanel" })
+                    {
+                        if (other == view.Item3) continue;
+                        Control sibling = Field<Control>(other);
+                        Assert.True(!sibling.Visible || main.Controls.GetChildIndex(content) < main.Controls.GetChildIndex(sibling), where + ": " + other + " shows over it");
+                    }
+                }
+                if (Field<bool>("showingLyrics")) Invoke("ToggleLyricsView");
+            }
+        }
+
+        [Fact]
+        public void TrackListKeepsItsHeaderAboveTheRowsAndFitsColumnsToTheWidth()
+        {
+            Open(1220, 800);
+            Click("libraryButton");
+            foreach (Size size in new[] { new Size(1220, 800), new Size(900, 620), new Size(1366, 768) })
+            {
+                form.Size = size;
+                Pump();
+                ListView list = Field<ListView>("tracksView");
+                Panel header = Field<Panel>("tracksColumnHeader");
+                Control toolbar = Field<Control>("toolbarPanel");
+                Assert.Equal(4, list.Items.Count);
+                Assert.True(header.Visible && toolbar.Visible);
+                Assert.Equal(list.Top, header.Bottom);
+                Assert.Equal(list.Left, header.Left);
+                Assert.Equal(list.Width, header.Width);
+                Assert.True(toolbar.Bottom <= header.Top, "toolbar " + toolbar.Bounds + " header " + header.Bounds);
+                int columns = list.Columns.Cast<ColumnHeader>().Sum(column => column.Width);
+                Assert.InRange(columns, list.ClientSize.Width - 40, list.ClientSize.Width);
+                Assert.True(list.Columns.Cast<ColumnHeader>().All(column => column.Width > 30));
+            }
+        }
+
+        [Fact]
+        public void PlayerBarAndHeaderKeepTheirZonesApart()
+        {
+            Open(1220, 800);
+            foreach (Size size in new[] { new Size(900, 620), new Size(1366, 768) })
+            {
+                form.Size = size;
+                Pump();
+                Control bar = Field<Control>("playerBar");
+                string[] parts = { "playerArtwork", "nowTitle", "nowArtist", "shuffleButton", "previousButton", "playButton", "nextButton", "repeatButton", "queueButton", "lyricsButton", "miniPlayerButton", "nowPlayingButton", "volumeGlyph", "volumeBar", "elapsedLabel", "progressBar", "durationLabel" };
+                AssertApart(bar, parts, "player bar at " + size);
+                AssertApart(Field<Control>("headerPanel"), new[] { "heading", "searchShell", "importButton", "profileButton" }, "header at " + size);
+            }
+        }
+
+        [Fact]
+        public void AlbumDetailStacksBackButtonHeaderAndTracks()
+        {
+            Open(1220, 800);
+            Click("albumsButton");
+            Pump();
+            FlowLayoutPanel grid = Field<FlowLayoutPanel>("collectionGrid");
+            Assert.Equal(3, grid.Controls.Count);
+            // The grid is as tall as its cards need, so the panel can scroll to every one.
+            Control last = grid.Controls[grid.Controls.Count - 1];
+            Assert.True(last.Bottom <= grid.Height && last.Right <= grid.Width, "card " + last.Bounds + " grid " + grid.Size);
+            Catalog catalog = Field<Catalog>("catalog");
+            Invoke("OpenAlbumForTrack", catalog.Tracks.First(track => track.Album == "First"));
+            Pump();
+            Control panel = Field<Control>("collectionPanel");
+            Control back = Field<Control>("collectionDetailBackButton");
+            Control detailHeader = Field<Control>("collectionDetailHeader");
+            ListView tracks = Field<ListView>("collectionDetailList");
+            Assert.True(back.Visible && detailHeader.Visible && tracks.Visible);
+            Assert.True(back.Bottom <= detailHeader.Top && detailHeader.Bottom <= tracks.Top, back.Bounds + " " + detailHeader.Bounds + " " + tracks.Bounds);
+            Assert.True(tracks.Height > 100 && tracks.Bottom <= panel.ClientSize.Height && tracks.Right <= panel.ClientSize.Width, tracks.Bounds + " in " + panel.ClientSize);
+            AssertApart(detailHeader, new[] { "collectionDetailArtwork", "collectionDetailName", "collectionDetailMeta", "collectionDetailPlayButton", "collectionDetailQueueButton" }, "detail header");
+        }
+
+        [Fact]
+        public void TrackSelectionFadesFromTheRowLeftToTheRowChosen()
+        {
+            Open(1220, 800);
+            Click("libraryButton");
+            ListView list = Field<ListView>("tracksView");
+            list.Items[0].Selected = true;
+            Pump();
+            list.SelectedItems.Clear();
+            list.Items[2].Selected = true;
+            // The passing empty selection between the two rows does not restart the fade.
+            Assert.Equal(0, Field<int>("trackSelectionFromIndex"));
+            Assert.Equal(2, Field<int>("trackSelectionToIndex"));
+            Assert.True(Field<System.Windows.Forms.Timer>("trackSelectionTimer").Enabled);
+            DateTime until = DateTime.UtcNow.AddMilliseconds(400);
+            while (DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.False(Field<System.Windows.Forms.Timer>("trackSelectionTimer").Enabled);
+            Assert.Equal(-1, Field<int>("trackSelectionToIndex"));
+            // Choosing the same row again starts nothing.
+            list.Items[2].Selected = true;
+            Assert.False(Field<System.Windows.Forms.Timer>("trackSelectionTimer").Enabled);
+        }
+
+        [Fact]
+        public void HomeRefreshDeferredBehindNowPlayingRunsWhenHomeShowsAgain()
+        {
+            Open(1220, 800);
+            Click("nowPlayingButton");
+            Pump();
+            Catalog catalog = Field<Catalog>("catalog");
+            catalog.Tracks.Add(new Track { Title = "Epsilon", Artist = "Dee", Album = "Third", Added = DateTime.Now, Path = Path.Combine(temp, "e.wav") });
+            SetField("homeNeedsRefresh", true);
+            Assert.Equal(4, CardCount("recentShelf"));
+            Click("nowPlayingButton");
+            Pump();
+            Assert.False(Field<bool>("homeNeedsRefresh"));
+            Assert.Equal(5, CardCount("recentShelf"));
+            Assert.True(Field<Control>("homePanel").Visible);
+        }
+
+        // ---------- helpers ----------
+
+        private void Open(int width, int height)
+        {
+            string root = Path.Combine(temp, "data", "Tallelin", "Localfy");
+            Directory.CreateDirectory(root);
+            var catalog = new Catalog();
+            string[][] rows =
+            {
+                new[] { "Alpha", "Ann", "First" }, new[] { "Beta", "Ann", "First" },
+                new[] { "Gamma", "Bob", "Second" }, new[] { "Delta", "Cleo", "Unknown album" },
+            };
+            for (int index = 0; index < rows.Length; index++)
+            {
+                string path = Path.Combine(temp, "t" + index + ".wav");
+                File.WriteAllBytes(path, new byte[] { 0 });
+                catalog.Tracks.Add(new Track { Title = rows[index][0], Artist = rows[index][1], Album = rows[index][2], Path = path, SourcePath = path, FileName = Path.GetFileName(path), Added = new DateTime(2026, 12, 10 + index), IsFavorite = index == 0 });
+            }
+            using (var stream = File.Create(Path.Combine(root, "catalog.xml"))) new XmlSerializer(typeof(Catalog)).Serialize(stream, catalog);
+            form = new MainForm();
+            form.StartPosition = FormStartPosition.Manual;
+            form.Location = Point.Empty;
+            form.Size = new Size(width, height);
+            form.Show();
+            Pump();
+        }
+
+        private static void Pump()
+        {
+            for (int index = 0; index < 5; index++) { Application.DoEvents(); Thread.Sleep(5); }
+        }
+
+        private void Click(string button)
+        {
+            Field<Button>(button).PerformClick();
+            Pump();
+        }
+
+        private void Invoke(string method, params object[] arguments)
+        {
+            typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, arguments.Select(item => item.GetType()).ToArray(), null).Invoke(form, arguments);
+            Pump();
+        }
+
+        private T Field<T>(string name)
+        {
+            return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        }
+
+        private void SetField(string name, object value)
+        {
+            typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, value);
+        }
+
+        private int CardCount(string shelf)
+        {
+            return Field<Control>(shelf).Controls.OfType<HoverCardPanel>().Count();
+        }
+
+        /// <summary>
+        /// Asserts each visible part lies inside its parent and overlaps none of the others.
+        /// </summary>
+        private void AssertApart(Control parent, string[] parts, string where)
+        {
+            List<Control> shown = parts.Select(part => Field<Control>(part)).Where(control => control.Visible).ToList();
+            foreach (Control control in shown)
+                Assert.True(parent.ClientRectangle.Contains(control.Bounds), where + ": " + control.Name + control.AccessibleName + " " + control.Bounds + " outside " + parent.ClientSize);
+            for (int first = 0; first < shown.Count; first++)
+                for (int second = first + 1; second < shown.Count; second++)
+                    Assert.False(shown[first].Bounds.IntersectsWith(shown[second].Bounds), where + ": " + parts[parts.ToList().IndexOf(parts.First(p => Field<Control>(p) == shown[first]))] + " " + shown[first].Bounds + " overlaps " + parts.First(p => Field<Control>(p) == shown[second]) + " " + shown[second].Bounds);
+        }
+    }
+}
