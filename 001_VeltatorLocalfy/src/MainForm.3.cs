@@ -437,6 +437,7 @@ namespace Veltator.Localfy
             importButton.AccessibleName = "Add music files or folders";
             importButton.Click += delegate { ImportMusic(); };
             headerPanel.Controls.Add(importButton);
+            headerPanel.Layout += delegate { LayoutHeader(); };
 
             toolbarPanel = new AmbientGradientPanel(0.055F, 0F, 0.72F, 0.5F);
             toolbarPanel.BackColor = Black;
@@ -1574,6 +1575,7 @@ namespace Veltator.Localfy
             sortButton.Size = new Size(148, 29);
             sortButton.Click += ShowSortMenu;
             toolbarPanel.Controls.Add(sortButton);
+            toolbarPanel.Layout += delegate { LayoutToolbar(); };
             tips.SetToolTip(sortButton, "Choose a sort order");
             // File drops are enabled on each surface separately because WinForms raises drag
             // events on the control under the pointer and does not pass them on to its parent. The

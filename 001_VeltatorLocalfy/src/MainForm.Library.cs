@@ -258,8 +258,8 @@ namespace Veltator.Localfy
         /// <summary>
         /// Shows the surface that belongs to the current view and fills it. Lyrics and Now Playing
         /// cover every other surface while open. Settings and statistics keep their own panels;
-        /// home is rebuilt only when marked stale; collections are rebuilt through
-        /// RefreshCollection; every other view is a track list.
+        /// home is rebuilt through RefreshHome and collections through RefreshCollection; every
+        /// other view is a track list.
         /// </summary>
         private void RefreshTracks()
         {
@@ -281,7 +281,7 @@ namespace Veltator.Localfy
             {
                 tracksView.Visible = false;
                 emptyPanel.Visible = false;
-                if (homePanel.Visible && homeNeedsRefresh) RefreshHome();
+                if (homePanel.Visible) RefreshHome();
                 if (collectionPanel.Visible) RefreshCollection();
                 return;
             }
@@ -397,7 +397,7 @@ namespace Veltator.Localfy
                     collectionDetailList.Items.Add(row);
                 }
                 int albums = entries.Count(entry => entry.Type != "Single"), singles = entries.Count - albums;
-                collectionDetailMeta.Text = "Artist · " + albums + (albums == 1 ? " album" : " albums") + (singles > 0 ? " · " + singles + (singles == 1 ? " single" : " singles") : "") + " · " + collectionDetailTracks.Count + (collectionDetailTracks.Count == 1 ? " track" : " tracks");
+                collectionDetailMeta.Text = "Artist" + (albums > 0 ? " · " + albums + (albums == 1 ? " album" : " albums") : "") + (singles > 0 ? " · " + singles + (singles == 1 ? " single" : " singles") : "") + " · " + collectionDetailTracks.Count + (collectionDetailTracks.Count == 1 ? " track" : " tracks");
                 cover = entries.Select(entry => entry.FirstTrack).FirstOrDefault();
             }
             else

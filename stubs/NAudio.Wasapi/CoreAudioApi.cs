@@ -69,7 +69,7 @@ namespace NAudio.CoreAudioApi
         internal static MMDevice CreateStandIn()
         {
             string capture = Environment.GetEnvironmentVariable(NAudio.Wave.WasapiOut.CaptureVariable);
-            string name = string.IsNullOrWhiteSpace(capture) ? "Default output (no sound device)" : "Default output (recording to " + System.IO.Path.GetFileName(capture) + ")";
+            string name = string.IsNullOrWhiteSpace(capture) ? "Speakers (stand-in, no sound device)" : "Speakers (stand-in, recording to " + System.IO.Path.GetFileName(capture) + ")";
             return new MMDevice(StandInId, name, DataFlow.Render, DeviceState.Active);
         }
     }

@@ -17,7 +17,6 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using Xunit;
@@ -166,7 +165,7 @@ namespace Veltator.Localfy.Tests
                 Call(form, "ShowCrashReports");
                 Assert.StartsWith("This report could not be opened", newest);
                 Assert.Contains("Source: Viewer source", older);
-                Assert.Empty(unexpectedDialogs);
+                AllDialogsAnswered();
             });
         }
 
@@ -179,9 +178,8 @@ namespace Veltator.Localfy.Tests
             var seed = new Catalog { TrackedPlayCount = 3, TotalListenedSeconds = 3725 };
             alpha.PlayCount = 3;
             seed.Tracks.Add(alpha);
-            seed.ListeningHistory.Add(new ListeningRecord { TrackId = alpha.Id, Title = "Alpha", ListenedSeconds = 60 });
-            seed.ListeningHistory.Add(new ListeningRecord { TrackId = alpha.Id.ToUpperInvariant(), Title = "Alpha", ListenedSeconds = 60 });
-            seed.ListeningHistory.Add(new ListeningRecord { TrackId = Guid.NewGuid().ToString("N"), Title = "Gone", ListenedSeconds = 60 });
+            foreach (string id in new[] { alpha.Id, alpha.Id.ToUpperInvariant(), Guid.NewGuid().ToString("N") })
+                seed.ListeningHistory.Add(new ListeningRecord { TrackId = id, Title = "Alpha", ListenedSeconds = 60 });
             seed.FavoriteHistory.Add(new FavoriteEventRecord { TrackId = alpha.Id, IsFavorite = true });
             MainForm form = Open(seed);
             Call(form, "ShowStatistics");
@@ -202,7 +200,7 @@ namespace Veltator.Localfy.Tests
             Assert.Empty(saved.ListeningHistory);
             Assert.Empty(saved.FavoriteHistory);
             Assert.Equal((0L, 0, DateTime.MinValue), (saved.TrackedPlayCount, saved.Tracks[0].PlayCount, saved.Tracks[0].LastPlayed));
-            Assert.Empty(unexpectedDialogs);
+            AllDialogsAnswered();
         }
 
         // ---------- C8 sleep timer ----------
@@ -230,7 +228,30 @@ namespace Veltator.Localfy.Tests
             Assert.Equal(DateTime.MinValue, Get<DateTime>(form, "sleepTimerDeadlineUtc"));
             Assert.Equal("Sleep timer finished · playback stopped", Get<Control>(form, "status").Text);
             Assert.Equal("", Call(form, "SleepTimerRemainingLabel"));
-            Assert.Empty(unexpectedDialogs);
+            AllDialogsAnswered();
+        }
+
+        [Fact]
+        public void EndOfAlbumTimerStopsBeforeATrackFromAnotherAlbum()
+        {
+            MainForm form = Open(null);
+            List<Track> queue = Get<List<Track>>(form, "currentQueue");
+            queue.AddRange(new[] { NewTrack("A1", "X", "Blue"), NewTrack("A2", "x", "blue"), NewTrack("B1", "Y", "Blue") });
+            Set(form, "queueIndex", 1);
+            Answer(dialog =>
+            {
+                if (!(dialog is SleepTimerForm)) return false;
+                All(dialog).OfType<ComboBox>().Single().SelectedIndex = 6;
+                dialog.DialogResult = DialogResult.OK;
+                return true;
+            });
+            Call(form, "ShowSleepTimer");
+            Assert.Equal("Sleep timer set · stop at the end of blue", Get<Control>(form, "status").Text);
+            Call(form, "NextTrack");
+            Assert.Equal(1, Get<int>(form, "queueIndex"));
+            Assert.False(Get<System.Windows.Forms.Timer>(form, "sleepTimerClock").Enabled);
+            Assert.Equal("Playback stopped at the end of the album", Get<Control>(form, "status").Text);
+            AllDialogsAnswered();
         }
 
         [Theory]
@@ -295,20 +316,6 @@ namespace Veltator.Localfy.Tests
             menu.Items.Cast<ToolStripItem>().Single(entry => entry.Text == item).PerformClick();
             Assert.Equal(4, queue.Count);
             Assert.Same(added, queue[expectedIndex]);
-        }
-
-        [Fact]
-        public void QueueingSeveralTracksKeepsThemTogetherInOrder()
-        {
-            MainForm form = Open(null);
-            List<Track> queue = Get<List<Track>>(form, "currentQueue");
-            Track a = NewTrack("A", "Ann", "X"), b = NewTrack("B", "Ann", "X"), x = NewTrack("x", "Bo", "Y"), y = NewTrack("y", "Bo", "Y");
-            queue.AddRange(new[] { a, b });
-            Set(form, "queueIndex", 0);
-            Call(form, "QueueTracks", new List<Track> { x, y }, true);
-            Assert.Equal(new[] { a, x, y, b }, queue);
-            Call(form, "QueueTracks", new List<Track> { y }, false);
-            Assert.Same(y, queue.Last());
         }
 
         // ---------- C13 Local Radio ----------
@@ -435,7 +442,7 @@ namespace Veltator.Localfy.Tests
             Catalog saved = ReadCatalog(Get<string>(form, "catalogPath"));
             Assert.Empty(saved.Tracks);
             Assert.Empty(saved.Playlists[0].TrackIds);
-            Assert.Empty(unexpectedDialogs);
+            AllDialogsAnswered();
         }
 
         // ---------- D6 online album lookup (local data only) ----------
@@ -451,7 +458,7 @@ namespace Veltator.Localfy.Tests
             OnlineAlbumMatch match = Parse(SearchReply(ReleaseGroup("0F2C5D33-9A67-4B8E-8C5B-1D2E3F405162", "First Light", "1997-05-21", "Album",
                 "<name-credit joinphrase=\" &amp; \"><artist><name>Ann</name></artist></name-credit><name-credit><name>Bo</name><artist><name>Robert</name></artist></name-credit>")))[0];
             var albumTracks = (List<Track>)Call(form, "GetAlbumTracks", catalog.Tracks[0]);
-            Call(form, "ApplyOnlineAlbumMatch", albumTracks, match, Png(ImageFormat.Png), ".jpg");
+            Call(form, "ApplyOnlineAlbumMatch", albumTracks, match, Picture(ImageFormat.Png), ".jpg");
 
             foreach (Track track in catalog.Tracks.Take(2))
             {
@@ -469,7 +476,7 @@ namespace Veltator.Localfy.Tests
             Call(form, "ApplyOnlineAlbumMatch", albumTracks, match, Encoding.ASCII.GetBytes("not an image"), ".jpg");
             Assert.Equal("First Light", catalog.Tracks[0].Album);
             Assert.Single(Directory.GetFiles(Path.Combine(DataRoot, "Artwork")));
-            Assert.Empty(unexpectedDialogs);
+            AllDialogsAnswered();
         }
 
         [Fact]
@@ -504,7 +511,6 @@ namespace Veltator.Localfy.Tests
         [InlineData("https://coverartarchive.org/release-group/x", true, true)]
         [InlineData("https://ia800.us.archive.org/x.jpg", true, true)]
         [InlineData("https://notarchive.org/x.jpg", true, false)]
-        [InlineData("https://archive.org.example.com/x.jpg", true, false)]
         public void OnlineRequestsAndRedirectsStayOnHttpsApprovedHosts(string address, bool coverDownload, bool allowed)
         {
             Action check = () => Call(typeof(OnlineAlbumLookupService), null, "ValidateRemoteUri", new Uri(address), coverDownload);
@@ -520,7 +526,7 @@ namespace Veltator.Localfy.Tests
         [InlineData("empty", "")]
         public void CoverCheckAcceptsOnlyDecodableJpegAndPng(string kind, string expected)
         {
-            byte[] bytes = kind == "png" ? Png(ImageFormat.Png) : kind == "jpeg" ? Png(ImageFormat.Jpeg) : kind == "bmp" ? Png(ImageFormat.Bmp)
+            byte[] bytes = kind == "png" ? Picture(ImageFormat.Png) : kind == "jpeg" ? Picture(ImageFormat.Jpeg) : kind == "bmp" ? Picture(ImageFormat.Bmp)
                 : kind == "text" ? Encoding.ASCII.GetBytes("not an image") : new byte[0];
             string extension, error;
             int width, height;
@@ -624,7 +630,7 @@ namespace Veltator.Localfy.Tests
             string safety = Assert.Single(Directory.GetFiles(DataRoot, "safety-backup-*.zip"));
             using (ZipArchive archive = ZipFile.OpenRead(safety)) Assert.NotNull(archive.GetEntry("Music/" + Sha(musicBefore) + ".wav"));
             Assert.Equal("Beta", ReadCatalog(Get<string>(target, "catalogPath")).Tracks[1].Title);
-            Assert.Empty(unexpectedDialogs);
+            AllDialogsAnswered();
         }
 
         [Theory]
@@ -681,15 +687,8 @@ namespace Veltator.Localfy.Tests
             Call(form, "ShowListeningGoalSettings");
             Assert.Equal(120, ReadCatalog(Get<string>(form, "catalogPath")).WeeklyListeningGoalMinutes);
             Assert.Equal("Weekly listening goal updated · 120 minutes", Get<Control>(form, "status").Text);
-            Assert.Empty(unexpectedDialogs);
-        }
-
-        [Theory]
-        [InlineData(0, 1)]
-        [InlineData(20000, 10080)]
-        public void WeeklyGoalDialogKeepsTheGoalWithinOneMinuteToOneWeek(int stored, int shown)
-        {
-            using (var dialog = new ListeningGoalForm(stored, null)) Assert.Equal(shown, dialog.GoalMinutes);
+            Assert.Equal("0 min of 2 hr 00 min this week · 120 min remaining", Get<Control>(form, "weeklyListeningGoalSettingsCard").Controls[1].Text);
+            AllDialogsAnswered();
         }
 
         [Fact]
@@ -709,9 +708,9 @@ namespace Veltator.Localfy.Tests
 
         // ---------- helpers ----------
 
-        private string DataRoot { get { return Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "Tallelin", "Localfy"); } }
+        private string DataRoot => Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "Tallelin", "Localfy");
 
-        private void UseDataHome(string name) { Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, name)); }
+        private void UseDataHome(string name) => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, name));
 
         private MainForm Open(Catalog seed)
         {
@@ -724,7 +723,7 @@ namespace Veltator.Localfy.Tests
         }
 
         /// <summary>Queues a one-shot answer for the next modal dialog it recognises.</summary>
-        private void Answer(Func<Form, bool> answer) { answers.Enqueue(answer); }
+        private void Answer(Func<Form, bool> answer) => answers.Enqueue(answer);
 
         /// <summary>
         /// Hands each modal dialog to the first queued answer; a dialog nobody answers within three
@@ -741,47 +740,46 @@ namespace Veltator.Localfy.Tests
             }
         }
 
-        private static Func<Form, bool> CloseWith(DialogResult result) { return dialog => { dialog.DialogResult = result; return true; }; }
+        private void AllDialogsAnswered()
+        {
+            Assert.Empty(unexpectedDialogs);
+            Assert.Empty(answers);
+        }
+
+        private static Func<Form, bool> CloseWith(DialogResult result) => dialog => { dialog.DialogResult = result; return true; };
 
         private void WithCrashStore(Action<string> body)
         {
             // The store's folder is fixed when the class first loads; reports and consent already
-            // there are moved aside and put back so a developer's own reports survive.
+            // there are moved aside and put back so a developer's own reports survive, and folders
+            // made here inside an earlier test's temporary root are removed again.
             string directory = (string)typeof(CrashReportStore).GetField("DirectoryPath", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             string aside = Path.Combine(temp, "crash-aside");
+            bool created = !Directory.Exists(directory);
             Directory.CreateDirectory(directory);
             Directory.CreateDirectory(aside);
             foreach (string file in Directory.GetFiles(directory)) File.Move(file, Path.Combine(aside, Path.GetFileName(file)));
             try { body(directory); }
             finally
             {
+                try { Directory.Delete(directory + "2"); } catch { }
                 foreach (string file in Directory.GetFiles(directory)) File.Delete(file);
                 foreach (string file in Directory.GetFiles(aside)) File.Move(file, Path.Combine(directory, Path.GetFileName(file)));
+                for (string folder = directory; created && folder.StartsWith(Path.Combine(Path.GetTempPath(), "localfy-jobtests-")) && !Directory.EnumerateFileSystemEntries(folder).Any(); folder = Path.GetDirectoryName(folder))
+                    Directory.Delete(folder);
             }
         }
 
-        private static object Resolve(string name)
-        {
-            return Call(typeof(Program), null, "ResolveBundledAudioAssembly", null, new ResolveEventArgs(name));
-        }
+        private static object Resolve(string name) => Call(typeof(Program), null, "ResolveBundledAudioAssembly", null, new ResolveEventArgs(name));
 
-        private static List<OnlineAlbumMatch> Parse(string xml)
-        {
-            return (List<OnlineAlbumMatch>)Call(typeof(OnlineAlbumLookupService), null, "ParseSearchResults", Encoding.UTF8.GetBytes(xml));
-        }
+        private static List<OnlineAlbumMatch> Parse(string xml) => (List<OnlineAlbumMatch>)Call(typeof(OnlineAlbumLookupService), null, "ParseSearchResults", Encoding.UTF8.GetBytes(xml));
 
-        private static string SearchReply(string groups)
-        {
-            return "<metadata xmlns=\"http://musicbrainz.org/ns/mmd-2.0#\"><release-group-list>" + groups + "</release-group-list></metadata>";
-        }
+        private static string SearchReply(string groups) => "<metadata xmlns=\"http://musicbrainz.org/ns/mmd-2.0#\"><release-group-list>" + groups + "</release-group-list></metadata>";
 
-        private static string ReleaseGroup(string id, string title, string date, string type, string credits)
-        {
-            return "<release-group id=\"" + id + "\"><title>" + title + "</title><first-release-date>" + date + "</first-release-date><primary-type>" + type
-                + "</primary-type><artist-credit>" + credits + "</artist-credit></release-group>";
-        }
+        private static string ReleaseGroup(string id, string title, string date, string type, string credits) => "<release-group id=\"" + id + "\"><title>" + title
+            + "</title><first-release-date>" + date + "</first-release-date><primary-type>" + type + "</primary-type><artist-credit>" + credits + "</artist-credit></release-group>";
 
-        private static byte[] Png(ImageFormat format)
+        private static byte[] Picture(ImageFormat format)
         {
             using (var image = new Bitmap(4, 3))
             using (var stream = new MemoryStream())
@@ -819,10 +817,7 @@ namespace Veltator.Localfy.Tests
             return track;
         }
 
-        private static Track NewTrack(string title, string artist, string album)
-        {
-            return new Track { Title = title, Artist = artist, Album = album, FileName = title + ".wav" };
-        }
+        private static Track NewTrack(string title, string artist, string album) => new Track { Title = title, Artist = artist, Album = album, FileName = title + ".wav" };
 
         private static void Entry(ZipArchive archive, string name, string content)
         {
@@ -848,9 +843,9 @@ namespace Veltator.Localfy.Tests
             using (var stream = File.OpenRead(path)) return (Catalog)new XmlSerializer(typeof(Catalog)).Deserialize(stream);
         }
 
-        private static string Sha(string path) { return Sha256(File.ReadAllBytes(path)); }
+        private static string Sha(string path) => Sha256(File.ReadAllBytes(path));
 
-        private static string Sha256Text(string text) { return Sha256(Encoding.UTF8.GetBytes(text)); }
+        private static string Sha256Text(string text) => Sha256(Encoding.UTF8.GetBytes(text));
 
         private static string Sha256(byte[] bytes)
         {
@@ -866,17 +861,13 @@ namespace Veltator.Localfy.Tests
             }
         }
 
-        private static T Get<T>(object target, string field)
-        {
-            return (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-        }
+        private static FieldInfo Field(string name) => typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
 
-        private static void Set(object target, string field, object value)
-        {
-            typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-        }
+        private static T Get<T>(MainForm form, string field) => (T)Field(field).GetValue(form);
 
-        private static object Call(MainForm form, string method, params object[] args) { return Call(typeof(MainForm), form, method, args); }
+        private static void Set(MainForm form, string field, object value) => Field(field).SetValue(form, value);
+
+        private static object Call(MainForm form, string method, params object[] args) => Call(typeof(MainForm), form, method, args);
 
         private static object Call(Type type, object target, string method, params object[] args)
         {

@@ -24,16 +24,14 @@ namespace Veltator.Localfy.Tests
         public void RenamePlaylist_TakesTheTrimmedNameFromThePrompt()
         {
             using (var home = new TemporaryHome())
-            using (var form = StartMainForm())
+            using (var form = StartMainForm(home))
             {
-                var catalog = Get<Catalog>(form, "catalog");
                 var playlist = new Playlist { Name = "Old name" };
-                catalog.Playlists.Add(playlist);
+                Get<Catalog>(form, "catalog").Playlists.Add(playlist);
                 Call(form, "LoadPlaylistNames");
-                var list = Get<ListBox>(form, "playlistList");
-                list.SelectedItem = list.Items.Cast<object>().First(item => item == (object)playlist);
+                Get<ListBox>(form, "playlistList").SelectedItem = playlist;
 
-                using (new DialogAnswers(f => Answer<PromptForm>(f, p => { Input(p).Text = "  Road trip  "; ClickButton(p, "OK"); })))
+                using (new DialogAnswers(On<PromptForm>(p => { Assert.Equal("Old name", Input(p).Text); Input(p).Text = "  Road trip  "; ClickButton(p, "OK"); })))
                     Call(form, "RenameSelectedPlaylist");
 
                 Assert.Equal("Road trip", playlist.Name);
@@ -41,148 +39,162 @@ namespace Veltator.Localfy.Tests
         }
 
         [Fact]
-        public void BulkEdit_SetsTickedFieldsAndAddsToThePlaylist()
+        public void BulkEdit_SetsTickedFieldsOnTheSelectedTracksAndAddsThemToThePlaylist()
         {
-            var a = new Track { Title = "One", Artist = "Ann", Album = "First" };
-            var b = new Track { Title = "Two", Artist = "Bob", Album = "Second" };
-            var mix = new Playlist { Name = "Mix" };
-            var catalog = new Catalog();
-            catalog.Tracks.AddRange(new[] { a, b });
-            catalog.Playlists.Add(mix);
-            using (var form = new BulkEditForm(2, catalog.Playlists))
+            using (var home = new TemporaryHome())
+            using (var form = StartMainForm(home, new Track { Title = "One", Artist = "Ann" }, new Track { Title = "Two", Artist = "Bob" }))
             {
-                form.Show();
-                Box(form, "ARTIST").Text = "Various";
-                Box(form, "YEAR").Text = "1999";
-                ((ComboBox)All(form).First(c => c is ComboBox)).SelectedIndex = 1;
-                ClickButton(form, "Apply");
-                Assert.Equal(DialogResult.OK, form.DialogResult);
-                // The same call MainForm.BulkEditSelected makes with the closed form.
-                BulkEditPolicy.Apply(catalog, new List<Track> { a, b }, form.ApplyTitle, form.TitleValue,
-                    form.ApplyArtist, form.ArtistValue, form.ApplyAlbum, form.AlbumValue,
-                    form.ApplyAlbumArtist, form.AlbumArtistValue, form.ApplyGenre, form.GenreValue,
-                    form.ApplyYear, form.YearValue, form.PlaylistId);
-            }
-            Assert.Equal(new[] { "Various", "Various" }, new[] { a.Artist, b.Artist });
-            Assert.Equal(new[] { "One", "Two" }, new[] { a.Title, b.Title });
-            Assert.Equal(new[] { 1999, 1999 }, new[] { a.Year, b.Year });
-            Assert.Equal(new[] { a.Id, b.Id }, mix.TrackIds);
-        }
+                Catalog catalog = Get<Catalog>(form, "catalog");
+                var mix = new Playlist { Name = "Mix" };
+                catalog.Playlists.Add(mix);
+                Call(form, "ShowLibrary", "Your Library");
+                foreach (ListViewItem item in Get<ListView>(form, "tracksView").Items) item.Selected = true;
 
-        [Fact]
-        public void BookmarkAdd_StoresLabelNoteAndPosition()
-        {
-            var track = new Track { Title = "Talk" };
-            using (var form = new PlaybackBookmarkCreateForm(track, 65))
-            {
-                form.Show();
-                Assert.Equal("Position 1:05", Box(form, "Bookmark label").Text);
-                Box(form, "Bookmark label").Text = " Intro ends ";
-                Box(form, "Bookmark note").Text = "start here";
-                ClickButton(form, "Save bookmark");
-                Assert.Equal(DialogResult.OK, form.DialogResult);
-                PlaybackBookmark bookmark = PlaybackBookmarkPolicy.Create(track, 65, 200, form.LabelValue, form.NoteValue);
-                Assert.Equal(track.Id, bookmark.TrackId);
-                Assert.Equal("Intro ends", bookmark.Label);
-                Assert.Equal("start here", bookmark.Note);
-                Assert.Equal(65, bookmark.PositionSeconds);
+                using (new DialogAnswers(
+                    On<BulkEditForm>(f =>
+                    {
+                        Box(f, "ARTIST").Text = "Various";
+                        Box(f, "YEAR").Text = "87";
+                        ((ComboBox)All(f).First(c => c is ComboBox)).SelectedIndex = 1;
+                        ClickButton(f, "Apply");
+                    }),
+                    OnMessage("Year is not valid", DialogResult.OK),
+                    On<BulkEditForm>(f => { Box(f, "YEAR").Text = "1999"; ClickButton(f, "Apply"); })))
+                    Call(form, "BulkEditSelected");
+
+                Assert.Equal(new[] { "Various", "Various" }, catalog.Tracks.Select(track => track.Artist));
+                Assert.Equal(new[] { "One", "Two" }, catalog.Tracks.Select(track => track.Title));
+                Assert.Equal(new[] { 1999, 1999 }, catalog.Tracks.Select(track => track.Year));
+                // Added in the list's display order, so compared as a set.
+                Assert.Equal(catalog.Tracks.Select(track => track.Id).OrderBy(id => id), mix.TrackIds.OrderBy(id => id));
             }
         }
 
         [Fact]
-        public void LyricsEdit_SavesBesideTheTrackAndIsFoundAgain()
+        public void BookmarkAdd_StoresLabelAndNoteAtThePlaybackPosition()
         {
-            using (var dir = new TempDir())
+            using (var home = new TemporaryHome())
+            using (var form = StartMainForm(home, new Track { Title = "Talk" }))
             {
-                string audio = dir.File("Music/song.wav", "RIFF");
-                var track = new Track { Path = audio, Title = "Song", LyricsPath = dir.File("Lyrics/old.lrc", "[00:01.00]old") };
-                using (var form = new LyricsWorkshopForm(track, "[00:01.00]old"))
+                Catalog catalog = Get<Catalog>(form, "catalog");
+                PlayingWithoutAudio(form, catalog.Tracks[0], 200);
+
+                using (new DialogAnswers(On<PlaybackBookmarkCreateForm>(f =>
                 {
-                    form.Show();
-                    TextBox editor = Box(form, "Lyrics with time stamps");
-                    editor.Text = "no stamps here";
-                    using (new DialogAnswers(f => f != form && f.Text == "No timed lines" ? CloseWith(f, DialogResult.OK) : false))
-                        ClickButton(form, "Save lyrics");
-                    Assert.Equal(DialogResult.None, form.DialogResult);
-                    editor.Text = "[00:02.00]new first\r\n[00:04.00]new second";
-                    ClickButton(form, "Save lyrics");
-                    Assert.Equal(DialogResult.OK, form.DialogResult);
-                    LyricsWorkshopEngine.SaveBesideTrack(track, form.LyricsText);
-                }
-                string sidecar = Path.Combine(dir.Root, "Music", "song.lrc");
-                Assert.Equal(sidecar, LyricsSupport.FindMatchingPath(track, dir.Root, Path.Combine(dir.Root, "Music")));
-                Assert.Equal(new[] { "new first", "new second" }, LyricsSupport.ParseText(File.ReadAllText(sidecar)).Select(line => line.Text));
-                Assert.Equal("RIFF", File.ReadAllText(audio));
+                    Assert.Equal("Position 0:00", Box(f, "Bookmark label").Text);
+                    Box(f, "Bookmark label").Text = " Intro ";
+                    Box(f, "Bookmark note").Text = "start here";
+                    ClickButton(f, "Save bookmark");
+                })))
+                    Call(form, "AddPlaybackBookmark");
+
+                PlaybackBookmark bookmark = Assert.Single(catalog.PlaybackBookmarks);
+                Assert.Equal(catalog.Tracks[0].Id, bookmark.TrackId);
+                Assert.Equal(new[] { "Intro", "start here" }, new[] { bookmark.Label, bookmark.Note });
+            }
+        }
+
+        [Fact]
+        public void LyricsEdit_SavesBesideTheTrackAndShowsTheNewLines()
+        {
+            using (var home = new TemporaryHome())
+            using (var form = StartMainForm(home, new Track { Title = "Song" }))
+            {
+                Track track = Get<Catalog>(form, "catalog").Tracks[0];
+                PlayingWithoutAudio(form, track, 30);
+
+                using (new DialogAnswers(
+                    On<LyricsWorkshopForm>(f => { Assert.Equal("", Box(f, "Lyrics with time stamps").Text); Box(f, "Lyrics with time stamps").Text = "no stamps here"; ClickButton(f, "Save lyrics"); }),
+                    OnMessage("No timed lines", DialogResult.OK),
+                    On<LyricsWorkshopForm>(f => { Box(f, "Lyrics with time stamps").Text = "[00:02.00]first\r\n[00:04.00]second"; ClickButton(f, "Save lyrics"); })))
+                    Call(form, "EditCurrentLyrics");
+
+                Assert.Equal("[00:02.00]first\r\n[00:04.00]second", File.ReadAllText(Path.ChangeExtension(track.Path, ".lrc")));
+                Assert.Equal(new[] { "first", "second" }, Get<List<LyricLine>>(form, "currentLyrics").Select(line => line.Text));
+                // Loading the lyrics moved them to the managed copy, which the next search finds first.
+                Assert.Equal(Path.Combine(Get<string>(form, "root"), "Lyrics", LyricsSupport.GetStorageKey(track) + ".lrc"), track.LyricsPath);
             }
         }
 
         [Fact]
         public void DuplicateReview_ShowsExactAndPossibleGroups()
         {
-            string hash = new string('A', 64);
-            var tracks = new List<Track>
+            using (var home = new TemporaryHome())
+            using (var form = StartMainForm(home,
+                new Track { Title = "Same" }, new Track { Title = "Same copy" },
+                new Track { Title = "Song", Artist = "Ann", Album = "Live" }, new Track { Title = "song ", Artist = "ann", Album = "live" }))
             {
-                new Track { Title = "Same file", Hash = hash }, new Track { Title = "Same file copy", Hash = hash.ToLowerInvariant() },
-                new Track { Title = "Song", Artist = "Ann", Album = "Live", Hash = new string('B', 64) },
-                new Track { Title = "song ", Artist = "ann", Album = "live", Hash = new string('C', 64) },
-                new Track { Title = "Alone", Hash = new string('D', 64) }
-            };
-            List<DuplicateGroup> groups = LibraryIntelligence.FindDuplicateGroups(tracks);
-            using (var form = new DuplicateReviewForm(groups))
-            {
-                form.Show();
-                Assert.Contains(All(form), c => c.Text == "2 groups to review");
-                ListView list = (ListView)All(form).First(c => c is ListView);
-                Assert.Equal(new[] { "Exact match", "Possible match" }, list.Items.Cast<ListViewItem>().Select(item => item.Text));
+                List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
+                tracks[1].Hash = tracks[0].Hash.ToLowerInvariant();
+                string[] rows = null;
+                using (new DialogAnswers(On<DuplicateReviewForm>(f =>
+                {
+                    Assert.Contains(All(f), c => c.Text == "2 groups to review");
+                    rows = ((ListView)All(f).First(c => c is ListView)).Items.Cast<ListViewItem>().Select(item => item.Text + "/" + item.SubItems[3].Text).ToArray();
+                    f.Close();
+                })))
+                    Call(form, "ShowDuplicateReview");
+
+                Assert.Equal(new[] { "Exact match/2", "Possible match/2" }, rows);
+                Assert.Equal("2 duplicate groups to review", Get<Control>(form, "status").Text);
             }
         }
 
         [Fact]
-        public void LibraryProtection_EncryptsAndDecryptsManagedAudio()
+        public void LibraryProtection_OnThenOffConvertsCatalogAndManagedAudio()
         {
-            using (var dir = new TempDir())
+            using (var home = new TemporaryHome())
+            using (var form = StartMainForm(home, new Track { Title = "Kept" }))
             {
-                string a = dir.File("Music/a.wav", new string('x', 3000)), b = dir.File("Music/b.wav", "short");
-                string hashA = Sha(a), hashB = Sha(b);
-                var reports = new List<int>();
-                var progress = new SyncProgress(reports.Add);
-                Assert.False(Migrate(new List<string> { a, b }, true, CancellationToken.None, progress));
-                Assert.True(ProtectedLibraryStorage.IsProtectedAudio(a) && ProtectedLibraryStorage.IsProtectedAudio(b));
-                Assert.NotEqual(hashA, Sha(a));
-                Assert.Equal(hashA, ProtectedLibraryStorage.ComputePlainHash(a, CancellationToken.None));
-                Assert.Equal(new[] { 1, 2 }, reports);
-                Assert.False(Migrate(new List<string> { a, b }, false, CancellationToken.None, null));
-                Assert.Equal(new[] { hashA, hashB }, new[] { Sha(a), Sha(b) });
+                Track track = Get<Catalog>(form, "catalog").Tracks[0];
+                string plainHash = Sha(track.Path), catalogPath = Get<string>(form, "catalogPath");
+                string marker = Get<string>(form, "libraryProtectionMarker");
+
+                using (new DialogAnswers(OnMessage("Enable library protection", DialogResult.Yes), OnMessage("Library protection", DialogResult.OK)))
+                    Call(form, "ShowLibraryProtection");
+
+                Assert.True(File.Exists(marker));
+                Assert.True(ProtectedLibraryStorage.IsProtectedAudio(track.Path));
+                Assert.Equal(plainHash, ProtectedLibraryStorage.ComputePlainHash(track.Path, CancellationToken.None));
+                Assert.Equal("LFCAT001", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(catalogPath), 0, 8));
+
+                using (new DialogAnswers(OnMessage("Library protection", DialogResult.No), OnMessage("Library protection", DialogResult.OK)))
+                    Call(form, "ShowLibraryProtection");
+
+                Assert.False(File.Exists(marker));
+                Assert.Equal(plainHash, Sha(track.Path));
+                Assert.StartsWith("<?xml", File.ReadAllText(catalogPath));
             }
         }
 
         [Fact]
-        public void PortableCopy_HoldsProgramFlagProfilesAndVerifiedAudio()
+        public void PortableCopy_OfTheRunningLibraryHoldsProgramFlagProfilesAndVerifiedAudio()
         {
+            using (var home = new TemporaryHome())
+            using (var form = StartMainForm(home, new Track { Title = "A" }))
             using (var dir = new TempDir())
             {
-                string dataRoot = Path.Combine(dir.Root, "Library");
-                string audio = dir.File("Library/Music/a.wav", "audio-a");
+                string root = Get<string>(form, "root");
+                Catalog live = Get<Catalog>(form, "catalog");
+                // A file outside the library is copied in as well.
                 string outside = dir.File("Elsewhere/b.wav", "audio-b");
+                live.Tracks.Add(new Track { Title = "B", Path = outside, SourcePath = outside });
+                Call(form, "SaveCatalog");
                 string exe = dir.File("bin/Localfy.exe", "MZ");
-                var profile = new LocalProfile { Name = "Me" };
-                WriteProfiles(dataRoot, profile, new Track { Title = "A", Path = audio, SourcePath = audio }, new Track { Title = "B", Path = outside, SourcePath = outside });
-                dir.File("Library/Profiles/" + profile.Id + "/playback-state.xml", "<PlaybackState />");
 
-                string result = PortablePackageBuilder.Prepare(dataRoot, Path.Combine(dir.Root, "Out"), exe);
+                string result = PortablePackageBuilder.Prepare(root, Path.Combine(dir.Root, "Out"), exe);
 
-                string package = Path.Combine(dir.Root, "Out", "Localfy Portable");
+                string package = Path.Combine(dir.Root, "Out", "Localfy Portable"), data = Path.Combine(package, "Data");
                 Assert.StartsWith(package, result);
                 Assert.True(File.Exists(Path.Combine(package, "portable.flag")));
                 Assert.Equal("MZ", File.ReadAllText(Path.Combine(package, "Localfy.exe")));
-                string data = Path.Combine(package, "Data");
                 Assert.True(File.Exists(Path.Combine(data, "profiles.xml")));
-                Assert.True(File.Exists(Path.Combine(data, "Profiles", profile.Id, "playback-state.xml")));
-                Catalog copied = ReadCatalog(Path.Combine(data, "Profiles", profile.Id, "catalog.xml"));
+                string profileId = Get<LocalProfile>(form, "activeProfile").Id;
+                Catalog copied = ReadCatalog(Path.Combine(data, "Profiles", profileId, "catalog.xml"));
+                Assert.All(copied.Tracks, track => Assert.False(Path.IsPathRooted(track.Path)));
                 string[] resolved = copied.Tracks.Select(track => PortablePathPolicy.Resolve(track.Path, data, "*")).ToArray();
-                Assert.All(resolved, path => Assert.StartsWith(Path.Combine(data, "Music"), Path.GetFullPath(path)));
-                Assert.Equal(new[] { Sha(audio), Sha(outside) }, resolved.Select(Sha));
-                Assert.Equal("audio-a", File.ReadAllText(audio));
+                Assert.All(resolved, path => Assert.StartsWith(Path.Combine(data, "Music"), path));
+                Assert.Equal(live.Tracks.Select(track => Sha(track.Path)), resolved.Select(Sha));
             }
         }
 
@@ -191,9 +203,9 @@ namespace Veltator.Localfy.Tests
         [Fact]
         public void Prompt_ReturnsTypedTextOrEmptyWhenCancelled()
         {
-            using (new DialogAnswers(f => Answer<PromptForm>(f, p => { Assert.Equal("Queue", Input(p).Text); Input(p).Text = "Mine"; ClickButton(p, "OK"); })))
+            using (new DialogAnswers(On<PromptForm>(p => { Assert.Equal("Queue", Input(p).Text); Input(p).Text = "Mine"; ClickButton(p, "OK"); })))
                 Assert.Equal("Mine", Prompt.Show(null, "Name", "Save queue", "Queue"));
-            using (new DialogAnswers(f => Answer<PromptForm>(f, p => ClickButton(p, "Cancel"))))
+            using (new DialogAnswers(On<PromptForm>(p => ClickButton(p, "Cancel"))))
                 Assert.Equal("", Prompt.Show(null, "Name", "Save queue", "Queue"));
         }
 
@@ -325,7 +337,7 @@ namespace Veltator.Localfy.Tests
                     Assert.True(Migrate(new List<string> { a }, false, cancelled.Token, null));
                 }
                 Assert.True(ProtectedLibraryStorage.IsProtectedAudio(a));
-                Assert.Empty(Directory.GetFiles(Path.Combine(dir.Root, "Music")).Where(path => path.Contains(".protecting-") || path.Contains(".unprotecting-")));
+                Assert.DoesNotContain(Directory.GetFiles(Path.Combine(dir.Root, "Music")), path => path.Contains(".protecting-") || path.Contains(".unprotecting-"));
             }
         }
 
@@ -333,7 +345,7 @@ namespace Veltator.Localfy.Tests
         public void RestoredPreferences_ComeFromTheBackupStateOrFallBackToOff()
         {
             using (var home = new TemporaryHome())
-            using (var form = StartMainForm())
+            using (var form = StartMainForm(home))
             using (var stage = new TempDir())
             {
                 stage.File("playback-state.xml", "<PlaybackState><TrackId /><Position>0</Position><Shuffle>true</Shuffle><RepeatMode>2</RepeatMode></PlaybackState>");
@@ -360,12 +372,43 @@ namespace Veltator.Localfy.Tests
                 .Invoke(form, new object[] { pending, protect, token, progress });
         }
 
-        private static MainForm StartMainForm()
+        /// <summary>
+        /// Starts the main window on a library holding the given tracks, the way a first start
+        /// finds a root catalog.xml. A track without a path gets its own small file in the
+        /// managed Music folder, with its SHA-256 as the stored hash.
+        /// </summary>
+        private static MainForm StartMainForm(TemporaryHome home, params Track[] tracks)
         {
+            string root = Path.Combine(home.LocalAppData, "Tallelin", "Localfy");
+            Directory.CreateDirectory(Path.Combine(root, "Music"));
+            var catalog = new Catalog();
+            foreach (Track track in tracks)
+            {
+                if (string.IsNullOrEmpty(track.Path))
+                {
+                    track.Path = track.SourcePath = Path.Combine(root, "Music", track.Id + ".wav");
+                    File.WriteAllText(track.Path, "audio of " + track.Title + " " + track.Id);
+                    track.FileName = Path.GetFileName(track.Path);
+                }
+                track.Hash = Sha(track.Path);
+                catalog.Tracks.Add(track);
+            }
+            using (var stream = File.Create(Path.Combine(root, "catalog.xml"))) new XmlSerializer(typeof(Catalog)).Serialize(stream, catalog);
             var form = new MainForm();
             form.Show();
             Application.DoEvents();
             return form;
+        }
+
+        /// <summary>
+        /// Makes track the current queue entry with a known duration, as playback would, without
+        /// starting any audio output.
+        /// </summary>
+        private static void PlayingWithoutAudio(MainForm form, Track track, double duration)
+        {
+            Get<List<Track>>(form, "currentQueue").Add(track);
+            typeof(MainForm).GetField("queueIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, 0);
+            typeof(MainForm).GetField("currentDuration", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, duration);
         }
 
         private static T Get<T>(object target, string field)
@@ -400,15 +443,27 @@ namespace Veltator.Localfy.Tests
             All(form).OfType<Button>().First(button => button.Text == text).PerformClick();
         }
 
-        private static bool Answer<T>(Form form, Action<T> action) where T : Form
+        /// <summary>
+        /// One expected dialog: which open form it is, and what the user does in it.
+        /// </summary>
+        private sealed class Step
         {
-            var typed = form as T;
-            if (typed == null || !typed.Visible) return false;
-            action(typed);
-            return true;
+            public Func<Form, bool> Matches;
+            public Action<Form> Act;
         }
 
-        private static bool CloseWith(Form form, DialogResult result) { form.DialogResult = result; return true; }
+        private static Step On<T>(Action<T> act) where T : Form
+        {
+            return new Step { Matches = f => f is T && f.Visible, Act = f => act((T)f) };
+        }
+
+        /// <summary>
+        /// A message box, found by its caption; Mono shows it as a form of its own.
+        /// </summary>
+        private static Step OnMessage(string caption, DialogResult result)
+        {
+            return new Step { Matches = f => f.Visible && f.Text == caption && !(f is MainForm), Act = f => f.DialogResult = result };
+        }
 
         private static string Sha(string path)
         {
@@ -454,24 +509,30 @@ namespace Veltator.Localfy.Tests
         /// </summary>
         private sealed class DialogAnswers : IDisposable
         {
-            private readonly Queue<Func<Form, bool>> answers;
+            private readonly Queue<Step> steps;
             private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
 
-            public DialogAnswers(params Func<Form, bool>[] steps)
+            public DialogAnswers(params Step[] expected)
             {
-                answers = new Queue<Func<Form, bool>>(steps);
+                steps = new Queue<Step>(expected);
                 timer.Tick += delegate
                 {
-                    if (answers.Count == 0) { timer.Stop(); return; }
-                    foreach (Form open in Application.OpenForms.Cast<Form>().Reverse().ToList())
-                    {
-                        if (answers.Count > 0 && answers.Peek()(open)) { answers.Dequeue(); break; }
-                    }
+                    if (steps.Count == 0) { timer.Stop(); return; }
+                    Form open = Application.OpenForms.Cast<Form>().Reverse().FirstOrDefault(f => steps.Peek().Matches(f));
+                    if (open == null) return;
+                    // Acted on after this tick returns: the action may open the next dialog,
+                    // and the timer only ticks again once this handler has finished.
+                    Step step = steps.Dequeue();
+                    open.BeginInvoke(new MethodInvoker(() => step.Act(open)));
                 };
                 timer.Start();
             }
 
-            public void Dispose() { timer.Stop(); timer.Dispose(); }
+            public void Dispose()
+            {
+                timer.Stop(); timer.Dispose();
+                Assert.True(steps.Count == 0, steps.Count + " expected dialog(s) never appeared");
+            }
         }
 
         private sealed class TempDir : IDisposable

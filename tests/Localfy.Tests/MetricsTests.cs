@@ -50,8 +50,11 @@ namespace Veltator.Localfy.Tests
                 bool busy = false;
                 using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
                 {
+                    DateTime deadline = DateTime.UtcNow.AddSeconds(60);
                     timer.Tick += delegate
                     {
+                        // A stuck step fails the test instead of leaving a modal dialog open.
+                        if (DateTime.UtcNow > deadline) { foreach (Form open in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList()) open.Close(); return; }
                         Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Localfy product metrics");
                         Form question = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && form != dialog && form != main);
                         if (question != null)
@@ -61,21 +64,25 @@ namespace Veltator.Localfy.Tests
                             return;
                         }
                         if (dialog == null || busy) return;
-                        busy = true;
                         CheckBox share = dialog.Controls.OfType<CheckBox>().Single();
                         Label state = dialog.Controls.OfType<Label>().Last();
-                        if (step == 0) { share.Checked = true; states.Add(state.Text); ProductMetrics.Start(); }
-                        else if (step == 1 && receiver.Received().Count == 1) { share.Checked = false; states.Add(state.Text); }
+                        if (step == 0) { share.Checked = true; states.Add(state.Text); ProductMetrics.Start(); step++; }
+                        else if (step == 1 && receiver.Received().Count == 1) { share.Checked = false; states.Add(state.Text); step++; }
                         else if (step == 2)
                         {
                             share.Checked = true;
-                            dialog.Controls.OfType<Button>().First(button => button.Text == "Erase shared data").PerformClick();
-                            states.Add(state.Text + (share.Checked ? " [checked]" : ""));
+                            busy = true;
+                            step++;
+                            // Posted, so the confirmation's modal loop runs outside this Tick and the
+                            // timer can answer it.
+                            dialog.BeginInvoke(new Action(delegate
+                            {
+                                dialog.Controls.OfType<Button>().First(button => button.Text == "Erase shared data").PerformClick();
+                                states.Add(state.Text + (share.Checked ? " [checked]" : ""));
+                                busy = false;
+                            }));
                         }
-                        else if (step == 3) dialog.Controls.OfType<Button>().First(button => button.Text == "Close").PerformClick();
-                        else { busy = false; return; }
-                        step++;
-                        busy = false;
+                        else if (step == 3) { step++; dialog.Controls.OfType<Button>().First(button => button.Text == "Close").PerformClick(); }
                     };
                     timer.Start();
                     card.Controls.OfType<Button>().Single().PerformClick();

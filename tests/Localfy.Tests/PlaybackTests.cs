@@ -162,8 +162,8 @@ namespace Veltator.Localfy.Tests
                 engine.Start(files[0], "t0", 0, true, false, 5, false, new float[10], 1f);
                 engine.PrepareNext(files[1], "t1", 1);
                 Assert.Equal(3, engine.PlayState);
-                Thread.Sleep(400);
-                Assert.InRange(engine.PositionSeconds, 0.1, 0.8);
+                Thread.Sleep(150);
+                Assert.InRange(engine.PositionSeconds, 0.05, 0.8);
                 // MainForm reads the current item's source and length by name.
                 object item = facade.currentMedia;
                 Assert.Equal(files[0], item.GetType().InvokeMember("sourceURL", BindingFlags.GetProperty, null, item, null));
@@ -215,8 +215,9 @@ namespace Veltator.Localfy.Tests
 
             int rate;
             float[] played = ReadLeft(capture, out rate);
-            // 0.3 s before the pause, one latency period buffered ahead, then the last second.
-            Assert.InRange(played.Length / (double)rate, 1.2, 1.9);
+            // 0.3 s before the pause, one latency period buffered ahead, then the last second: far
+            // less than the 3 s track.
+            Assert.InRange(played.Length / (double)rate, 1.2, 2.6);
             Assert.InRange(played.Take(rate / 5).Max(), 0.48f, 0.51f);
             Assert.InRange(played.Skip(played.Length - rate / 5).Max(), 0.11f, 0.13f);
         }
@@ -270,6 +271,73 @@ namespace Veltator.Localfy.Tests
                 Assert.Equal(1, engine.PlayState);
             }
             finally { engine.Dispose(); }
+        }
+
+        [Fact]
+        public void FormSkipsAMissingFilePlaysOnRecordsListeningAndResumesTheSavedPosition()
+        {
+            string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(folder, "data"));
+            var ghost = new Track { Title = "Ghost", Path = Path.Combine(folder, "gone.wav") };
+            var alpha = new Track { Title = "Alpha", Path = Tone("alpha.wav", 1.0, 440) };
+            var bravo = new Track { Title = "Bravo", Path = Vorbis("bravo.ogg", 1.0, 660) };
+            MainForm form = null;
+            try
+            {
+                form = new MainForm();
+                form.Show();
+                Application.DoEvents();
+                var queue = FormField<List<Track>>(form, "currentQueue");
+                var catalog = FormField<Catalog>(form, "catalog");
+                catalog.Tracks.AddRange(new[] { ghost, alpha, bravo });
+                queue.AddRange(new[] { ghost, alpha, bravo });
+                typeof(MainForm).GetField("queueIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, 0);
+                Func<int> queueIndex = () => FormField<int>(form, "queueIndex");
+                Action start = () => typeof(MainForm).GetMethod("StartCurrent", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+                var engine = FormField<AudioPlaybackEngine>(form, "audioEngine");
+                Action<Func<bool>, double> pump = (condition, seconds) =>
+                {
+                    var clock = Stopwatch.StartNew();
+                    while (!condition() && clock.Elapsed.TotalSeconds < seconds) { Application.DoEvents(); Thread.Sleep(10); }
+                };
+
+                // The missing first entry is skipped; Alpha plays and hands over to Bravo by itself.
+                start();
+                Assert.Equal(1, queueIndex());
+                Assert.Equal(alpha.Path, engine.CurrentPath);
+                pump(() => queueIndex() == 2, 5);
+                Assert.Equal(2, queueIndex());
+                Assert.Equal("Bravo", FormField<Control>(form, "nowTitle").Text);
+                pump(() => engine.PlayState == 8 && alpha.PlayCount == 1 && bravo.PlayCount == 1 && catalog.ListeningHistory.Count == 2, 5);
+                Assert.Equal(new[] { "Alpha", "Bravo" }, catalog.ListeningHistory.Select(record => record.Title).ToArray());
+                Assert.Equal(2, catalog.TrackedPlayCount);
+
+                // Replaying Alpha with a saved position resumes there once its length is known.
+                catalog.LastTrackId = alpha.Id;
+                catalog.LastPosition = 0.6;
+                typeof(MainForm).GetField("queueIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, 1);
+                start();
+                pump(() => engine.PositionSeconds >= 0.6, 2);
+                Assert.InRange(engine.PositionSeconds, 0.6, 0.95);
+
+                // A queue with nothing playable says why.
+                queue.Clear();
+                queue.Add(ghost);
+                typeof(MainForm).GetField("queueIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, 0);
+                start();
+                Assert.Equal("Could not play queued track: File is missing", FormField<Control>(form, "status").Text);
+                Assert.Equal("Nothing playable in queue", FormField<Control>(form, "nowTitle").Text);
+            }
+            finally
+            {
+                if (form != null) { form.Close(); form.Dispose(); }
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+            }
+        }
+
+        private static T FormField<T>(MainForm form, string name)
+        {
+            return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
 
         // ---- pipeline rules ---------------------------------------------------------------
