@@ -322,6 +322,9 @@ namespace Veltator.Localfy
             Controls.Add(cancel); Controls.Add(save);
             // No AcceptButton: Enter belongs to the editor. Escape cancels.
             CancelButton = cancel;
+            // The caret starts at the top instead of the whole text being selected, so a first
+            // keystroke cannot replace the lyrics.
+            Shown += delegate { editor.Focus(); editor.Select(0, 0); };
         }
 
         private void UpdateCount()

@@ -18,6 +18,7 @@ namespace NAudio.Wave
         private const int UnsupportedByteStreamType = unchecked((int)0xC00D36C4);
 
         private readonly WaveStream inner;
+        private readonly WaveFormat format;
 
         public MediaFoundationReader(string file)
         {
@@ -29,9 +30,16 @@ namespace NAudio.Wave
             else if (length >= 12 && Tag(head, 0) == "FORM" && (Tag(head, 8) == "AIFF" || Tag(head, 8) == "AIFC")) inner = new AiffFileReader(file);
             else if (LooksLikeMpegAudio(head, length)) inner = new MpegAudioStream(file);
             else throw new COMException("The byte stream type of the given URL is unsupported. (0xC00D36C4)", UnsupportedByteStreamType);
+            // Media Foundation hands out plain PCM or float, never the extensible header of the file.
+            // Its sub-format tag sits 6 bytes into the extra data (1 = PCM, 3 = float).
+            WaveFormat native = inner.WaveFormat;
+            var extra = native as WaveFormatExtraData;
+            if (native.Encoding != WaveFormatEncoding.Extensible || extra == null || extra.ExtraData.Length < 8) format = native;
+            else if (extra.ExtraData[6] == 3) format = WaveFormat.CreateIeeeFloatWaveFormat(native.SampleRate, native.Channels);
+            else format = new WaveFormat(native.SampleRate, native.BitsPerSample, native.Channels);
         }
 
-        public override WaveFormat WaveFormat { get { return inner.WaveFormat; } }
+        public override WaveFormat WaveFormat { get { return format; } }
         public override long Length { get { return inner.Length; } }
         public override long Position { get { return inner.Position; } set { inner.Position = value; } }
         public override int Read(byte[] buffer, int offset, int count) { return inner.Read(buffer, offset, count); }

@@ -29,6 +29,9 @@ namespace Veltator.Localfy.Tests
                 string day = DateTime.UtcNow.ToString("yyyy-MM-dd");
                 Assert.Matches("^\\{\"event\":\"launch\",\"installId\":\"[0-9a-f]{32}\",\"sessionId\":\"[0-9a-f]{32}\",\"version\":\"1\\.0\\.6\",\"day\":\"" + day + "\"\\}$", sent[0]);
                 Assert.Equal(sent[0].Replace("\"launch\"", "\"end\""), sent[1]);
+                // The sender clears the queue file just after the receiver has the request.
+                DateTime deadline = DateTime.UtcNow.AddSeconds(10);
+                while (!ProductMetrics.PendingEventsClearConfirmed && DateTime.UtcNow < deadline) Thread.Sleep(20);
                 Assert.True(ProductMetrics.PendingEventsClearConfirmed);
             }
         }
