@@ -117,6 +117,31 @@ namespace Veltator.Localfy.Tests
         }
 
         [Fact]
+        public void LibraryHealth_FolderRepairLinksAMovedFileByItsHash()
+        {
+            using (var home = new TemporaryHome())
+            using (var form = StartMainForm(home, new Track { Title = "Moved" }, new Track { Title = "Lost" }))
+            using (var dir = new TempDir())
+            {
+                List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
+                string moved = Path.Combine(dir.Root, "found.wav");
+                File.Move(tracks[0].Path, moved);
+                File.Delete(tracks[1].Path);
+                dir.File("other.wav", "unrelated");
+
+                var plan = (RecoveryPreviewPlan)Call(form, "BuildRecoveryPreview", dir.Root);
+                Assert.Equal(2, plan.Rows.Count);
+                Assert.Equal(1, plan.MatchCount);
+                var arguments = new object[] { plan, plan.Rows.Where(row => row.IsMatch).Select(row => row.Track.Id).ToList(), null };
+                int linked = (int)typeof(MainForm).GetMethod("ApplyRecoveryPreview", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, arguments);
+
+                Assert.Null(arguments[2]);
+                Assert.Equal(1, linked);
+                Assert.Equal(moved, tracks[0].Path);
+            }
+        }
+
+        [Fact]
         public void DuplicateReview_ShowsExactAndPossibleGroups()
         {
             using (var home = new TemporaryHome())
