@@ -137,8 +137,8 @@ namespace Veltator.Localfy
                 Size = new Size(116, 34)
             };
             save.SetBaseStyle(LocalfyThemeEngine.Current.Accent, LocalfyThemeEngine.Current.AccentText);
-            // The Click handler runs before the form acts on the button's DialogResult. Setting
-            // None on an invalid year therefore keeps the dialog open. Setting OK again on valid
+            // The button hands its DialogResult to the form before the Click handler runs, so an
+            // invalid year sets None on both to keep the dialog open. Setting OK again on valid
             // input is needed because an earlier failed attempt left the value at None. For
             // example, "20245" shows the message and refocuses the year box, while a blank year
             // closes with Year returning 0.
@@ -150,6 +150,7 @@ namespace Veltator.Localfy
                     && (!int.TryParse(typedYear, out parsedYear) || parsedYear < 1000 || parsedYear > 9999))
                 {
                     save.DialogResult = DialogResult.None;
+                    DialogResult = DialogResult.None;
                     MessageBox.Show(this, "Enter a four-digit year from 1000 to 9999, or leave it blank.",
                         "Year is not valid", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     year.Focus();

@@ -135,7 +135,7 @@ namespace Veltator.Localfy.Tests
                 var arguments = new object[] { plan, plan.Rows.Where(row => row.IsMatch).Select(row => row.Track.Id).ToList(), null };
                 int linked = (int)typeof(MainForm).GetMethod("ApplyRecoveryPreview", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, arguments);
 
-                Assert.Null(arguments[2]);
+                Assert.Equal("", arguments[2]);
                 Assert.Equal(1, linked);
                 Assert.Equal(moved, tracks[0].Path);
             }
