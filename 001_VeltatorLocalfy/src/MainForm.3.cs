@@ -937,6 +937,7 @@ namespace Veltator.Localfy
                     heading.BackColor = Color.Transparent;
                     heading.AutoSize = false;
                     heading.TextAlign = ContentAlignment.MiddleLeft;
+                    heading.UseMnemonic = false;
                     settingsSectionHeaders.Add(heading);
                     settingsContentPanel.Controls.Add(heading);
                     for (int cardInSection = 0; cardInSection < settingsSectionCardCounts[section]; cardInSection++) {
