@@ -14,8 +14,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Serialization;
@@ -23,32 +21,9 @@ using Xunit;
 
 namespace Veltator.Localfy.Tests
 {
-    public sealed class ExistingJobsTests : IDisposable
+    public sealed class ExistingJobsTests : MainFormHarness
     {
-        private readonly string temp = Path.Combine(Path.GetTempPath(), "localfy-jobtests-" + Guid.NewGuid().ToString("N"));
-        private readonly string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        private readonly List<Form> forms = new List<Form>();
-        private readonly Queue<Func<Form, bool>> answers = new Queue<Func<Form, bool>>();
-        private readonly List<string> unexpectedDialogs = new List<string>();
-        private readonly Dictionary<Form, DateTime> waiting = new Dictionary<Form, DateTime>();
-        private readonly System.Windows.Forms.Timer dialogTimer = new System.Windows.Forms.Timer { Interval = 50 };
-
-        public ExistingJobsTests()
-        {
-            Directory.CreateDirectory(temp);
-            UseDataHome("home");
-            dialogTimer.Tick += delegate { AnswerOpenDialogs(); };
-            dialogTimer.Start();
-        }
-
-        public void Dispose()
-        {
-            dialogTimer.Stop();
-            foreach (Form form in forms) { try { form.Close(); form.Dispose(); } catch { } }
-            dialogTimer.Dispose();
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
-            try { Directory.Delete(temp, true); } catch { }
-        }
+        public ExistingJobsTests() : base("localfy-jobtests-") { }
 
         // ---------- A1 embedded audio libraries ----------
 
@@ -708,44 +683,6 @@ namespace Veltator.Localfy.Tests
 
         // ---------- helpers ----------
 
-        private string DataRoot => Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "Tallelin", "Localfy");
-
-        private void UseDataHome(string name) => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, name));
-
-        private MainForm Open(Catalog seed)
-        {
-            if (seed != null) WriteCatalog(Path.Combine(DataRoot, "catalog.xml"), seed);
-            var form = new MainForm();
-            forms.Add(form);
-            form.Show();
-            Application.DoEvents();
-            return form;
-        }
-
-        /// <summary>Queues a one-shot answer for the next modal dialog it recognises.</summary>
-        private void Answer(Func<Form, bool> answer) => answers.Enqueue(answer);
-
-        /// <summary>
-        /// Hands each modal dialog to the first queued answer; a dialog nobody answers within three
-        /// seconds is recorded and cancelled so a wrong branch fails instead of hanging.
-        /// </summary>
-        private void AnswerOpenDialogs()
-        {
-            foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
-            {
-                if (!open.Visible || !open.Modal) continue;
-                if (answers.Count > 0 && answers.Peek()(open)) { answers.Dequeue(); waiting.Remove(open); continue; }
-                if (!waiting.ContainsKey(open)) waiting[open] = DateTime.UtcNow;
-                else if (DateTime.UtcNow - waiting[open] > TimeSpan.FromSeconds(3)) { unexpectedDialogs.Add(open.Text); waiting.Remove(open); open.DialogResult = DialogResult.Cancel; }
-            }
-        }
-
-        private void AllDialogsAnswered()
-        {
-            Assert.Empty(unexpectedDialogs);
-            Assert.Empty(answers);
-        }
-
         private static Func<Form, bool> CloseWith(DialogResult result) => dialog => { dialog.DialogResult = result; return true; };
 
         private void WithCrashStore(Action<string> body)
@@ -825,56 +762,6 @@ namespace Veltator.Localfy.Tests
             if (content != null) using (var writer = new StreamWriter(entry.Open())) writer.Write(content);
         }
 
-        private static string WriteFile(string path, string content)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, content);
-            return path;
-        }
-
-        private static void WriteCatalog(string path, Catalog catalog)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (var stream = File.Create(path)) new XmlSerializer(typeof(Catalog)).Serialize(stream, catalog);
-        }
-
-        private static Catalog ReadCatalog(string path)
-        {
-            using (var stream = File.OpenRead(path)) return (Catalog)new XmlSerializer(typeof(Catalog)).Deserialize(stream);
-        }
-
-        private static string Sha(string path) => Sha256(File.ReadAllBytes(path));
-
         private static string Sha256Text(string text) => Sha256(Encoding.UTF8.GetBytes(text));
-
-        private static string Sha256(byte[] bytes)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "");
-        }
-
-        private static IEnumerable<Control> All(Control root)
-        {
-            foreach (Control child in root.Controls)
-            {
-                yield return child;
-                foreach (Control inner in All(child)) yield return inner;
-            }
-        }
-
-        private static FieldInfo Field(string name) => typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-
-        private static T Get<T>(MainForm form, string field) => (T)Field(field).GetValue(form);
-
-        private static void Set(MainForm form, string field, object value) => Field(field).SetValue(form, value);
-
-        private static object Call(MainForm form, string method, params object[] args) => Call(typeof(MainForm), form, method, args);
-
-        private static object Call(Type type, object target, string method, params object[] args)
-        {
-            MethodInfo info = type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
-                .Single(candidate => candidate.Name == method && candidate.GetParameters().Length == args.Length);
-            try { return info.Invoke(target, args); }
-            catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
-        }
     }
 }

@@ -13,41 +13,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
-using System.Xml.Serialization;
 using Xunit;
 
 namespace Veltator.Localfy.Tests
 {
-    public sealed class LibraryJobsTests : IDisposable
+    public sealed class LibraryJobsTests : MainFormHarness
     {
-        private readonly string temp = Path.Combine(Path.GetTempPath(), "localfy-librarytests-" + Guid.NewGuid().ToString("N"));
-        private readonly string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        private readonly List<Form> forms = new List<Form>();
-        private readonly Queue<Func<Form, bool>> answers = new Queue<Func<Form, bool>>();
-        private readonly List<string> unexpectedDialogs = new List<string>();
-        private readonly Dictionary<Form, DateTime> waiting = new Dictionary<Form, DateTime>();
-        private readonly System.Windows.Forms.Timer dialogTimer = new System.Windows.Forms.Timer { Interval = 50 };
-
-        public LibraryJobsTests()
-        {
-            Directory.CreateDirectory(temp);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data"));
-            dialogTimer.Tick += delegate { AnswerOpenDialogs(); };
-            dialogTimer.Start();
-        }
-
-        public void Dispose()
-        {
-            dialogTimer.Stop();
-            foreach (Form form in forms) { try { form.Close(); form.Dispose(); } catch { } }
-            dialogTimer.Dispose();
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
-            try { Directory.Delete(temp, true); } catch { }
-        }
+        public LibraryJobsTests() : base("localfy-librarytests-") { }
 
         // ---------- D1 add music (files and folders) ----------
 
@@ -397,7 +371,7 @@ namespace Veltator.Localfy.Tests
         public void PathWithinDirectoryNeedsASeparatorAfterTheFolder()
         {
             string music = Path.Combine(temp, "Music");
-            Func<string, string, bool> within = (path, directory) => (bool)Call(null, "IsPathWithinDirectory", path, directory);
+            Func<string, string, bool> within = (path, directory) => (bool)Call(typeof(MainForm), null, "IsPathWithinDirectory", path, directory);
 
             Assert.True(within(Path.Combine(music, "x", "a.mp3"), music + Path.DirectorySeparatorChar));
             Assert.True(within(Path.Combine(music.ToUpperInvariant(), "a.mp3"), music));
@@ -408,45 +382,9 @@ namespace Veltator.Localfy.Tests
 
         // ---------- helpers ----------
 
-        private string DataRoot { get { return Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "Tallelin", "Localfy"); } }
-
         private string SavedCatalogPath()
         {
             return Directory.GetFiles(Path.Combine(DataRoot, "Profiles"), "catalog.xml", SearchOption.AllDirectories).Single();
-        }
-
-        private MainForm Open(Catalog seed)
-        {
-            if (seed != null) WriteCatalog(Path.Combine(DataRoot, "catalog.xml"), seed);
-            var form = new MainForm();
-            forms.Add(form);
-            form.Show();
-            Application.DoEvents();
-            return form;
-        }
-
-        private void Answer(Func<Form, bool> answer) { answers.Enqueue(answer); }
-
-        /// <summary>
-        /// Hands each modal dialog to the first queued answer; a dialog nobody answers within three
-        /// seconds is recorded and cancelled so a wrong branch fails instead of hanging. The
-        /// import progress dialog closes itself.
-        /// </summary>
-        private void AnswerOpenDialogs()
-        {
-            foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
-            {
-                if (!open.Visible || !open.Modal || open is ImportProgressForm) continue;
-                if (answers.Count > 0 && answers.Peek()(open)) { answers.Dequeue(); waiting.Remove(open); continue; }
-                if (!waiting.ContainsKey(open)) waiting[open] = DateTime.UtcNow;
-                else if (DateTime.UtcNow - waiting[open] > TimeSpan.FromSeconds(3)) { unexpectedDialogs.Add(open.Text); waiting.Remove(open); open.DialogResult = DialogResult.Cancel; }
-            }
-        }
-
-        private void AllDialogsAnswered()
-        {
-            Assert.Empty(unexpectedDialogs);
-            Assert.Empty(answers);
         }
 
         private static bool Shortcut(MainForm form, Keys keys)
@@ -466,51 +404,6 @@ namespace Veltator.Localfy.Tests
         private static Track NewTrack(string title, string artist, string album, DateTime added)
         {
             return new Track { Title = title, Artist = artist, Album = album, FileName = title + ".wav", Added = added };
-        }
-
-        private static string WriteFile(string path, string content)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, content);
-            return path;
-        }
-
-        private static void WriteCatalog(string path, Catalog catalog)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (var stream = File.Create(path)) new XmlSerializer(typeof(Catalog)).Serialize(stream, catalog);
-        }
-
-        private static Catalog ReadCatalog(string path)
-        {
-            using (var stream = File.OpenRead(path)) return (Catalog)new XmlSerializer(typeof(Catalog)).Deserialize(stream);
-        }
-
-        private static string Sha(string path)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path))).Replace("-", "");
-        }
-
-        private static IEnumerable<Control> All(Control root)
-        {
-            foreach (Control child in root.Controls)
-            {
-                yield return child;
-                foreach (Control inner in All(child)) yield return inner;
-            }
-        }
-
-        private static T Get<T>(object target, string field)
-        {
-            return (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-        }
-
-        private static object Call(object target, string name, params object[] args)
-        {
-            MethodInfo method = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic)
-                .Single(item => item.Name == name && item.GetParameters().Length == args.Length);
-            try { return method.Invoke(target, args); }
-            catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
         }
     }
 }
