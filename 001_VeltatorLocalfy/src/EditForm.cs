@@ -132,16 +132,14 @@ namespace Veltator.Localfy
 
             MotionButton save = new MotionButton("Save details", true, false, false)
             {
-                DialogResult = DialogResult.OK,
                 Location = new Point(346, 476),
                 Size = new Size(116, 34)
             };
             save.SetBaseStyle(LocalfyThemeEngine.Current.Accent, LocalfyThemeEngine.Current.AccentText);
-            // The button hands its DialogResult to the form before the Click handler runs, so an
-            // invalid year sets None on both to keep the dialog open. Setting OK again on valid
-            // input is needed because an earlier failed attempt left the value at None. For
-            // example, "20245" shows the message and refocuses the year box, while a blank year
-            // closes with Year returning 0.
+            // As in BulkEditForm, the button carries no DialogResult: the form closes with OK only
+            // once the year is valid, so an invalid year keeps the dialog open. For example,
+            // "20245" shows the message and refocuses the year box, while a blank year closes
+            // with Year returning 0.
             save.Click += delegate
             {
                 int parsedYear;
@@ -149,14 +147,13 @@ namespace Veltator.Localfy
                 if (typedYear.Length > 0
                     && (!int.TryParse(typedYear, out parsedYear) || parsedYear < 1000 || parsedYear > 9999))
                 {
-                    save.DialogResult = DialogResult.None;
-                    DialogResult = DialogResult.None;
                     MessageBox.Show(this, "Enter a four-digit year from 1000 to 9999, or leave it blank.",
                         "Year is not valid", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     year.Focus();
                     return;
                 }
-                save.DialogResult = DialogResult.OK;
+                DialogResult = DialogResult.OK;
+                Close();
             };
             Controls.Add(save);
             // With Save as AcceptButton, pressing Enter goes through the same year check.

@@ -276,7 +276,8 @@ namespace Veltator.Localfy
             using (var form = new SleepTimerForm(active, SleepTimerRemainingLabel(), sleepTimerStopAtAlbumEnd))
             {
                 var result = DialogMotion.ShowDialog(form, this);
-                if (result == DialogResult.Abort) { StopSleepTimer(false, "Sleep timer cancelled"); return; }
+                // The preloaded next track is asked for again, as the album rule may now allow a different one.
+                if (result == DialogResult.Abort) { StopSleepTimer(false, "Sleep timer cancelled"); RefreshNextTrackBuffer(); return; }
                 if (result != DialogResult.OK) return;
                 if (form.StopAtAlbumEnd)
                 {
@@ -308,6 +309,7 @@ namespace Veltator.Localfy
                 else
                     StartDurationSleepTimer(form.DurationMinutes, form.FadeEnabled);
                 RefreshNowPlayingControls();
+                RefreshNextTrackBuffer();
             }
         }
         /// <summary>

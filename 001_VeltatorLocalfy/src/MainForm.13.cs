@@ -343,7 +343,7 @@ namespace Veltator.Localfy
                 foreach (Playlist playlist in catalog.Playlists.Where(item => !item.IsSmart))
                 {
                     Playlist target = playlist;
-                    add.DropDownItems.Add(playlist.Name, null, delegate { AddToPlaylist(track, target); });
+                    add.DropDownItems.Add(playlist.Name, null, delegate { AddToPlaylist(cardTracks, target); });
                 }
             };
             m.Items.Add(add);

@@ -166,7 +166,6 @@ namespace Veltator.Localfy
                     // The track id and queue index passed here are the values the engine reports
                     // back in transition events.
                     audioEngine.Start(playablePath, track.Id, queueIndex, catalog.GaplessPlaybackEnabled, catalog.CrossfadeEnabled, catalog.CrossfadeSeconds, catalog.EqualizerEnabled, catalog.EqualizerBandsDb, volumeBar.Value / 100.0f);
-                    if (!string.IsNullOrWhiteSpace(audioEngine.OutputDeviceNotice)) status.Text = audioEngine.OutputDeviceNotice;
                     isPlaying = true; timer.Start(); SetMediaVolume(volumeBar.Value);
                     elapsedLabel.Text = "0:00";
                     durationLabel.Text = "0:00"; playButton.Text = "\uE769";
@@ -175,6 +174,8 @@ namespace Veltator.Localfy
                     // The screen that is showing decides which view is refreshed. Home is only
                     // marked for refresh while it is covered by lyrics or now-playing.
                     SavePlaybackState(); UpdatePlayerArtwork(track); if (!showingHome) homeNeedsRefresh = true; if (showingHome && !showingLyrics && !showingNowPlaying) RefreshHome(); else if (showingHome) homeNeedsRefresh = true; else if (!showingSettings && !showingCollection) RefreshTracks(); else if (showingCollection) RefreshCollection(); UpdateLyricsAtPosition(0d, true); UpdateLyricsPlaybackTimer(); RefreshNowPlayingControls(); RefreshNowPlayingProgress();
+                    // The notice is set after the refresh, which writes its own status.
+                    if (!string.IsNullOrWhiteSpace(audioEngine.OutputDeviceNotice)) status.Text = audioEngine.OutputDeviceNotice;
                     // The next entry is preloaded only after the current one has started.
                     RefreshNextTrackBuffer();
                     ProtectedLibraryStorage.TrimPlaybackCache(audioEngine.CurrentPath, "");
@@ -406,7 +407,8 @@ namespace Veltator.Localfy
         {
             try
             {
-                if (media == null || controls == null || string.IsNullOrWhiteSpace(catalog.LastTrackId)) return;
+                // An idle engine reports 0, so nothing is captured until a track is loaded in it.
+                if (media == null || controls == null || string.IsNullOrWhiteSpace(catalog.LastTrackId) || audioEngine == null || string.IsNullOrEmpty(audioEngine.CurrentPath)) return;
                 // Reads currentPosition through late-bound reflection. Any failure is swallowed,
                 // and only finite non-negative values replace LastPosition.
                 double pos = Convert.ToDouble(controls.GetType().InvokeMember("currentPosition", BindingFlags.GetProperty, null, controls, null));

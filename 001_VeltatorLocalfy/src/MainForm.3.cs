@@ -1191,14 +1191,14 @@ namespace Veltator.Localfy
                 }
                 RefreshMiniPlayerProgress();
             };
-            // The keys checked are the ones a track bar moves with: Left, Right, PageUp (Prior),
+            // The keys checked are the ones a track bar moves with: the arrows, PageUp (Prior),
             // PageDown (Next), Home and End. The key-down starts a lyrics seek, and the matching
             // key-up commits it through CommitSeek.
-            nowPlayingProgressBar.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next || e.KeyCode == Keys.Home || e.KeyCode == Keys.End) { BeginLyricsSeek(); } };
+            nowPlayingProgressBar.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next || e.KeyCode == Keys.Home || e.KeyCode == Keys.End) { BeginLyricsSeek(); } };
             // The actual seek happens once, on release, through CommitSeek, rather than on every
             // Scroll event.
             nowPlayingProgressBar.MouseUp += delegate { CommitSeek(); };
-            nowPlayingProgressBar.KeyUp += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next || e.KeyCode == Keys.Home || e.KeyCode == Keys.End) { CommitSeek(); } };
+            nowPlayingProgressBar.KeyUp += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next || e.KeyCode == Keys.Home || e.KeyCode == Keys.End) { CommitSeek(); } };
             nowPlayingTimelineSurface.Controls.Add(nowPlayingElapsedLabel);
             nowPlayingTimelineSurface.Controls.Add(nowPlayingProgressBar);
             nowPlayingTimelineSurface.Controls.Add(nowPlayingDurationLabel);
@@ -1516,9 +1516,9 @@ namespace Veltator.Localfy
                 }
                 RefreshMiniPlayerProgress();
             };
-            progressBar.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next || e.KeyCode == Keys.Home || e.KeyCode == Keys.End) { BeginLyricsSeek(); } };
+            progressBar.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next || e.KeyCode == Keys.Home || e.KeyCode == Keys.End) { BeginLyricsSeek(); } };
             progressBar.MouseUp += delegate { CommitSeek(); };
-            progressBar.KeyUp += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next || e.KeyCode == Keys.Home || e.KeyCode == Keys.End) { CommitSeek(); } };
+            progressBar.KeyUp += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next || e.KeyCode == Keys.Home || e.KeyCode == Keys.End) { CommitSeek(); } };
             playerBar.Controls.Add(elapsedLabel);
             playerBar.Controls.Add(progressBar);
             playerBar.Controls.Add(durationLabel);

@@ -263,6 +263,8 @@ namespace Veltator.Localfy
         /// </summary>
         private void RefreshTracks()
         {
+            // Tracks or rules may have changed, so smart playlists are evaluated again.
+            smartPlaylistCache.Clear();
             bool overlay = showingLyrics || showingNowPlaying;
             bool search = heading.Text == "Search";
             lyricsPanel.Visible = showingLyrics;
@@ -474,12 +476,12 @@ namespace Veltator.Localfy
 
         /// <summary>
         /// Runs the card menu's add-to-playlist closure (cm.cn.aqc, LocalfyApp.cs) for the card's
-        /// track.
+        /// tracks.
         /// </summary>
-        private void AddToPlaylist(Track track, Playlist target)
+        private void AddToPlaylist(List<Track> cardTracks, Playlist target)
         {
-            if (track == null || target == null) return;
-            new cm.cn { aqb = new cm { cardTracks = new List<Track> { track }, apk = this }, target = target }.aqc(this, EventArgs.Empty);
+            if (cardTracks.Count == 0 || target == null) return;
+            new cm.cn { aqb = new cm { cardTracks = cardTracks, apk = this }, target = target }.aqc(this, EventArgs.Empty);
             status.Text = "Added to " + target.Name;
         }
 

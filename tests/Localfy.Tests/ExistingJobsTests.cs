@@ -1,6 +1,7 @@
 /*
  * Jobs whose code the first commit already held: embedded audio libraries (A1), crash reports and
  * their viewer (A5, F4), listening statistics and clearing them (B10, B11), the sleep timer (C8),
+ * resuming after a restart (C4), the output-device fallback (C6), seek-bar keys (G2),
  * play next / add to queue (C10), Local Radio (C13), liking (C14), removing a track (D5), the
  * online album lookup without network (D6), relinking (D7), backup and restore (D11, D12) and
  * the weekly goal (F6). MainForm jobs run on a shown MainForm whose data lives under a private
@@ -227,6 +228,93 @@ namespace Veltator.Localfy.Tests
             Assert.False(Get<System.Windows.Forms.Timer>(form, "sleepTimerClock").Enabled);
             Assert.Equal("Playback stopped at the end of the album", Get<Control>(form, "status").Text);
             AllDialogsAnswered();
+        }
+
+        [Fact]
+        public void EndOfAlbumTimerSetDuringPlaybackStopsBeforeThePreloadedNextAlbum()
+        {
+            Catalog seed = new Catalog();
+            seed.Tracks.Add(new Track { Title = "Gamma", Album = "Second", Path = Tone("gamma.wav", 2) });
+            seed.Tracks.Add(new Track { Title = "Beta", Album = "First", Path = Tone("beta.wav", 1) });
+            MainForm form = Open(seed);
+            List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
+            Call(form, "PlayTrack", tracks[0], tracks);
+            Answer(dialog =>
+            {
+                if (!(dialog is SleepTimerForm)) return false;
+                All(dialog).OfType<ComboBox>().Single().SelectedIndex = 6;
+                dialog.DialogResult = DialogResult.OK;
+                return true;
+            });
+
+            Call(form, "ShowSleepTimer");
+            Pump(() => !Get<bool>(form, "isPlaying"), 5);
+
+            Assert.Equal(0, Get<int>(form, "queueIndex"));
+            Assert.Equal("Playback stopped at the end of the album", Get<Control>(form, "status").Text);
+            AllDialogsAnswered();
+        }
+
+        // ---------- C4 resume after a restart, C6 output fallback, G2 seek-bar keys ----------
+
+        [Fact]
+        public void RestartResumesTheSavedPositionAlsoAfterAStartWithoutPlaying()
+        {
+            Catalog seed = new Catalog();
+            seed.Tracks.Add(new Track { Title = "Beta", Path = Tone("beta.wav", 6) });
+            MainForm form = Open(seed);
+            List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
+            Call(form, "PlayTrack", tracks[0], tracks);
+            Get<AudioPlaybackEngine>(form, "audioEngine").Seek(2.5);
+            form.Close();
+            Open(null).Close();
+
+            form = Open(null);
+            tracks = Get<Catalog>(form, "catalog").Tracks;
+            Call(form, "PlayTrack", tracks[0], tracks);
+            AudioPlaybackEngine engine = Get<AudioPlaybackEngine>(form, "audioEngine");
+            Pump(() => !Get<bool>(form, "resumePending"), 3);
+
+            Assert.InRange(engine.PositionSeconds, 2.4, 3.4);
+        }
+
+        [Fact]
+        public void PlayingOnAMissingSavedOutputDeviceShowsTheFallbackNotice()
+        {
+            Catalog seed = new Catalog { AudioOutputDeviceId = "{0.0.0.00000000}.{unplugged}" };
+            seed.Tracks.Add(new Track { Title = "Alpha", Path = Tone("alpha.wav", 2) });
+            MainForm form = Open(seed);
+            Call(form, "ShowLibrary", "Your Library");
+            List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
+
+            Call(form, "PlayTrack", tracks[0], tracks);
+
+            Assert.StartsWith("Saved audio device unavailable", Get<Control>(form, "status").Text);
+        }
+
+        [Fact]
+        public void ArrowKeysOnEitherSeekBarMovePlayback()
+        {
+            Catalog seed = new Catalog();
+            seed.Tracks.Add(new Track { Title = "Beta", Path = Tone("beta.wav", 6) });
+            MainForm form = Open(seed);
+            List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
+            Call(form, "PlayTrack", tracks[0], tracks);
+            PlaybackSeekBar bar = Get<PlaybackSeekBar>(form, "progressBar"), nowPlayingBar = Get<PlaybackSeekBar>(form, "nowPlayingProgressBar");
+            Pump(() => bar.Enabled && nowPlayingBar.Enabled, 3);
+            Call(form, "TogglePlay");
+            AudioPlaybackEngine engine = Get<AudioPlaybackEngine>(form, "audioEngine");
+            Func<PlaybackSeekBar, Keys, double> press = (seekBar, key) =>
+            {
+                double before = engine.PositionSeconds;
+                for (int i = 0; i < 10; i++) Call(typeof(PlaybackSeekBar), seekBar, "OnKeyDown", new KeyEventArgs(key));
+                Call(typeof(PlaybackSeekBar), seekBar, "OnKeyUp", new KeyEventArgs(key));
+                return engine.PositionSeconds - before;
+            };
+
+            // Ten steps of 1 % of a 6 s track.
+            Assert.InRange(press(bar, Keys.Up), 0.5, 0.7);
+            Assert.InRange(press(nowPlayingBar, Keys.Down), -0.7, -0.5);
         }
 
         [Theory]

@@ -2,7 +2,7 @@
  * Library jobs joined in MainForm.Library.cs: adding music from files, folders and drops (D1, D2),
  * the track lists of Your Library, Search, Liked Songs and playlists (B2, B4, B5, B9), album and
  * artist detail (B6, B7), shortcuts (G1), editing and adding to a playlist from a card menu (D3,
- * E3) and restoring a saved queue (C12); then the rules they rest on: duplicate and relink
+ * E3), smart playlists kept current (E2) and restoring a saved queue (C12); then the rules they rest on: duplicate and relink
  * detection on import, the sort order, the empty states and the path-containment test. Each test
  * runs a shown MainForm whose data lives under a private XDG_DATA_HOME (Mono's
  * LocalApplicationData); modal dialogs are answered by a UI timer. The audio files are small
@@ -220,15 +220,16 @@ namespace Veltator.Localfy.Tests
         // ---------- E3 add to playlist from a card ----------
 
         [Fact]
-        public void CardMenuAddsTheTrackToAPlaylistOnce()
+        public void CardMenuAddsTheCardsTracksToAPlaylistOnce()
         {
             Catalog seed = new Catalog();
             seed.Tracks.Add(NewTrack("Alpha", "Ann", "First", new DateTime(2021, 1, 1)));
+            seed.Tracks.Add(NewTrack("Gamma", "Ann", "First", new DateTime(2021, 1, 2)));
             seed.Playlists.Add(new Playlist { Name = "Road" });
             seed.Playlists.Add(new Playlist { Name = "Smart", IsSmart = true });
             MainForm form = Open(seed);
-            Track track = Get<Catalog>(form, "catalog").Tracks[0];
-            ContextMenuStrip menu = (ContextMenuStrip)Call(form, "CreateCardMenu", "Alpha", track, null);
+            List<Track> album = Get<Catalog>(form, "catalog").Tracks;
+            ContextMenuStrip menu = (ContextMenuStrip)Call(form, "CreateCardMenu", "First", album[0], album);
             typeof(ToolStripDropDown).GetMethod("OnOpening", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(menu, new object[] { new System.ComponentModel.CancelEventArgs() });
             ToolStripMenuItem add = menu.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == "Add to playlist");
 
@@ -236,7 +237,41 @@ namespace Veltator.Localfy.Tests
             add.DropDownItems[0].PerformClick();
             add.DropDownItems[0].PerformClick();
 
-            Assert.Equal(new[] { track.Id }, ReadCatalog(SavedCatalogPath()).Playlists[0].TrackIds.ToArray());
+            Assert.Equal(album.Select(track => track.Id).ToArray(), ReadCatalog(SavedCatalogPath()).Playlists[0].TrackIds.ToArray());
+        }
+
+        // ---------- E2 smart playlist follows its rules and the library ----------
+
+        [Fact]
+        public void SmartPlaylistsFollowEditedRulesAndNewLikes()
+        {
+            Catalog seed = new Catalog();
+            Track rock = NewTrack("Loud", "Ann", "First", new DateTime(2021, 1, 1)); rock.Genre = "Rock"; seed.Tracks.Add(rock);
+            Track jazz = NewTrack("Smooth", "Bob", "Second", new DateTime(2022, 1, 1)); jazz.Genre = "Jazz"; seed.Tracks.Add(jazz);
+            Playlist mood = new Playlist { Name = "Mood", IsSmart = true }; mood.Rules.Add(new SmartPlaylistRule { Field = "Genre", Operator = "Is", Value = "Rock" }); seed.Playlists.Add(mood);
+            Playlist liked = new Playlist { Name = "Liked", IsSmart = true }; liked.Rules.Add(new SmartPlaylistRule { Field = "Liked", Operator = "IsLiked" }); seed.Playlists.Add(liked);
+            MainForm form = Open(seed);
+            Call(form, "SelectPlaylistById", mood.Id);
+            Assert.Equal(new[] { "Loud" }, Rows(form).Select(row => row[1]).ToArray());
+            Answer(dialog =>
+            {
+                if (!(dialog is SmartPlaylistEditorForm)) return false;
+                All(dialog).OfType<TextBox>().Single(box => box.Text == "Rock").Text = "Jazz";
+                All(dialog).OfType<Button>().Single(button => button.Text == "Save smart playlist").PerformClick();
+                return true;
+            });
+
+            Call(form, "EditSelectedSmartPlaylist");
+
+            Assert.Equal(new[] { "Smooth" }, Rows(form).Select(row => row[1]).ToArray());
+            Call(form, "SelectPlaylistById", liked.Id);
+            Assert.Empty(Rows(form));
+            Call(form, "ShowLibrary", "Your Library");
+            Get<ListView>(form, "tracksView").Items[0].Selected = true;
+            Assert.True(Shortcut(form, Keys.Control | Keys.L));
+            Call(form, "SelectPlaylistById", liked.Id);
+            Assert.Equal(new[] { "Smooth" }, Rows(form).Select(row => row[1]).ToArray());
+            AllDialogsAnswered();
         }
 
         // ---------- C12 saved and recent queues ----------

@@ -101,6 +101,22 @@ namespace Veltator.Localfy.Tests
             using (var stream = File.OpenRead(path)) return (Catalog)new XmlSerializer(typeof(Catalog)).Deserialize(stream);
         }
 
+        /// <summary>A silent 16-bit stereo WAV file of the given length, for real playback.</summary>
+        protected string Tone(string name, double seconds)
+        {
+            string path = Path.Combine(temp, name);
+            int bytes = (int)(seconds * 44100) * 4;
+            using (var writer = new NAudio.Wave.WaveFileWriter(path, new NAudio.Wave.WaveFormat(44100, 16, 2))) writer.Write(new byte[bytes], 0, bytes);
+            return path;
+        }
+
+        /// <summary>Runs the UI loop until the condition holds or the time is up.</summary>
+        protected static void Pump(Func<bool> condition, double seconds)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed.TotalSeconds < seconds) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+        }
+
         protected static string Sha(string path) => Sha256(File.ReadAllBytes(path));
 
         protected static string Sha256(byte[] bytes)

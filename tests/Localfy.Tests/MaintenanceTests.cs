@@ -71,6 +71,24 @@ namespace Veltator.Localfy.Tests
         }
 
         [Fact]
+        public void EditTrackDetails_RefusesAnInvalidYearAndSavesTheCorrectedOneOnOneClick()
+        {
+            using (var home = new TemporaryHome())
+            using (var form = StartMainForm(home, new Track { Title = "Song" }))
+            {
+                Track track = Get<Catalog>(form, "catalog").Tracks[0];
+
+                using (new DialogAnswers(
+                    On<EditForm>(f => { Get<TextBox>(f, "year").Text = "20245"; ClickButton(f, "Save details"); }),
+                    OnMessage("Year is not valid", DialogResult.OK),
+                    On<EditForm>(f => { Get<TextBox>(f, "title").Text = "Song 2"; Get<TextBox>(f, "year").Text = "1987"; ClickButton(f, "Save details"); })))
+                    Call(form, "EditTrackDetails", track);
+
+                Assert.Equal(("Song 2", 1987), (track.Title, track.Year));
+            }
+        }
+
+        [Fact]
         public void BookmarkAdd_StoresLabelAndNoteAtThePlaybackPosition()
         {
             using (var home = new TemporaryHome())

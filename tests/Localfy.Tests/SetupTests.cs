@@ -42,6 +42,20 @@ namespace Veltator.Localfy.Tests
             Assert.Throws<MultipleLocalfyInstallationsException>(() => SetupForm.SelectInstallDestination(legacy, branded, null, true, true));
             // A registration naming a third folder decides nothing.
             Assert.Throws<MultipleLocalfyInstallationsException>(() => SetupForm.SelectInstallDestination(legacy, branded, Path.Combine(Path.GetTempPath(), "elsewhere"), true, true));
+
+            // Setup started where both are installed says why in a message box and ends.
+            using (var home = new TemporaryHome())
+            {
+                foreach (string maker in new[] { "VELTATOR", "Tallelin" })
+                {
+                    string folder = Path.Combine(home.LocalAppData, "Programs", maker, "Localfy");
+                    Directory.CreateDirectory(folder);
+                    File.WriteAllText(Path.Combine(folder, "Localfy.exe"), "installed");
+                }
+                MethodInfo main = typeof(SetupForm).Assembly.GetType("Veltator.Localfy.Setup.SetupProgram").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
+
+                Assert.Equal(new[] { "Localfy setup" }, TestDialogs.AnswerWhile(null, "OK", () => main.Invoke(null, new object[] { new string[0] })));
+            }
         }
 
         [Fact]
