@@ -73,8 +73,7 @@ namespace Veltator.Localfy
                 Text = "Tick a field to set it on every selected track. Fields left unticked keep each track's own value.",
                 ForeColor = LocalfyThemeEngine.Current.Muted, AutoSize = false, Location = new Point(19, 48), Size = new Size(462, 36)
             });
-            // Rows are 52 pixels apart; typing in a box ticks its field, so a typed value is not
-            // silently ignored.
+            // Rows are 52 pixels apart.
             AddField("TITLE", applyTitle, title, 92);
             AddField("ARTIST", applyArtist, artist, 144);
             AddField("ALBUM", applyAlbum, album, 196);
@@ -125,11 +124,6 @@ namespace Veltator.Localfy
                     year.Focus();
                     return;
                 }
-                if (!ApplyTitle && !ApplyArtist && !ApplyAlbum && !ApplyAlbumArtist && !ApplyGenre && !ApplyYear && PlaylistId.Length == 0 && !AddToQueue)
-                {
-                    MessageBox.Show(this, "Tick at least one field, choose a playlist or add the tracks to the queue.", "Nothing to change", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    return;
-                }
                 DialogResult = DialogResult.OK; Close();
             };
             Controls.Add(cancel); Controls.Add(apply);
@@ -150,7 +144,6 @@ namespace Veltator.Localfy
             box.Location = new Point(18, top + 22);
             box.Size = new Size(464, 25);
             box.AccessibleName = label;
-            box.TextChanged += delegate { apply.Checked = true; };
             Controls.Add(box);
         }
 
@@ -235,7 +228,6 @@ namespace Veltator.Localfy
     internal sealed class LyricsWorkshopForm : Form
     {
         private readonly TextBox editor = new LocalfyTextBox();
-        private readonly Label count = new Label();
 
         /// <summary>
         /// The edited text with Windows line endings, as typed.
@@ -293,16 +285,6 @@ namespace Veltator.Localfy
             editor.Text = (existingText ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", "\r\n");
             Controls.Add(editor);
 
-            count.ForeColor = LocalfyThemeEngine.Current.Muted;
-            count.AutoSize = false;
-            count.AutoEllipsis = true;
-            count.Location = new Point(19, 532);
-            count.Size = new Size(420, 24);
-            count.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            Controls.Add(count);
-            editor.TextChanged += delegate { UpdateCount(); };
-            UpdateCount();
-
             MotionButton save = new MotionButton("Save lyrics", true, false, false) { Location = new Point(550, 526), Size = new Size(112, 36), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             save.SetBaseStyle(LocalfyThemeEngine.Current.Accent, LocalfyThemeEngine.Current.AccentText);
             MotionButton cancel = new MotionButton("Cancel", false, false, false) { DialogResult = DialogResult.Cancel, Location = new Point(460, 526), Size = new Size(82, 36), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
@@ -325,12 +307,6 @@ namespace Veltator.Localfy
             // The caret starts at the top instead of the whole text being selected, so a first
             // keystroke cannot replace the lyrics.
             Shown += delegate { editor.Focus(); editor.Select(0, 0); };
-        }
-
-        private void UpdateCount()
-        {
-            int lines = LyricsSupport.ParseText(editor.Text).Count();
-            count.Text = lines == 0 ? "No timed lines yet" : lines + (lines == 1 ? " timed line" : " timed lines");
         }
     }
 }

@@ -304,10 +304,12 @@ namespace Veltator.Localfy
     {
         private sealed partial class cm
         {
-            public List<Track> cardTracks; public MainForm apk;
+            public List<Track> cardTracks;
+            public MainForm apk;
             internal sealed partial class cn
             {
-                public cm aqb; public Playlist target;
+                public cm aqb;
+                public Playlist target;
                 /// <summary>
                 /// Each track id in aqb.cardTracks is appended to target.TrackIds unless the list
                 /// already holds it. The check is case-sensitive, and a repeated id in the source

@@ -1,14 +1,13 @@
 /*
  * Small owner-drawn controls used by the main window: sidebar navigation buttons with a glyph and
- * an active state, cards that light up on hover, the animated "now playing" bars, a text box with
- * a theme-coloured border and a double-buffered lyric line. Colours are read from
+ * an active state, cards that light up on hover, the animated "now playing" bars, the dialogs'
+ * text box and a double-buffered lyric line. Colours are read from
  * LocalfyThemeEngine when painting, except the BackColor/ForeColor a caller assigns, which
  * ThemeControlRefresh moves to the new palette after a theme switch.
  */
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace Veltator.Localfy
@@ -137,60 +136,10 @@ namespace Veltator.Localfy
     }
 
     /// <summary>
-    /// A TextBox whose single-line border is drawn in the theme's Border colour (Accent while it
-    /// has focus) instead of the light system frame.
+    /// The text box Localfy's dialogs use for typed fields.
     /// </summary>
     internal sealed class LocalfyTextBox : TextBox
     {
-        private const int WmNcPaint = 0x0085;
-        private const int RdwInvalidate = 0x0001, RdwFrame = 0x0400;
-
-        [DllImport("user32.dll")]
-        private static extern IntPtr GetWindowDC(IntPtr hWnd);
-
-        [DllImport("user32.dll")]
-        private static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
-
-        [DllImport("user32.dll")]
-        private static extern bool RedrawWindow(IntPtr hWnd, IntPtr update, IntPtr region, int flags);
-
-        protected override void WndProc(ref Message m)
-        {
-            base.WndProc(ref m);
-            if (m.Msg == WmNcPaint && BorderStyle == BorderStyle.FixedSingle) PaintBorder();
-        }
-
-        private void PaintBorder()
-        {
-            try
-            {
-                IntPtr dc = GetWindowDC(Handle);
-                if (dc == IntPtr.Zero) return;
-                try
-                {
-                    using (Graphics g = Graphics.FromHdc(dc))
-                    using (Pen pen = new Pen(Focused ? LocalfyThemeEngine.Current.Accent : LocalfyThemeEngine.Current.Border))
-                        g.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
-                }
-                finally { ReleaseDC(Handle, dc); }
-            }
-            catch (DllNotFoundException) { }
-            catch (EntryPointNotFoundException) { }
-        }
-
-        /// <summary>
-        /// The border colour follows focus, so the frame is repainted when focus moves.
-        /// </summary>
-        private void RedrawFrame()
-        {
-            if (!IsHandleCreated || BorderStyle != BorderStyle.FixedSingle) return;
-            try { RedrawWindow(Handle, IntPtr.Zero, IntPtr.Zero, RdwFrame | RdwInvalidate); }
-            catch (DllNotFoundException) { }
-            catch (EntryPointNotFoundException) { }
-        }
-
-        protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); RedrawFrame(); }
-        protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); RedrawFrame(); }
     }
 
     /// <summary>

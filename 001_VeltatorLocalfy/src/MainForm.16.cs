@@ -316,7 +316,8 @@ namespace Veltator.Localfy
                     // Negative positions are clamped to 0. The persisted resume point then refers
                     // to the new track.
                     lastKnownPlaybackPosition = Math.Max(0, e.PositionSeconds);
-                    currentDuration = Math.Max(0, e.DurationSeconds); if (currentDuration > 0) nextTrack.DurationSeconds = currentDuration;
+                    currentDuration = Math.Max(0, e.DurationSeconds);
+                    if (currentDuration > 0) nextTrack.DurationSeconds = currentDuration;
                     resumePending = false;
                     suppressResumeForNextStart = false;
                     pendingBookmarkTrackId = "";

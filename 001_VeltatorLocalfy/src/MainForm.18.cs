@@ -384,7 +384,8 @@ namespace Veltator.Localfy
                 if (double.IsNaN(duration) || double.IsInfinity(duration) || duration <= 0.05)
                     return false;
 
-                currentDuration = duration; current.DurationSeconds = duration;
+                currentDuration = duration;
+                current.DurationSeconds = duration;
                 double position = Math.Max(0, Math.Min(currentDuration, ReadPlaybackPosition()));
                 // While the user drags the scrubber, the bar positions are left alone so they do
                 // not jump under the pointer. The labels still update.

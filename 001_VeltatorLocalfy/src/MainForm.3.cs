@@ -437,7 +437,6 @@ namespace Veltator.Localfy
             importButton.AccessibleName = "Add music files or folders";
             importButton.Click += delegate { ImportMusic(); };
             headerPanel.Controls.Add(importButton);
-            headerPanel.Layout += delegate { LayoutHeader(); };
 
             toolbarPanel = new AmbientGradientPanel(0.055F, 0F, 0.72F, 0.5F);
             toolbarPanel.BackColor = Black;
@@ -1576,7 +1575,6 @@ namespace Veltator.Localfy
             sortButton.Size = new Size(148, 29);
             sortButton.Click += ShowSortMenu;
             toolbarPanel.Controls.Add(sortButton);
-            toolbarPanel.Layout += delegate { LayoutToolbar(); };
             tips.SetToolTip(sortButton, "Choose a sort order");
             // File drops are enabled on each surface separately because WinForms raises drag
             // events on the control under the pointer and does not pass them on to its parent. The
@@ -1598,7 +1596,7 @@ namespace Veltator.Localfy
             foreach (Control card in homeEmptyCard.Controls) { EnableMusicDrop(card); }
             Resize += delegate { ResizeChrome(); };
             // Mono's WinForms has no DpiChanged event; there the layout follows Resize alone.
-            try { SubscribeDpiChanged(); } catch (Exception) { }
+            try { SubscribeDpiChanged(); } catch (TypeLoadException) { }
             // One more layout runs once the form is shown at its final size.
             Shown += delegate { ResizeChrome(); };
             this.KeyDown += new KeyEventHandler(OnShortcut);

@@ -57,11 +57,9 @@ namespace Veltator.Localfy
         }
 
         /// <summary>
-        /// Imports files and folders. With copyToLibrary false, which every current caller passes,
-        /// audio is read in place and the original files are left untouched. With true, each new
-        /// file is copied into the managed Music folder under its content hash, the way legacy
-        /// imports were stored. A cancelled or failed run changes nothing and deletes the copies
-        /// it made.
+        /// Imports files and folders. Audio is read in place and the original files are left
+        /// untouched; every caller passes copyToLibrary false. A cancelled or failed run changes
+        /// nothing.
         /// </summary>
         private void ImportPaths(string[] paths, bool copyToLibrary)
         {
@@ -77,7 +75,6 @@ namespace Veltator.Localfy
                 AddReferencedImportPath(referencedPaths, track.Path);
                 if (LibraryIntelligence.IsSha256(track.Hash) && !tracksByHash.ContainsKey(track.Hash)) tracksByHash[track.Hash] = track;
             }
-            bool protectCopies = copyToLibrary && File.Exists(libraryProtectionMarker);
             bool cancelled = false;
             Exception failure = null;
             using (CancellationTokenSource cancellation = new CancellationTokenSource())
@@ -94,7 +91,7 @@ namespace Veltator.Localfy
                 };
                 ThreadStart run = delegate
                 {
-                    try { RunImport(paths, copyToLibrary, protectCopies, referencedPaths, tracksByHash, work, report, cancellation.Token); }
+                    try { RunImport(paths, copyToLibrary, referencedPaths, tracksByHash, work, report, cancellation.Token); }
                     catch (OperationCanceledException) { cancelled = true; }
                     catch (Exception ex) { failure = ex; }
                     finally { try { progress.BeginInvoke(new MethodInvoker(progress.Finish)); } catch (InvalidOperationException) { } }
@@ -112,7 +109,6 @@ namespace Veltator.Localfy
             }
             if (cancelled || failure != null)
             {
-                DeleteCreatedImportFiles(work);
                 if (cancelled) status.Text = "Import cancelled · your library was not changed";
                 else MessageBox.Show(this, "Localfy could not add this music. Your library was not changed.\r\n\r\n" + failure.GetBaseException().Message, "Add music", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -140,7 +136,6 @@ namespace Veltator.Localfy
                 {
                     foreach (Track track in work.AddedTracks) catalog.Tracks.Remove(track);
                     foreach (Tuple<Track, string, string, string, string> item in previousPaths) { item.Item1.Path = item.Item2; item.Item1.FileName = item.Item3; item.Item1.SourcePath = item.Item4; item.Item1.LyricsPath = item.Item5; }
-                    DeleteCreatedImportFiles(work);
                     MessageBox.Show(this, "Localfy could not save the library, so no music was added.\r\n\r\n" + ex.GetBaseException().Message, "Add music", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
@@ -155,7 +150,7 @@ namespace Veltator.Localfy
         /// <summary>
         /// The worker half of ImportPaths. It only fills work; the catalog is not touched.
         /// </summary>
-        private void RunImport(string[] paths, bool copyToLibrary, bool protectCopies, HashSet<string> referencedPaths, Dictionary<string, Track> tracksByHash, ImportWorkResult work, Action<ImportProgressSnapshot> report, CancellationToken cancellationToken)
+        private void RunImport(string[] paths, bool copyToLibrary, HashSet<string> referencedPaths, Dictionary<string, Track> tracksByHash, ImportWorkResult work, Action<ImportProgressSnapshot> report, CancellationToken cancellationToken)
         {
             report(new ImportProgressSnapshot { Scanning = true, Stage = "Finding music" });
             int inaccessible = 0;
@@ -194,31 +189,12 @@ namespace Veltator.Localfy
                         }
                         Track track = new Track { Hash = hash, FileName = Path.GetFileName(file), Title = Path.GetFileNameWithoutExtension(file), Path = file, SourcePath = file };
                         reader.Read(file, track);
-                        if (copyToLibrary)
-                        {
-                            string destination = Path.Combine(musicRoot, hash + Path.GetExtension(file).ToLowerInvariant());
-                            if (CopyFileAtomicallyIfMissing(file, destination, cancellationToken))
-                            {
-                                work.CreatedFiles.Add(destination);
-                                if (protectCopies) ProtectedLibraryStorage.EncryptAudioInPlace(destination, cancellationToken);
-                            }
-                            track.Path = destination;
-                            track.FileName = Path.GetFileName(destination);
-                        }
                         work.AddedTracks.Add(track);
                         work.Added++;
                     }
                     catch (OperationCanceledException) { throw; }
                     catch { work.Failed++; }
                 }
-            }
-        }
-
-        private static void DeleteCreatedImportFiles(ImportWorkResult work)
-        {
-            foreach (string file in work.CreatedFiles)
-            {
-                try { if (File.Exists(file)) File.Delete(file); } catch { }
             }
         }
 

@@ -598,7 +598,7 @@ namespace Veltator.Localfy
             // S reads the DeviceDpi in effect then; skipped when there is no handle or the form is
             // disposed, because BeginInvoke would throw.
             // Mono's WinForms has no DpiChanged event; there Resize alone relays the form out.
-            try { SubscribeDpiChanged(); } catch (Exception) { }
+            try { SubscribeDpiChanged(); } catch (TypeLoadException) { }
             KeyDown += OnMiniPlayerKeyDown;
             // Commits a seek that is still open at close, so the owner is never left inside a
             // begun seek.

@@ -106,19 +106,6 @@ namespace Veltator.Localfy
                 ApplyChange();
             };
             Controls.Add(accentBox);
-            MotionButton pick = DialogButton("Pick colour…", false, new Point(186, y + 20), new Size(118, 31));
-            pick.Click += delegate
-            {
-                using (ColorDialog dialog = new ColorDialog { FullOpen = true, Color = LocalfyThemeEngine.GetPalette(ThemeId, AccentHex).Accent })
-                {
-                    if (dialog.ShowDialog(this) == DialogResult.OK)
-                        accentBox.Text = LocalfyThemeEngine.NormalizeAccentHex(dialog.Color.R.ToString("X2") + dialog.Color.G.ToString("X2") + dialog.Color.B.ToString("X2"));
-                }
-            };
-            Controls.Add(pick);
-            MotionButton reset = DialogButton("Theme accent", false, new Point(312, y + 20), new Size(118, 31));
-            reset.Click += delegate { accentBox.Text = ""; };
-            Controls.Add(reset);
             y += 66;
 
             Controls.Add(SectionLabel("GRADIENT STYLE", y));

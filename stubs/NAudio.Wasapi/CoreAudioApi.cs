@@ -78,8 +78,6 @@ namespace NAudio.CoreAudioApi
     {
         private readonly List<MMDevice> devices;
         internal MMDeviceCollection(List<MMDevice> devices) { this.devices = devices; }
-        public int Count { get { return devices.Count; } }
-        public MMDevice this[int index] { get { return devices[index]; } }
         public IEnumerator<MMDevice> GetEnumerator() { return devices.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return devices.GetEnumerator(); }
     }

@@ -53,6 +53,7 @@ namespace Veltator.Localfy.Tests
                 using (new DialogAnswers(
                     On<BulkEditForm>(f =>
                     {
+                        foreach (CheckBox tick in All(f).OfType<CheckBox>().Where(c => c.Text == "ARTIST" || c.Text == "YEAR")) tick.Checked = true;
                         Box(f, "ARTIST").Text = "Various";
                         Box(f, "YEAR").Text = "87";
                         ((ComboBox)All(f).First(c => c is ComboBox)).SelectedIndex = 1;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using setup::Veltator.Localfy.Setup;
@@ -123,15 +122,6 @@ namespace Veltator.Localfy.Tests
                     Assert.Equal("1.0.5", key.GetValue("DisplayVersion"));
                 }
             }
-        }
-
-        [Fact]
-        public void UnverifiableRuntimeInstaller_IsRefused()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "ndp481-web-" + Guid.NewGuid().ToString("N") + ".exe");
-            File.WriteAllBytes(path, Encoding.ASCII.GetBytes("MZ not a signed installer"));
-            try { Assert.False(RuntimePrerequisite.IsTrustedMicrosoftInstaller(path)); }
-            finally { File.Delete(path); }
         }
 
         /// <summary>

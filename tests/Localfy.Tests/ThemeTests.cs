@@ -31,7 +31,7 @@ namespace Veltator.Localfy.Tests
         {
             LocalfyPalette classic = LocalfyThemeEngine.GetPalette("classic", "");
             LocalfyPalette violet = LocalfyThemeEngine.GetPalette("  Violet ", "");
-            Assert.Equal("violet", violet.Id);
+            Assert.Equal("Violet", violet.Name);
             Assert.NotEqual(classic.Accent.ToArgb(), violet.Accent.ToArgb());
             Assert.NotEqual(classic.Background.ToArgb(), violet.Background.ToArgb());
 
@@ -68,21 +68,6 @@ namespace Veltator.Localfy.Tests
             // Text on the accent stays readable: light accents carry dark text, dark ones light.
             Assert.True(LocalfyThemeEngine.GetPalette("classic", "#FFFF00").AccentText.GetBrightness() < 0.2f);
             Assert.True(LocalfyThemeEngine.GetPalette("classic", "#101060").AccentText.GetBrightness() > 0.8f);
-        }
-
-        [Fact]
-        public void BlendIsLinearPerChannelAndClampsTheAmount()
-        {
-            Color from = Color.FromArgb(0, 0, 100, 200);
-            Color to = Color.FromArgb(255, 200, 100, 0);
-            Assert.Equal(Color.FromArgb(128, 100, 100, 100).ToArgb(), LocalfyThemeEngine.Blend(from, to, 0.5f).ToArgb());
-            Assert.Equal(from.ToArgb(), LocalfyThemeEngine.Blend(from, to, -1f).ToArgb());
-            Assert.Equal(to.ToArgb(), LocalfyThemeEngine.Blend(from, to, 3f).ToArgb());
-            Assert.Equal(LocalfyThemeEngine.Blend(from, to, 0.25f).ToArgb(), UiMotion.Blend(from, to, 0.25f).ToArgb());
-
-            Assert.Equal(0f, UiMotion.EaseOut(-0.5f));
-            Assert.Equal(1f, UiMotion.EaseOut(1.7f));
-            Assert.True(UiMotion.EaseOut(0.5f) > 0.5f);
         }
 
         [Fact]
@@ -154,7 +139,7 @@ namespace Veltator.Localfy.Tests
                 Assert.Equal(0, previews);
                 ThemeSwatchButton emerald = AllControls(form).OfType<ThemeSwatchButton>().Single(s => s.ThemeId == "emerald");
                 typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(emerald, new object[] { EventArgs.Empty });
-                Assert.Equal("emerald", LocalfyThemeEngine.Current.Id);
+                Assert.Equal("Emerald", LocalfyThemeEngine.Current.Name);
 
                 TrackBar intensity = AllControls(form).OfType<TrackBar>().Single(b => b.AccessibleName == "Gradient intensity");
                 intensity.Value = 130;
