@@ -1,9 +1,9 @@
 /*
  * Small owner-drawn controls used by the main window: sidebar navigation buttons with a glyph and
  * an active state, cards that light up on hover, the animated "now playing" bars, the dialogs'
- * text box and a double-buffered lyric line. Colours are read from
- * LocalfyThemeEngine when painting, except the BackColor/ForeColor a caller assigns, which
- * ThemeControlRefresh moves to the new palette after a theme switch.
+ * text box and a double-buffered lyric line. Colours are read from LocalfyThemeEngine when
+ * painting, except the BackColor/ForeColor a caller assigns, which ThemeControlRefresh moves to
+ * the new palette after a theme switch.
  */
 using System;
 using System.Drawing;

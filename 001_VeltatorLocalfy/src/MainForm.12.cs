@@ -276,7 +276,8 @@ namespace Veltator.Localfy
             using (var form = new SleepTimerForm(active, SleepTimerRemainingLabel(), sleepTimerStopAtAlbumEnd))
             {
                 var result = DialogMotion.ShowDialog(form, this);
-                // The preloaded next track is asked for again, as the album rule may now allow a different one.
+                // The preloaded next track is asked for again, as the album rule may now allow a
+                // different one.
                 if (result == DialogResult.Abort) { StopSleepTimer(false, "Sleep timer cancelled"); RefreshNextTrackBuffer(); return; }
                 if (result != DialogResult.OK) return;
                 if (form.StopAtAlbumEnd)

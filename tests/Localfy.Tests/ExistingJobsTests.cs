@@ -214,13 +214,7 @@ namespace Veltator.Localfy.Tests
             List<Track> queue = Get<List<Track>>(form, "currentQueue");
             queue.AddRange(new[] { NewTrack("A1", "X", "Blue"), NewTrack("A2", "x", "blue"), NewTrack("B1", "Y", "Blue") });
             Set(form, "queueIndex", 1);
-            Answer(dialog =>
-            {
-                if (!(dialog is SleepTimerForm)) return false;
-                All(dialog).OfType<ComboBox>().Single().SelectedIndex = 6;
-                dialog.DialogResult = DialogResult.OK;
-                return true;
-            });
+            Answer(ChooseEndOfAlbum);
             Call(form, "ShowSleepTimer");
             Assert.Equal("Sleep timer set · stop at the end of blue", Get<Control>(form, "status").Text);
             Call(form, "NextTrack");
@@ -239,13 +233,7 @@ namespace Veltator.Localfy.Tests
             MainForm form = Open(seed);
             List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
             Call(form, "PlayTrack", tracks[0], tracks);
-            Answer(dialog =>
-            {
-                if (!(dialog is SleepTimerForm)) return false;
-                All(dialog).OfType<ComboBox>().Single().SelectedIndex = 6;
-                dialog.DialogResult = DialogResult.OK;
-                return true;
-            });
+            Answer(ChooseEndOfAlbum);
 
             Call(form, "ShowSleepTimer");
             Pump(() => !Get<bool>(form, "isPlaying"), 5);
@@ -315,6 +303,15 @@ namespace Veltator.Localfy.Tests
             // Ten steps of 1 % of a 6 s track.
             Assert.InRange(press(bar, Keys.Up), 0.5, 0.7);
             Assert.InRange(press(nowPlayingBar, Keys.Down), -0.7, -0.5);
+        }
+
+        /// <summary>Answers the sleep timer dialog with "At end of current album".</summary>
+        private static bool ChooseEndOfAlbum(Form dialog)
+        {
+            if (!(dialog is SleepTimerForm)) return false;
+            All(dialog).OfType<ComboBox>().Single().SelectedIndex = 6;
+            dialog.DialogResult = DialogResult.OK;
+            return true;
         }
 
         [Theory]
