@@ -230,9 +230,7 @@ namespace Veltator.Localfy.Tests
             Catalog seed = new Catalog();
             seed.Tracks.Add(new Track { Title = "Gamma", Album = "Second", Path = Tone("gamma.wav", 2) });
             seed.Tracks.Add(new Track { Title = "Beta", Album = "First", Path = Tone("beta.wav", 1) });
-            MainForm form = Open(seed);
-            List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
-            Call(form, "PlayTrack", tracks[0], tracks);
+            MainForm form = OpenAndPlay(seed);
             Answer(ChooseEndOfAlbum);
 
             Call(form, "ShowSleepTimer");
@@ -250,16 +248,12 @@ namespace Veltator.Localfy.Tests
         {
             Catalog seed = new Catalog();
             seed.Tracks.Add(new Track { Title = "Beta", Path = Tone("beta.wav", 6) });
-            MainForm form = Open(seed);
-            List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
-            Call(form, "PlayTrack", tracks[0], tracks);
+            MainForm form = OpenAndPlay(seed);
             Get<AudioPlaybackEngine>(form, "audioEngine").Seek(2.5);
             form.Close();
             Open(null).Close();
 
-            form = Open(null);
-            tracks = Get<Catalog>(form, "catalog").Tracks;
-            Call(form, "PlayTrack", tracks[0], tracks);
+            form = OpenAndPlay(null);
             AudioPlaybackEngine engine = Get<AudioPlaybackEngine>(form, "audioEngine");
             Pump(() => !Get<bool>(form, "resumePending"), 3);
 
@@ -285,9 +279,7 @@ namespace Veltator.Localfy.Tests
         {
             Catalog seed = new Catalog();
             seed.Tracks.Add(new Track { Title = "Beta", Path = Tone("beta.wav", 6) });
-            MainForm form = Open(seed);
-            List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
-            Call(form, "PlayTrack", tracks[0], tracks);
+            MainForm form = OpenAndPlay(seed);
             PlaybackSeekBar bar = Get<PlaybackSeekBar>(form, "progressBar"), nowPlayingBar = Get<PlaybackSeekBar>(form, "nowPlayingProgressBar");
             Pump(() => bar.Enabled && nowPlayingBar.Enabled, 3);
             Call(form, "TogglePlay");
@@ -303,6 +295,15 @@ namespace Veltator.Localfy.Tests
             // Ten steps of 1 % of a 6 s track.
             Assert.InRange(press(bar, Keys.Up), 0.5, 0.7);
             Assert.InRange(press(nowPlayingBar, Keys.Down), -0.7, -0.5);
+        }
+
+        /// <summary>Opens the window and plays its library from the first track.</summary>
+        private MainForm OpenAndPlay(Catalog seed)
+        {
+            MainForm form = Open(seed);
+            List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
+            Call(form, "PlayTrack", tracks[0], tracks);
+            return form;
         }
 
         /// <summary>Answers the sleep timer dialog with "At end of current album".</summary>
