@@ -717,7 +717,7 @@ namespace Veltator.Localfy
         /// </summary>
         private static bool IsSeekKey(Keys key)
         {
-            return key == Keys.Left || key == Keys.Right || key == Keys.Home || key == Keys.End || key == Keys.PageUp || key == Keys.PageDown;
+            return key == Keys.Left || key == Keys.Right || key == Keys.Up || key == Keys.Down || key == Keys.Home || key == Keys.End || key == Keys.PageUp || key == Keys.PageDown;
         }
 
         /// <summary>
