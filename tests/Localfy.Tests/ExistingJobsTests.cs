@@ -1,10 +1,10 @@
 /*
  * Jobs whose code the first commit already held: embedded audio libraries (A1), crash reports and
  * their viewer (A5, F4), listening statistics and clearing them (B10, B11), the sleep timer (C8),
- * resuming after a restart (C4), the output-device fallback (C6), seek-bar keys (G2),
- * play next / add to queue (C10), Local Radio (C13), liking (C14), removing a track (D5), the
- * online album lookup without network (D6), relinking (D7), backup and restore (D11, D12) and
- * the weekly goal (F6). MainForm jobs run on a shown MainForm whose data lives under a private
+ * resuming after a restart (C4), choosing the output device and its fallback (C6), seek-bar keys
+ * (G2), play next / add to queue (C10), Local Radio (C13), liking (C14), removing a track (D5), the
+ * online album lookup without network (D6), relinking (D7), backup and restore (D11, D12) and the
+ * weekly goal (F6). MainForm jobs run on a shown MainForm whose data lives under a private
  * XDG_DATA_HOME (Mono's LocalApplicationData); modal dialogs are answered by a UI timer.
  */
 using System;
@@ -241,7 +241,7 @@ namespace Veltator.Localfy.Tests
             AllDialogsAnswered();
         }
 
-        // ---------- C4 resume after a restart, C6 output fallback, G2 seek-bar keys ----------
+        // ---------- C4 resume after a restart, C6 output device, G2 seek-bar keys ----------
 
         [Fact]
         public void RestartResumesTheSavedPositionAlsoAfterAStartWithoutPlaying()
@@ -275,6 +275,25 @@ namespace Veltator.Localfy.Tests
         }
 
         [Fact]
+        public void ChoosingAnOutputDeviceInSettingsSavesIt()
+        {
+            MainForm form = Open(null);
+            string device = AudioOutputDeviceCatalog.List().Single().Id;
+            Answer(dialog =>
+            {
+                if (!(dialog is AudioOutputSettingsForm)) return false;
+                All(dialog).OfType<ComboBox>().Single().SelectedIndex = 1;
+                dialog.AcceptButton.PerformClick();
+                return true;
+            });
+
+            Call(form, "ShowAudioOutputSettings");
+
+            Assert.Equal(device, ReadCatalog(Get<string>(form, "catalogPath")).AudioOutputDeviceId);
+            AllDialogsAnswered();
+        }
+
+        [Fact]
         public void ArrowKeysOnEitherSeekBarMovePlayback()
         {
             Catalog seed = new Catalog();
@@ -295,6 +314,8 @@ namespace Veltator.Localfy.Tests
             // Ten steps of 1 % of a 6 s track.
             Assert.InRange(press(bar, Keys.Up), 0.5, 0.7);
             Assert.InRange(press(nowPlayingBar, Keys.Down), -0.7, -0.5);
+            Call(form, "OnShortcut", form, new KeyEventArgs(Keys.Control | Keys.M));
+            Assert.InRange(press(Get<PlaybackSeekBar>(Get<MiniPlayerForm>(form, "miniPlayer"), "progress"), Keys.Up), 0.5, 0.7);
         }
 
         /// <summary>Opens the window and plays its library from the first track.</summary>

@@ -11,32 +11,16 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
-using System.Xml.Serialization;
 using Xunit;
 
 namespace Veltator.Localfy.Tests
 {
-    public sealed class LayoutTests : IDisposable
+    public sealed class LayoutTests : MainFormHarness
     {
-        private readonly string temp = Path.Combine(Path.GetTempPath(), "localfy-layouttests-" + Guid.NewGuid().ToString("N"));
-        private readonly string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         private MainForm form;
 
-        public LayoutTests()
-        {
-            Directory.CreateDirectory(temp);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data"));
-        }
-
-        public void Dispose()
-        {
-            if (form != null) { try { form.Close(); form.Dispose(); } catch { } }
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
-            try { Directory.Delete(temp, true); } catch { }
-        }
+        public LayoutTests() : base("localfy-layouttests-") { }
 
         [Fact]
         public void EveryViewFillsTheAreaUnderTheHeader()
@@ -54,7 +38,7 @@ namespace Veltator.Localfy.Tests
                 Tuple.Create<string, Action, string>("Listening Stats", () => Click("statisticsButton"), "statisticsPanel"),
                 Tuple.Create<string, Action, string>("Settings", () => Click("settingsButton"), "settingsPanel"),
                 Tuple.Create<string, Action, string>("Now Playing", () => Click("nowPlayingButton"), "nowPlayingPanel"),
-                Tuple.Create<string, Action, string>("Lyrics", () => Invoke("ToggleLyricsView"), "lyricsPanel"),
+                Tuple.Create<string, Action, string>("Lyrics", () => Call(form, "ToggleLyricsView"), "lyricsPanel"),
             };
             foreach (Size size in new[] { new Size(1220, 800), new Size(900, 620) })
             {
@@ -65,9 +49,9 @@ namespace Veltator.Localfy.Tests
                     Click("homeButton");
                     view.Item2();
                     Pump();
-                    Control content = Field<Control>(view.Item3);
-                    Control main = Field<Control>("mainPanel");
-                    Control header = Field<Control>("headerPanel");
+                    Control content = Get<Control>(form, view.Item3);
+                    Control main = Get<Control>(form, "mainPanel");
+                    Control header = Get<Control>(form, "headerPanel");
                     string where = view.Item1 + " at " + size;
                     Assert.True(content.Visible, where + ": " + view.Item3 + " hidden");
                     Assert.True(content.Width > 200 && content.Height > 150, where + ": " + content.Bounds);
@@ -76,11 +60,11 @@ namespace Veltator.Localfy.Tests
                     foreach (string other in new[] { "homePanel", "tracksView", "collectionPanel", "statisticsPanel", "settingsPanel", "nowPlayingPanel", "lyricsPanel", "emptyPanel" })
                     {
                         if (other == view.Item3) continue;
-                        Control sibling = Field<Control>(other);
+                        Control sibling = Get<Control>(form, other);
                         Assert.True(!sibling.Visible || main.Controls.GetChildIndex(content) < main.Controls.GetChildIndex(sibling), where + ": " + other + " shows over it");
                     }
                 }
-                if (Field<bool>("showingLyrics")) Invoke("ToggleLyricsView");
+                if (Get<bool>(form, "showingLyrics")) Call(form, "ToggleLyricsView");
             }
         }
 
@@ -93,9 +77,9 @@ namespace Veltator.Localfy.Tests
             {
                 form.Size = size;
                 Pump();
-                ListView list = Field<ListView>("tracksView");
-                Panel header = Field<Panel>("tracksColumnHeader");
-                Control toolbar = Field<Control>("toolbarPanel");
+                ListView list = Get<ListView>(form, "tracksView");
+                Panel header = Get<Panel>(form, "tracksColumnHeader");
+                Control toolbar = Get<Control>(form, "toolbarPanel");
                 Assert.Equal(4, list.Items.Count);
                 Assert.True(header.Visible && toolbar.Visible);
                 Assert.Equal(list.Top, header.Bottom);
@@ -116,10 +100,10 @@ namespace Veltator.Localfy.Tests
             {
                 form.Size = size;
                 Pump();
-                Control bar = Field<Control>("playerBar");
+                Control bar = Get<Control>(form, "playerBar");
                 string[] parts = { "playerArtwork", "nowTitle", "nowArtist", "shuffleButton", "previousButton", "playButton", "nextButton", "repeatButton", "queueButton", "lyricsButton", "miniPlayerButton", "nowPlayingButton", "volumeGlyph", "volumeBar", "elapsedLabel", "progressBar", "durationLabel" };
                 AssertApart(bar, parts, "player bar at " + size);
-                AssertApart(Field<Control>("headerPanel"), new[] { "heading", "searchShell", "importButton", "profileButton" }, "header at " + size);
+                AssertApart(Get<Control>(form, "headerPanel"), new[] { "heading", "searchShell", "importButton", "profileButton" }, "header at " + size);
             }
         }
 
@@ -129,18 +113,18 @@ namespace Veltator.Localfy.Tests
             Open(1220, 800);
             Click("albumsButton");
             Pump();
-            FlowLayoutPanel grid = Field<FlowLayoutPanel>("collectionGrid");
+            FlowLayoutPanel grid = Get<FlowLayoutPanel>(form, "collectionGrid");
             Assert.Equal(3, grid.Controls.Count);
             // The grid is as tall as its cards need, so the panel can scroll to every one.
             Control last = grid.Controls[grid.Controls.Count - 1];
             Assert.True(last.Bottom <= grid.Height && last.Right <= grid.Width, "card " + last.Bounds + " grid " + grid.Size);
-            Catalog catalog = Field<Catalog>("catalog");
-            Invoke("OpenAlbumForTrack", catalog.Tracks.First(track => track.Album == "First"));
+            Catalog catalog = Get<Catalog>(form, "catalog");
+            Call(form, "OpenAlbumForTrack", catalog.Tracks.First(track => track.Album == "First"));
             Pump();
-            Control panel = Field<Control>("collectionPanel");
-            Control back = Field<Control>("collectionDetailBackButton");
-            Control detailHeader = Field<Control>("collectionDetailHeader");
-            ListView tracks = Field<ListView>("collectionDetailList");
+            Control panel = Get<Control>(form, "collectionPanel");
+            Control back = Get<Control>(form, "collectionDetailBackButton");
+            Control detailHeader = Get<Control>(form, "collectionDetailHeader");
+            ListView tracks = Get<ListView>(form, "collectionDetailList");
             Assert.True(back.Visible && detailHeader.Visible && tracks.Visible);
             Assert.True(back.Bottom <= detailHeader.Top && detailHeader.Bottom <= tracks.Top, back.Bounds + " " + detailHeader.Bounds + " " + tracks.Bounds);
             Assert.True(tracks.Height > 100 && tracks.Bottom <= panel.ClientSize.Height && tracks.Right <= panel.ClientSize.Width, tracks.Bounds + " in " + panel.ClientSize);
@@ -152,22 +136,21 @@ namespace Veltator.Localfy.Tests
         {
             Open(1220, 800);
             Click("libraryButton");
-            ListView list = Field<ListView>("tracksView");
+            ListView list = Get<ListView>(form, "tracksView");
             list.Items[0].Selected = true;
             Pump();
             list.SelectedItems.Clear();
             list.Items[2].Selected = true;
             // The passing empty selection between the two rows does not restart the fade.
-            Assert.Equal(0, Field<int>("trackSelectionFromIndex"));
-            Assert.Equal(2, Field<int>("trackSelectionToIndex"));
-            Assert.True(Field<System.Windows.Forms.Timer>("trackSelectionTimer").Enabled);
-            DateTime until = DateTime.UtcNow.AddMilliseconds(400);
-            while (DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(10); }
-            Assert.False(Field<System.Windows.Forms.Timer>("trackSelectionTimer").Enabled);
-            Assert.Equal(-1, Field<int>("trackSelectionToIndex"));
+            Assert.Equal(0, Get<int>(form, "trackSelectionFromIndex"));
+            Assert.Equal(2, Get<int>(form, "trackSelectionToIndex"));
+            Assert.True(Get<System.Windows.Forms.Timer>(form, "trackSelectionTimer").Enabled);
+            Pump(() => false, 0.4);
+            Assert.False(Get<System.Windows.Forms.Timer>(form, "trackSelectionTimer").Enabled);
+            Assert.Equal(-1, Get<int>(form, "trackSelectionToIndex"));
             // Choosing the same row again starts nothing.
             list.Items[2].Selected = true;
-            Assert.False(Field<System.Windows.Forms.Timer>("trackSelectionTimer").Enabled);
+            Assert.False(Get<System.Windows.Forms.Timer>(form, "trackSelectionTimer").Enabled);
         }
 
         [Fact]
@@ -176,23 +159,21 @@ namespace Veltator.Localfy.Tests
             Open(1220, 800);
             Click("nowPlayingButton");
             Pump();
-            Catalog catalog = Field<Catalog>("catalog");
+            Catalog catalog = Get<Catalog>(form, "catalog");
             catalog.Tracks.Add(new Track { Title = "Epsilon", Artist = "Dee", Album = "Third", Added = DateTime.Now, Path = Path.Combine(temp, "e.wav") });
-            SetField("homeNeedsRefresh", true);
+            Set(form, "homeNeedsRefresh", true);
             Assert.Equal(4, CardCount("recentShelf"));
             Click("nowPlayingButton");
             Pump();
-            Assert.False(Field<bool>("homeNeedsRefresh"));
+            Assert.False(Get<bool>(form, "homeNeedsRefresh"));
             Assert.Equal(5, CardCount("recentShelf"));
-            Assert.True(Field<Control>("homePanel").Visible);
+            Assert.True(Get<Control>(form, "homePanel").Visible);
         }
 
         // ---------- helpers ----------
 
         private void Open(int width, int height)
         {
-            string root = Path.Combine(temp, "data", "Tallelin", "Localfy");
-            Directory.CreateDirectory(root);
             var catalog = new Catalog();
             string[][] rows =
             {
@@ -201,49 +182,26 @@ namespace Veltator.Localfy.Tests
             };
             for (int index = 0; index < rows.Length; index++)
             {
-                string path = Path.Combine(temp, "t" + index + ".wav");
-                File.WriteAllBytes(path, new byte[] { 0 });
+                string path = WriteFile(Path.Combine(temp, "t" + index + ".wav"), "\0");
                 catalog.Tracks.Add(new Track { Title = rows[index][0], Artist = rows[index][1], Album = rows[index][2], Path = path, SourcePath = path, FileName = Path.GetFileName(path), Added = new DateTime(2026, 12, 10 + index), IsFavorite = index == 0 });
             }
-            using (var stream = File.Create(Path.Combine(root, "catalog.xml"))) new XmlSerializer(typeof(Catalog)).Serialize(stream, catalog);
-            form = new MainForm();
-            form.StartPosition = FormStartPosition.Manual;
+            form = Open(catalog);
             form.Location = Point.Empty;
             form.Size = new Size(width, height);
-            form.Show();
             Pump();
         }
 
-        private static void Pump()
-        {
-            for (int index = 0; index < 5; index++) { Application.DoEvents(); Thread.Sleep(5); }
-        }
+        private static void Pump() => Pump(() => false, 0.05);
 
         private void Click(string button)
         {
-            Field<Button>(button).PerformClick();
+            Get<Button>(form, button).PerformClick();
             Pump();
-        }
-
-        private void Invoke(string method, params object[] arguments)
-        {
-            typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, arguments.Select(item => item.GetType()).ToArray(), null).Invoke(form, arguments);
-            Pump();
-        }
-
-        private T Field<T>(string name)
-        {
-            return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-        }
-
-        private void SetField(string name, object value)
-        {
-            typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, value);
         }
 
         private int CardCount(string shelf)
         {
-            return Field<Control>(shelf).Controls.OfType<HoverCardPanel>().Count();
+            return Get<Control>(form, shelf).Controls.OfType<HoverCardPanel>().Count();
         }
 
         /// <summary>
@@ -251,12 +209,12 @@ namespace Veltator.Localfy.Tests
         /// </summary>
         private void AssertApart(Control parent, string[] parts, string where)
         {
-            List<Control> shown = parts.Select(part => Field<Control>(part)).Where(control => control.Visible).ToList();
+            List<Control> shown = parts.Select(part => Get<Control>(form, part)).Where(control => control.Visible).ToList();
             foreach (Control control in shown)
                 Assert.True(parent.ClientRectangle.Contains(control.Bounds), where + ": " + control.Name + control.AccessibleName + " " + control.Bounds + " outside " + parent.ClientSize);
             for (int first = 0; first < shown.Count; first++)
                 for (int second = first + 1; second < shown.Count; second++)
-                    Assert.False(shown[first].Bounds.IntersectsWith(shown[second].Bounds), where + ": " + parts[parts.ToList().IndexOf(parts.First(p => Field<Control>(p) == shown[first]))] + " " + shown[first].Bounds + " overlaps " + parts.First(p => Field<Control>(p) == shown[second]) + " " + shown[second].Bounds);
+                    Assert.False(shown[first].Bounds.IntersectsWith(shown[second].Bounds), where + ": " + parts[parts.ToList().IndexOf(parts.First(p => Get<Control>(form, p) == shown[first]))] + " " + shown[first].Bounds + " overlaps " + parts.First(p => Get<Control>(form, p) == shown[second]) + " " + shown[second].Bounds);
         }
     }
 }

@@ -133,11 +133,11 @@ namespace Veltator.Localfy.Tests
             }
         }
 
-        private static FieldInfo Field(string name) => typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+        private static FieldInfo Field(Type type, string name) => type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
 
-        private protected static T Get<T>(MainForm form, string field) => (T)Field(field).GetValue(form);
+        protected static T Get<T>(Form form, string field) => (T)Field(form.GetType(), field).GetValue(form);
 
-        private protected static void Set(MainForm form, string field, object value) => Field(field).SetValue(form, value);
+        private protected static void Set(MainForm form, string field, object value) => Field(typeof(MainForm), field).SetValue(form, value);
 
         private protected static object Call(MainForm form, string method, params object[] args) => Call(typeof(MainForm), form, method, args);
 

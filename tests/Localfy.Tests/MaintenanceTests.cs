@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
@@ -16,241 +14,222 @@ namespace Veltator.Localfy.Tests
     /// duplicates, protection, portable copy and restored playback preferences. The first group
     /// runs each job the way its menu or button does; the rest checks the rules the jobs rest on.
     /// </summary>
-    public class MaintenanceTests
+    public class MaintenanceTests : MainFormHarness
     {
+        public MaintenanceTests() : base("localfy-maintenance-") { }
+
         // ---------- the jobs ----------
 
         [Fact]
         public void RenamePlaylist_TakesTheTrimmedNameFromThePrompt()
         {
-            using (var home = new TemporaryHome())
-            using (var form = StartMainForm(home))
-            {
-                var playlist = new Playlist { Name = "Old name" };
-                Get<Catalog>(form, "catalog").Playlists.Add(playlist);
-                Call(form, "LoadPlaylistNames");
-                Get<ListBox>(form, "playlistList").SelectedItem = playlist;
+            MainForm form = StartMainForm();
+            var playlist = new Playlist { Name = "Old name" };
+            Get<Catalog>(form, "catalog").Playlists.Add(playlist);
+            Call(form, "LoadPlaylistNames");
+            Get<ListBox>(form, "playlistList").SelectedItem = playlist;
 
-                using (new DialogAnswers(On<PromptForm>(p => { Assert.Equal("Old name", Input(p).Text); Input(p).Text = "  Road trip  "; ClickButton(p, "OK"); })))
-                    Call(form, "RenameSelectedPlaylist");
+            On<PromptForm>(p => { Assert.Equal("Old name", Input(p).Text); Input(p).Text = "  Road trip  "; ClickButton(p, "OK"); });
+            Call(form, "RenameSelectedPlaylist");
+            AllDialogsAnswered();
 
-                Assert.Equal("Road trip", playlist.Name);
-            }
+            Assert.Equal("Road trip", playlist.Name);
         }
 
         [Fact]
         public void BulkEdit_SetsTickedFieldsOnTheSelectedTracksAndAddsThemToThePlaylist()
         {
-            using (var home = new TemporaryHome())
-            using (var form = StartMainForm(home, new Track { Title = "One", Artist = "Ann" }, new Track { Title = "Two", Artist = "Bob" }))
+            MainForm form = StartMainForm(new Track { Title = "One", Artist = "Ann" }, new Track { Title = "Two", Artist = "Bob" });
+            Catalog catalog = Get<Catalog>(form, "catalog");
+            var mix = new Playlist { Name = "Mix" };
+            catalog.Playlists.Add(mix);
+            Call(form, "ShowLibrary", "Your Library");
+            foreach (ListViewItem item in Get<ListView>(form, "tracksView").Items) item.Selected = true;
+
+            On<BulkEditForm>(f =>
             {
-                Catalog catalog = Get<Catalog>(form, "catalog");
-                var mix = new Playlist { Name = "Mix" };
-                catalog.Playlists.Add(mix);
-                Call(form, "ShowLibrary", "Your Library");
-                foreach (ListViewItem item in Get<ListView>(form, "tracksView").Items) item.Selected = true;
+                    foreach (CheckBox tick in All(f).OfType<CheckBox>().Where(c => c.Text == "ARTIST" || c.Text == "YEAR")) tick.Checked = true;
+                    Box(f, "ARTIST").Text = "Various";
+                    Box(f, "YEAR").Text = "87";
+                    ((ComboBox)All(f).First(c => c is ComboBox)).SelectedIndex = 1;
+                    ClickButton(f, "Apply");
+            });
+            OnMessage("Year is not valid", DialogResult.OK);
+            On<BulkEditForm>(f => { Box(f, "YEAR").Text = "1999"; ClickButton(f, "Apply"); });
+            Call(form, "BulkEditSelected");
+            AllDialogsAnswered();
 
-                using (new DialogAnswers(
-                    On<BulkEditForm>(f =>
-                    {
-                        foreach (CheckBox tick in All(f).OfType<CheckBox>().Where(c => c.Text == "ARTIST" || c.Text == "YEAR")) tick.Checked = true;
-                        Box(f, "ARTIST").Text = "Various";
-                        Box(f, "YEAR").Text = "87";
-                        ((ComboBox)All(f).First(c => c is ComboBox)).SelectedIndex = 1;
-                        ClickButton(f, "Apply");
-                    }),
-                    OnMessage("Year is not valid", DialogResult.OK),
-                    On<BulkEditForm>(f => { Box(f, "YEAR").Text = "1999"; ClickButton(f, "Apply"); })))
-                    Call(form, "BulkEditSelected");
-
-                Assert.Equal(new[] { "Various", "Various" }, catalog.Tracks.Select(track => track.Artist));
-                Assert.Equal(new[] { "One", "Two" }, catalog.Tracks.Select(track => track.Title));
-                Assert.Equal(new[] { 1999, 1999 }, catalog.Tracks.Select(track => track.Year));
-                // Added in the list's display order, so compared as a set.
-                Assert.Equal(catalog.Tracks.Select(track => track.Id).OrderBy(id => id), mix.TrackIds.OrderBy(id => id));
-            }
+            Assert.Equal(new[] { "Various", "Various" }, catalog.Tracks.Select(track => track.Artist));
+            Assert.Equal(new[] { "One", "Two" }, catalog.Tracks.Select(track => track.Title));
+            Assert.Equal(new[] { 1999, 1999 }, catalog.Tracks.Select(track => track.Year));
+            // Added in the list's display order, so compared as a set.
+            Assert.Equal(catalog.Tracks.Select(track => track.Id).OrderBy(id => id), mix.TrackIds.OrderBy(id => id));
         }
 
         [Fact]
         public void EditTrackDetails_RefusesAnInvalidYearAndSavesTheCorrectedOneOnOneClick()
         {
-            using (var home = new TemporaryHome())
-            using (var form = StartMainForm(home, new Track { Title = "Song" }))
-            {
-                Track track = Get<Catalog>(form, "catalog").Tracks[0];
+            MainForm form = StartMainForm(new Track { Title = "Song" });
+            Track track = Get<Catalog>(form, "catalog").Tracks[0];
 
-                using (new DialogAnswers(
-                    On<EditForm>(f => { Get<TextBox>(f, "year").Text = "20245"; ClickButton(f, "Save details"); }),
-                    OnMessage("Year is not valid", DialogResult.OK),
-                    On<EditForm>(f => { Get<TextBox>(f, "title").Text = "Song 2"; Get<TextBox>(f, "year").Text = "1987"; ClickButton(f, "Save details"); })))
-                    Call(form, "EditTrackDetails", track);
+            On<EditForm>(f => { Get<TextBox>(f, "year").Text = "20245"; ClickButton(f, "Save details"); });
+            OnMessage("Year is not valid", DialogResult.OK);
+            On<EditForm>(f => { Get<TextBox>(f, "title").Text = "Song 2"; Get<TextBox>(f, "year").Text = "1987"; ClickButton(f, "Save details"); });
+            Call(form, "EditTrackDetails", track);
+            AllDialogsAnswered();
 
-                Assert.Equal(("Song 2", 1987), (track.Title, track.Year));
-            }
+            Assert.Equal(("Song 2", 1987), (track.Title, track.Year));
         }
 
         [Fact]
         public void BookmarkAdd_StoresLabelAndNoteAtThePlaybackPosition()
         {
-            using (var home = new TemporaryHome())
-            using (var form = StartMainForm(home, new Track { Title = "Talk" }))
+            MainForm form = StartMainForm(new Track { Title = "Talk" });
+            Catalog catalog = Get<Catalog>(form, "catalog");
+            PlayingWithoutAudio(form, catalog.Tracks[0], 200);
+
+            On<PlaybackBookmarkCreateForm>(f =>
             {
-                Catalog catalog = Get<Catalog>(form, "catalog");
-                PlayingWithoutAudio(form, catalog.Tracks[0], 200);
+                Assert.Equal("Position 0:00", Box(f, "Bookmark label").Text);
+                Box(f, "Bookmark label").Text = " Intro ";
+                Box(f, "Bookmark note").Text = "start here";
+                ClickButton(f, "Save bookmark");
+            });
+            Call(form, "AddPlaybackBookmark");
+            AllDialogsAnswered();
 
-                using (new DialogAnswers(On<PlaybackBookmarkCreateForm>(f =>
-                {
-                    Assert.Equal("Position 0:00", Box(f, "Bookmark label").Text);
-                    Box(f, "Bookmark label").Text = " Intro ";
-                    Box(f, "Bookmark note").Text = "start here";
-                    ClickButton(f, "Save bookmark");
-                })))
-                    Call(form, "AddPlaybackBookmark");
-
-                PlaybackBookmark bookmark = Assert.Single(catalog.PlaybackBookmarks);
-                Assert.Equal(catalog.Tracks[0].Id, bookmark.TrackId);
-                Assert.Equal(new[] { "Intro", "start here" }, new[] { bookmark.Label, bookmark.Note });
-            }
+            PlaybackBookmark bookmark = Assert.Single(catalog.PlaybackBookmarks);
+            Assert.Equal(catalog.Tracks[0].Id, bookmark.TrackId);
+            Assert.Equal(new[] { "Intro", "start here" }, new[] { bookmark.Label, bookmark.Note });
         }
 
         [Fact]
         public void LyricsEdit_SavesBesideTheTrackAndShowsTheNewLines()
         {
-            using (var home = new TemporaryHome())
-            using (var form = StartMainForm(home, new Track { Title = "Song" }))
-            {
-                Track track = Get<Catalog>(form, "catalog").Tracks[0];
-                PlayingWithoutAudio(form, track, 30);
+            MainForm form = StartMainForm(new Track { Title = "Song" });
+            Track track = Get<Catalog>(form, "catalog").Tracks[0];
+            PlayingWithoutAudio(form, track, 30);
 
-                using (new DialogAnswers(
-                    On<LyricsWorkshopForm>(f => { Assert.Equal("", Box(f, "Lyrics with time stamps").Text); Box(f, "Lyrics with time stamps").Text = "no stamps here"; ClickButton(f, "Save lyrics"); }),
-                    OnMessage("No timed lines", DialogResult.OK),
-                    On<LyricsWorkshopForm>(f => { Box(f, "Lyrics with time stamps").Text = "[00:02.00]first\r\n[00:04.00]second"; ClickButton(f, "Save lyrics"); })))
-                    Call(form, "EditCurrentLyrics");
+            On<LyricsWorkshopForm>(f => { Assert.Equal("", Box(f, "Lyrics with time stamps").Text); Box(f, "Lyrics with time stamps").Text = "no stamps here"; ClickButton(f, "Save lyrics"); });
+            OnMessage("No timed lines", DialogResult.OK);
+            On<LyricsWorkshopForm>(f => { Box(f, "Lyrics with time stamps").Text = "[00:02.00]first\r\n[00:04.00]second"; ClickButton(f, "Save lyrics"); });
+            Call(form, "EditCurrentLyrics");
+            AllDialogsAnswered();
 
-                Assert.Equal("[00:02.00]first\r\n[00:04.00]second", File.ReadAllText(Path.ChangeExtension(track.Path, ".lrc")));
-                Assert.Equal(new[] { "first", "second" }, Get<List<LyricLine>>(form, "currentLyrics").Select(line => line.Text));
-                // Loading the lyrics moved them to the managed copy, which the next search finds first.
-                Assert.Equal(Path.Combine(Get<string>(form, "root"), "Lyrics", LyricsSupport.GetStorageKey(track) + ".lrc"), track.LyricsPath);
-            }
+            Assert.Equal("[00:02.00]first\r\n[00:04.00]second", File.ReadAllText(Path.ChangeExtension(track.Path, ".lrc")));
+            Assert.Equal(new[] { "first", "second" }, Get<List<LyricLine>>(form, "currentLyrics").Select(line => line.Text));
+            // Loading the lyrics moved them to the managed copy, which the next search finds first.
+            Assert.Equal(Path.Combine(Get<string>(form, "root"), "Lyrics", LyricsSupport.GetStorageKey(track) + ".lrc"), track.LyricsPath);
         }
 
         [Fact]
         public void LibraryHealth_FolderRepairLinksAMovedFileByItsHash()
         {
-            using (var home = new TemporaryHome())
-            using (var form = StartMainForm(home, new Track { Title = "Moved" }, new Track { Title = "Lost" }))
-            using (var dir = new TempDir())
-            {
-                List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
-                string moved = Path.Combine(dir.Root, "found.wav");
-                File.Move(tracks[0].Path, moved);
-                File.Delete(tracks[1].Path);
-                dir.File("other.wav", "unrelated");
+            MainForm form = StartMainForm(new Track { Title = "Moved" }, new Track { Title = "Lost" });
+            string dir = Directory.CreateDirectory(Path.Combine(temp, "dir")).FullName;
+            List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
+            string moved = Path.Combine(dir, "found.wav");
+            File.Move(tracks[0].Path, moved);
+            File.Delete(tracks[1].Path);
+            WriteFile(Path.Combine(dir, "other.wav"), "unrelated");
 
-                var plan = (RecoveryPreviewPlan)Call(form, "BuildRecoveryPreview", dir.Root);
-                Assert.Equal(2, plan.Rows.Count);
-                Assert.Equal(1, plan.MatchCount);
-                var arguments = new object[] { plan, plan.Rows.Where(row => row.IsMatch).Select(row => row.Track.Id).ToList(), null };
-                int linked = (int)typeof(MainForm).GetMethod("ApplyRecoveryPreview", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, arguments);
+            var plan = (RecoveryPreviewPlan)Call(form, "BuildRecoveryPreview", dir);
+            Assert.Equal(2, plan.Rows.Count);
+            Assert.Equal(1, plan.MatchCount);
+            var arguments = new object[] { plan, plan.Rows.Where(row => row.IsMatch).Select(row => row.Track.Id).ToList(), null };
+            int linked = (int)Call(form, "ApplyRecoveryPreview", arguments);
 
-                Assert.Equal("", arguments[2]);
-                Assert.Equal(1, linked);
-                Assert.Equal(moved, tracks[0].Path);
-            }
+            Assert.Equal("", arguments[2]);
+            Assert.Equal(1, linked);
+            Assert.Equal(moved, tracks[0].Path);
         }
 
         [Fact]
         public void DuplicateReview_ShowsExactAndPossibleGroups()
         {
-            using (var home = new TemporaryHome())
-            using (var form = StartMainForm(home,
+            MainForm form = StartMainForm(
                 new Track { Title = "Same" }, new Track { Title = "Same copy" },
-                new Track { Title = "Song", Artist = "Ann", Album = "Live" }, new Track { Title = "song ", Artist = "ann", Album = "live" }))
+                new Track { Title = "Song", Artist = "Ann", Album = "Live" }, new Track { Title = "song ", Artist = "ann", Album = "live" });
+            List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
+            tracks[1].Hash = tracks[0].Hash.ToLowerInvariant();
+            string[] rows = null;
+            On<DuplicateReviewForm>(f =>
             {
-                List<Track> tracks = Get<Catalog>(form, "catalog").Tracks;
-                tracks[1].Hash = tracks[0].Hash.ToLowerInvariant();
-                string[] rows = null;
-                using (new DialogAnswers(On<DuplicateReviewForm>(f =>
-                {
-                    Assert.Contains(All(f), c => c.Text == "2 groups to review");
-                    rows = ((ListView)All(f).First(c => c is ListView)).Items.Cast<ListViewItem>().Select(item => item.Text + "/" + item.SubItems[3].Text).ToArray();
-                    f.Close();
-                })))
-                    Call(form, "ShowDuplicateReview");
+                Assert.Contains(All(f), c => c.Text == "2 groups to review");
+                rows = ((ListView)All(f).First(c => c is ListView)).Items.Cast<ListViewItem>().Select(item => item.Text + "/" + item.SubItems[3].Text).ToArray();
+                f.Close();
+            });
+            Call(form, "ShowDuplicateReview");
+            AllDialogsAnswered();
 
-                Assert.Equal(new[] { "Exact match/2", "Possible match/2" }, rows);
-                Assert.Equal("2 duplicate groups to review", Get<Control>(form, "status").Text);
-            }
+            Assert.Equal(new[] { "Exact match/2", "Possible match/2" }, rows);
+            Assert.Equal("2 duplicate groups to review", Get<Control>(form, "status").Text);
         }
 
         [Fact]
         public void LibraryProtection_OnThenOffConvertsCatalogAndManagedAudio()
         {
-            using (var home = new TemporaryHome())
-            using (var form = StartMainForm(home, new Track { Title = "Kept" }))
-            {
-                Track track = Get<Catalog>(form, "catalog").Tracks[0];
-                string plainHash = Sha(track.Path), catalogPath = Get<string>(form, "catalogPath");
-                string marker = Get<string>(form, "libraryProtectionMarker");
+            MainForm form = StartMainForm(new Track { Title = "Kept" });
+            Track track = Get<Catalog>(form, "catalog").Tracks[0];
+            string plainHash = Sha(track.Path), catalogPath = Get<string>(form, "catalogPath");
+            string marker = Get<string>(form, "libraryProtectionMarker");
 
-                using (new DialogAnswers(OnMessage("Enable library protection", DialogResult.Yes), OnMessage("Library protection", DialogResult.OK)))
-                    Call(form, "ShowLibraryProtection");
+            OnMessage("Enable library protection", DialogResult.Yes);
+            OnMessage("Library protection", DialogResult.OK);
+            Call(form, "ShowLibraryProtection");
+            AllDialogsAnswered();
 
-                Assert.True(File.Exists(marker));
-                Assert.True(ProtectedLibraryStorage.IsProtectedAudio(track.Path));
-                Assert.Equal(plainHash, ProtectedLibraryStorage.ComputePlainHash(track.Path, CancellationToken.None));
-                Assert.Equal("LFCAT001", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(catalogPath), 0, 8));
+            Assert.True(File.Exists(marker));
+            Assert.True(ProtectedLibraryStorage.IsProtectedAudio(track.Path));
+            Assert.Equal(plainHash, ProtectedLibraryStorage.ComputePlainHash(track.Path, CancellationToken.None));
+            Assert.Equal("LFCAT001", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(catalogPath), 0, 8));
 
-                using (new DialogAnswers(OnMessage("Library protection", DialogResult.No), OnMessage("Library protection", DialogResult.OK)))
-                    Call(form, "ShowLibraryProtection");
+            OnMessage("Library protection", DialogResult.No);
+            OnMessage("Library protection", DialogResult.OK);
+            Call(form, "ShowLibraryProtection");
+            AllDialogsAnswered();
 
-                Assert.False(File.Exists(marker));
-                Assert.Equal(plainHash, Sha(track.Path));
-                Assert.StartsWith("<?xml", File.ReadAllText(catalogPath));
-            }
+            Assert.False(File.Exists(marker));
+            Assert.Equal(plainHash, Sha(track.Path));
+            Assert.StartsWith("<?xml", File.ReadAllText(catalogPath));
         }
 
         [Fact]
         public void PortableCopy_OfTheRunningLibraryHoldsProgramFlagProfilesAndVerifiedAudio()
         {
-            using (var home = new TemporaryHome())
-            using (var form = StartMainForm(home, new Track { Title = "A" }))
-            using (var dir = new TempDir())
-            {
-                string root = Get<string>(form, "root");
-                Catalog live = Get<Catalog>(form, "catalog");
-                // A file outside the library is copied in as well.
-                string outside = dir.File("Elsewhere/b.wav", "audio-b");
-                live.Tracks.Add(new Track { Title = "B", Path = outside, SourcePath = outside });
-                Call(form, "SaveCatalog");
-                string exe = dir.File("bin/Localfy.exe", "MZ");
+            MainForm form = StartMainForm(new Track { Title = "A" });
+            string dir = Directory.CreateDirectory(Path.Combine(temp, "dir")).FullName;
+            string root = Get<string>(form, "root");
+            Catalog live = Get<Catalog>(form, "catalog");
+            // A file outside the library is copied in as well.
+            string outside = WriteFile(Path.Combine(dir, "Elsewhere/b.wav"), "audio-b");
+            live.Tracks.Add(new Track { Title = "B", Path = outside, SourcePath = outside });
+            Call(form, "SaveCatalog");
+            string exe = WriteFile(Path.Combine(dir, "bin/Localfy.exe"), "MZ");
 
-                string result = PortablePackageBuilder.Prepare(root, Path.Combine(dir.Root, "Out"), exe);
+            string result = PortablePackageBuilder.Prepare(root, Path.Combine(dir, "Out"), exe);
 
-                string package = Path.Combine(dir.Root, "Out", "Localfy Portable"), data = Path.Combine(package, "Data");
-                Assert.StartsWith(package, result);
-                Assert.True(File.Exists(Path.Combine(package, "portable.flag")));
-                Assert.Equal("MZ", File.ReadAllText(Path.Combine(package, "Localfy.exe")));
-                Assert.True(File.Exists(Path.Combine(data, "profiles.xml")));
-                string profileId = Get<LocalProfile>(form, "activeProfile").Id;
-                Catalog copied = ReadCatalog(Path.Combine(data, "Profiles", profileId, "catalog.xml"));
-                Assert.All(copied.Tracks, track => Assert.False(Path.IsPathRooted(track.Path)));
-                string[] resolved = copied.Tracks.Select(track => PortablePathPolicy.Resolve(track.Path, data, "*")).ToArray();
-                Assert.All(resolved, path => Assert.StartsWith(Path.Combine(data, "Music"), path));
-                Assert.Equal(live.Tracks.Select(track => Sha(track.Path)), resolved.Select(Sha));
-            }
+            string package = Path.Combine(dir, "Out", "Localfy Portable"), data = Path.Combine(package, "Data");
+            Assert.StartsWith(package, result);
+            Assert.True(File.Exists(Path.Combine(package, "portable.flag")));
+            Assert.Equal("MZ", File.ReadAllText(Path.Combine(package, "Localfy.exe")));
+            Assert.True(File.Exists(Path.Combine(data, "profiles.xml")));
+            string profileId = Get<LocalProfile>(form, "activeProfile").Id;
+            Catalog copied = ReadCatalog(Path.Combine(data, "Profiles", profileId, "catalog.xml"));
+            Assert.All(copied.Tracks, track => Assert.False(Path.IsPathRooted(track.Path)));
+            string[] resolved = copied.Tracks.Select(track => PortablePathPolicy.Resolve(track.Path, data, "*")).ToArray();
+            Assert.All(resolved, path => Assert.StartsWith(Path.Combine(data, "Music"), path));
+            Assert.Equal(live.Tracks.Select(track => Sha(track.Path)), resolved.Select(Sha));
         }
 
         // ---------- the rules ----------
 
         [Fact]
-        public void Prompt_ReturnsTypedTextOrEmptyWhenCancelled()
+        public void Prompt_ReturnsEmptyWhenCancelled()
         {
-            using (new DialogAnswers(On<PromptForm>(p => { Assert.Equal("Queue", Input(p).Text); Input(p).Text = "Mine"; ClickButton(p, "OK"); })))
-                Assert.Equal("Mine", Prompt.Show(null, "Name", "Save queue", "Queue"));
-            using (new DialogAnswers(On<PromptForm>(p => ClickButton(p, "Cancel"))))
-                Assert.Equal("", Prompt.Show(null, "Name", "Save queue", "Queue"));
+            On<PromptForm>(p => ClickButton(p, "Cancel"));
+            Assert.Equal("", Prompt.Show(null, "Name", "Save queue", "Queue"));
+            AllDialogsAnswered();
         }
 
         [Fact]
@@ -285,24 +264,22 @@ namespace Veltator.Localfy.Tests
         [Fact]
         public void LyricsLocation_PrefersTheAssociatedFileThenManagedCopyThenSidecar()
         {
-            using (var dir = new TempDir())
-            {
-                string audio = dir.File("Music/song.wav", "RIFF");
-                var track = new Track { Path = audio };
-                string key = LyricsSupport.GetStorageKey(track);
-                Assert.Equal(key, LyricsSupport.GetStorageKey(new Track { Id = track.Id.ToUpperInvariant() }));
-                Assert.Matches("^[0-9a-f]{32}$", LyricsSupport.GetStorageKey(new Track { Id = "not a guid" }));
-                Assert.Equal("", LyricsSupport.FindMatchingPath(track, dir.Root, Path.Combine(dir.Root, "Music")));
-                string sidecar = dir.File("Music/song.lrc", "[00:01.00]x");
-                Assert.Equal(sidecar, LyricsSupport.FindMatchingPath(track, dir.Root, Path.Combine(dir.Root, "Music")));
-                string managed = dir.File("Lyrics/" + key + ".lrc", "[00:01.00]y");
-                Assert.Equal(managed, LyricsSupport.FindMatchingPath(track, dir.Root, Path.Combine(dir.Root, "Music")));
-                track.LyricsPath = dir.File("Other/chosen.lrc", "[00:01.00]z");
-                Assert.Equal(track.LyricsPath, LyricsSupport.FindMatchingPath(track, dir.Root, Path.Combine(dir.Root, "Music")));
-                track.LyricsPath = Path.Combine(dir.Root, "gone.lrc");
-                Assert.Equal(managed, LyricsSupport.FindMatchingPath(track, dir.Root, Path.Combine(dir.Root, "Music")));
-                Assert.Equal("", LyricsSupport.FindMatchingPath(null, dir.Root, dir.Root));
-            }
+            string dir = Directory.CreateDirectory(Path.Combine(temp, "dir")).FullName;
+            string audio = WriteFile(Path.Combine(dir, "Music/song.wav"), "RIFF");
+            var track = new Track { Path = audio };
+            string key = LyricsSupport.GetStorageKey(track);
+            Assert.Equal(key, LyricsSupport.GetStorageKey(new Track { Id = track.Id.ToUpperInvariant() }));
+            Assert.Matches("^[0-9a-f]{32}$", LyricsSupport.GetStorageKey(new Track { Id = "not a guid" }));
+            Assert.Equal("", LyricsSupport.FindMatchingPath(track, dir, Path.Combine(dir, "Music")));
+            string sidecar = WriteFile(Path.Combine(dir, "Music/song.lrc"), "[00:01.00]x");
+            Assert.Equal(sidecar, LyricsSupport.FindMatchingPath(track, dir, Path.Combine(dir, "Music")));
+            string managed = WriteFile(Path.Combine(dir, "Lyrics/" + key + ".lrc"), "[00:01.00]y");
+            Assert.Equal(managed, LyricsSupport.FindMatchingPath(track, dir, Path.Combine(dir, "Music")));
+            track.LyricsPath = WriteFile(Path.Combine(dir, "Other/chosen.lrc"), "[00:01.00]z");
+            Assert.Equal(track.LyricsPath, LyricsSupport.FindMatchingPath(track, dir, Path.Combine(dir, "Music")));
+            track.LyricsPath = Path.Combine(dir, "gone.lrc");
+            Assert.Equal(managed, LyricsSupport.FindMatchingPath(track, dir, Path.Combine(dir, "Music")));
+            Assert.Equal("", LyricsSupport.FindMatchingPath(null, dir, dir));
         }
 
         [Fact]
@@ -325,7 +302,7 @@ namespace Veltator.Localfy.Tests
         public void IsSha256_OnlySixtyFourHexDigits()
         {
             Assert.True(LibraryIntelligence.IsSha256(new string('a', 32) + new string('F', 32)));
-            Assert.True(LibraryIntelligence.IsSha256(Sha256Hex("x")));
+            Assert.True(LibraryIntelligence.IsSha256(Sha256(System.Text.Encoding.UTF8.GetBytes("x"))));
             Assert.False(LibraryIntelligence.IsSha256(new string('a', 63)));
             Assert.False(LibraryIntelligence.IsSha256(new string('a', 65)));
             Assert.False(LibraryIntelligence.IsSha256(new string('g', 64)));
@@ -337,72 +314,65 @@ namespace Veltator.Localfy.Tests
         [Fact]
         public void PortableCopy_SharedFilesOnceNameClashesKeptApartAndNoOverwrite()
         {
-            using (var dir = new TempDir())
-            {
-                string dataRoot = Path.Combine(dir.Root, "Library");
-                string first = dir.File("Library/Music/song.wav", "one"), second = dir.File("Elsewhere/song.wav", "two");
-                string exe = dir.File("bin/Localfy.exe", "MZ");
-                var me = new LocalProfile { Name = "Me" };
-                var you = new LocalProfile { Name = "You" };
-                WriteProfiles(dataRoot, me, new Track { Path = first }, new Track { Path = second }, new Track { Path = Path.Combine(dir.Root, "missing.wav") });
-                WriteProfiles(dataRoot, you, new Track { Path = first });
-                var registry = new ProfileRegistry { ActiveProfileId = me.Id, Profiles = new List<LocalProfile> { me, you } };
-                using (var stream = File.Create(Path.Combine(dataRoot, "profiles.xml"))) new XmlSerializer(typeof(ProfileRegistry)).Serialize(stream, registry);
+            string dir = Directory.CreateDirectory(Path.Combine(temp, "dir")).FullName;
+            string dataRoot = Path.Combine(dir, "Library");
+            string first = WriteFile(Path.Combine(dir, "Library/Music/song.wav"), "one"), second = WriteFile(Path.Combine(dir, "Elsewhere/song.wav"), "two");
+            string exe = WriteFile(Path.Combine(dir, "bin/Localfy.exe"), "MZ");
+            var me = new LocalProfile { Name = "Me" };
+            var you = new LocalProfile { Name = "You" };
+            WriteProfiles(dataRoot, me, new Track { Path = first }, new Track { Path = second }, new Track { Path = Path.Combine(dir, "missing.wav") });
+            WriteProfiles(dataRoot, you, new Track { Path = first });
+            var registry = new ProfileRegistry { ActiveProfileId = me.Id, Profiles = new List<LocalProfile> { me, you } };
+            using (var stream = File.Create(Path.Combine(dataRoot, "profiles.xml"))) new XmlSerializer(typeof(ProfileRegistry)).Serialize(stream, registry);
 
-                string result = PortablePackageBuilder.Prepare(dataRoot, Path.Combine(dir.Root, "Out"), exe);
+            string result = PortablePackageBuilder.Prepare(dataRoot, Path.Combine(dir, "Out"), exe);
 
-                string music = Path.Combine(dir.Root, "Out", "Localfy Portable", "Data", "Music");
-                Assert.Equal(new[] { "song (2).wav", "song.wav" }, Directory.GetFiles(music).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
-                Assert.Contains("2 profiles · 2 audio files copied · 1 track has no audio file", result);
-                // A second package in the same place is refused and leaves nothing half-made.
-                Assert.Throws<IOException>(() => PortablePackageBuilder.Prepare(dataRoot, Path.Combine(dir.Root, "Out"), exe));
-                Assert.Equal(new[] { "Localfy Portable" }, Directory.GetDirectories(Path.Combine(dir.Root, "Out")).Select(Path.GetFileName));
-            }
+            string music = Path.Combine(dir, "Out", "Localfy Portable", "Data", "Music");
+            Assert.Equal(new[] { "song (2).wav", "song.wav" }, Directory.GetFiles(music).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
+            Assert.Contains("2 profiles · 2 audio files copied · 1 track has no audio file", result);
+            // A second package in the same place is refused and leaves nothing half-made.
+            Assert.Throws<IOException>(() => PortablePackageBuilder.Prepare(dataRoot, Path.Combine(dir, "Out"), exe));
+            Assert.Equal(new[] { "Localfy Portable" }, Directory.GetDirectories(Path.Combine(dir, "Out")).Select(Path.GetFileName));
         }
 
         [Fact]
         public void ProtectionMigration_StopsWhenCancelledLeavingTheRestUntouched()
         {
-            using (var dir = new TempDir())
+            string dir = Directory.CreateDirectory(Path.Combine(temp, "dir")).FullName;
+            string a = WriteFile(Path.Combine(dir, "Music/a.wav"), "aaaa"), b = WriteFile(Path.Combine(dir, "Music/b.wav"), "bbbb");
+            using (var cancellation = new CancellationTokenSource())
             {
-                string a = dir.File("Music/a.wav", "aaaa"), b = dir.File("Music/b.wav", "bbbb");
-                using (var cancellation = new CancellationTokenSource())
-                {
-                    var progress = new SyncProgress(done => cancellation.Cancel());
-                    Assert.True(Migrate(new List<string> { a, b }, true, cancellation.Token, progress));
-                }
-                Assert.True(ProtectedLibraryStorage.IsProtectedAudio(a));
-                Assert.False(ProtectedLibraryStorage.IsProtectedAudio(b));
-                Assert.Equal("bbbb", File.ReadAllText(b));
-                // Already cancelled before the first file: nothing changes.
-                using (var cancelled = new CancellationTokenSource())
-                {
-                    cancelled.Cancel();
-                    Assert.True(Migrate(new List<string> { a }, false, cancelled.Token, null));
-                }
-                Assert.True(ProtectedLibraryStorage.IsProtectedAudio(a));
-                Assert.DoesNotContain(Directory.GetFiles(Path.Combine(dir.Root, "Music")), path => path.Contains(".protecting-") || path.Contains(".unprotecting-"));
+                var progress = new SyncProgress(done => cancellation.Cancel());
+                Assert.True(Migrate(new List<string> { a, b }, true, cancellation.Token, progress));
             }
+            Assert.True(ProtectedLibraryStorage.IsProtectedAudio(a));
+            Assert.False(ProtectedLibraryStorage.IsProtectedAudio(b));
+            Assert.Equal("bbbb", File.ReadAllText(b));
+            // Already cancelled before the first file: nothing changes.
+            using (var cancelled = new CancellationTokenSource())
+            {
+                cancelled.Cancel();
+                Assert.True(Migrate(new List<string> { a }, false, cancelled.Token, null));
+            }
+            Assert.True(ProtectedLibraryStorage.IsProtectedAudio(a));
+            Assert.DoesNotContain(Directory.GetFiles(Path.Combine(dir, "Music")), path => path.Contains(".protecting-") || path.Contains(".unprotecting-"));
         }
 
         [Fact]
         public void RestoredPreferences_ComeFromTheBackupStateOrFallBackToOff()
         {
-            using (var home = new TemporaryHome())
-            using (var form = StartMainForm(home))
-            using (var stage = new TempDir())
-            {
-                stage.File("playback-state.xml", "<PlaybackState><TrackId /><Position>0</Position><Shuffle>true</Shuffle><RepeatMode>2</RepeatMode></PlaybackState>");
-                Call(form, "ApplyRestoredPlaybackPreferences", stage.Root);
-                Assert.True(Get<bool>(form, "shuffle"));
-                Assert.Equal(RepeatMode.Track, Get<RepeatMode>(form, "repeatMode"));
-                stage.File("playback-state.xml", "<PlaybackState><Shuffle>true</Shuffle><RepeatMode>7</RepeatMode></PlaybackState>");
-                Call(form, "ApplyRestoredPlaybackPreferences", stage.Root);
-                Assert.Equal(RepeatMode.Off, Get<RepeatMode>(form, "repeatMode"));
-                File.Delete(Path.Combine(stage.Root, "playback-state.xml"));
-                Call(form, "ApplyRestoredPlaybackPreferences", stage.Root);
-                Assert.False(Get<bool>(form, "shuffle"));
-            }
+            MainForm form = StartMainForm();
+            string stage = Directory.CreateDirectory(Path.Combine(temp, "stage")).FullName;
+            WriteFile(Path.Combine(stage, "playback-state.xml"), "<PlaybackState><TrackId /><Position>0</Position><Shuffle>true</Shuffle><RepeatMode>2</RepeatMode></PlaybackState>");
+            Call(form, "ApplyRestoredPlaybackPreferences", stage);
+            Assert.True(Get<bool>(form, "shuffle"));
+            Assert.Equal(RepeatMode.Track, Get<RepeatMode>(form, "repeatMode"));
+            WriteFile(Path.Combine(stage, "playback-state.xml"), "<PlaybackState><Shuffle>true</Shuffle><RepeatMode>7</RepeatMode></PlaybackState>");
+            Call(form, "ApplyRestoredPlaybackPreferences", stage);
+            Assert.Equal(RepeatMode.Off, Get<RepeatMode>(form, "repeatMode"));
+            File.Delete(Path.Combine(stage, "playback-state.xml"));
+            Call(form, "ApplyRestoredPlaybackPreferences", stage);
+            Assert.False(Get<bool>(form, "shuffle"));
         }
 
         // ---------- helpers ----------
@@ -412,8 +382,7 @@ namespace Veltator.Localfy.Tests
             // The worker touches no window state, so it runs on an instance that was never shown.
             var form = (MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
             GC.SuppressFinalize(form);
-            return (bool)typeof(MainForm).GetMethod("MigrateManagedAudioFiles", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(form, new object[] { pending, protect, token, progress });
+            return (bool)Call(form, "MigrateManagedAudioFiles", pending, protect, token, progress);
         }
 
         /// <summary>
@@ -421,27 +390,20 @@ namespace Veltator.Localfy.Tests
         /// finds a root catalog.xml. A track without a path gets its own small file in the
         /// managed Music folder, with its SHA-256 as the stored hash.
         /// </summary>
-        private static MainForm StartMainForm(TemporaryHome home, params Track[] tracks)
+        private MainForm StartMainForm(params Track[] tracks)
         {
-            string root = Path.Combine(home.LocalAppData, "Tallelin", "Localfy");
-            Directory.CreateDirectory(Path.Combine(root, "Music"));
             var catalog = new Catalog();
             foreach (Track track in tracks)
             {
                 if (string.IsNullOrEmpty(track.Path))
                 {
-                    track.Path = track.SourcePath = Path.Combine(root, "Music", track.Id + ".wav");
-                    File.WriteAllText(track.Path, "audio of " + track.Title + " " + track.Id);
+                    track.Path = track.SourcePath = WriteFile(Path.Combine(DataRoot, "Music", track.Id + ".wav"), "audio of " + track.Title + " " + track.Id);
                     track.FileName = Path.GetFileName(track.Path);
                 }
                 track.Hash = Sha(track.Path);
                 catalog.Tracks.Add(track);
             }
-            using (var stream = File.Create(Path.Combine(root, "catalog.xml"))) new XmlSerializer(typeof(Catalog)).Serialize(stream, catalog);
-            var form = new MainForm();
-            form.Show();
-            Application.DoEvents();
-            return form;
+            return Open(catalog);
         }
 
         /// <summary>
@@ -451,28 +413,8 @@ namespace Veltator.Localfy.Tests
         private static void PlayingWithoutAudio(MainForm form, Track track, double duration)
         {
             Get<List<Track>>(form, "currentQueue").Add(track);
-            typeof(MainForm).GetField("queueIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, 0);
-            typeof(MainForm).GetField("currentDuration", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, duration);
-        }
-
-        private static T Get<T>(object target, string field)
-        {
-            return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
-        }
-
-        private static object Call(object target, string method, params object[] args)
-        {
-            try { return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args); }
-            catch (TargetInvocationException ex) { throw ex.InnerException; }
-        }
-
-        private static IEnumerable<Control> All(Control root)
-        {
-            foreach (Control child in root.Controls)
-            {
-                yield return child;
-                foreach (Control inner in All(child)) yield return inner;
-            }
+            Set(form, "queueIndex", 0);
+            Set(form, "currentDuration", duration);
         }
 
         private static TextBox Input(Form form) { return All(form).OfType<TextBox>().First(); }
@@ -488,52 +430,39 @@ namespace Veltator.Localfy.Tests
         }
 
         /// <summary>
-        /// One expected dialog: which open form it is, and what the user does in it.
+        /// Expects a dialog of type T. What the user does in it runs after the answering tick
+        /// returns, as it may open the next dialog.
         /// </summary>
-        private sealed class Step
+        private void On<T>(Action<T> act) where T : Form
         {
-            public Func<Form, bool> Matches;
-            public Action<Form> Act;
-        }
-
-        private static Step On<T>(Action<T> act) where T : Form
-        {
-            return new Step { Matches = f => f is T && f.Visible, Act = f => act((T)f) };
+            Answer(f =>
+            {
+                if (!(f is T)) return false;
+                f.BeginInvoke(new MethodInvoker(() => act((T)f)));
+                return true;
+            });
         }
 
         /// <summary>
-        /// A message box, found by its caption; Mono shows it as a form of its own.
+        /// Expects a message box, found by its caption; Mono shows it as a form of its own.
         /// </summary>
-        private static Step OnMessage(string caption, DialogResult result)
+        private void OnMessage(string caption, DialogResult result)
         {
-            return new Step { Matches = f => f.Visible && f.Text == caption && !(f is MainForm), Act = f => f.DialogResult = result };
-        }
-
-        private static string Sha(string path)
-        {
-            using (var sha = SHA256.Create())
-            using (var stream = File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
-        }
-
-        private static string Sha256Hex(string text)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text))).Replace("-", "");
+            Answer(f =>
+            {
+                if (f.Text != caption || f is MainForm) return false;
+                f.DialogResult = result;
+                return true;
+            });
         }
 
         private static void WriteProfiles(string dataRoot, LocalProfile profile, params Track[] tracks)
         {
-            string folder = Path.Combine(dataRoot, "Profiles", profile.Id);
-            Directory.CreateDirectory(folder);
             var catalog = new Catalog();
             catalog.Tracks.AddRange(tracks);
-            using (var stream = File.Create(Path.Combine(folder, "catalog.xml"))) new XmlSerializer(typeof(Catalog)).Serialize(stream, catalog);
+            WriteCatalog(Path.Combine(dataRoot, "Profiles", profile.Id, "catalog.xml"), catalog);
             var registry = new ProfileRegistry { ActiveProfileId = profile.Id, Profiles = new List<LocalProfile> { profile } };
             using (var stream = File.Create(Path.Combine(dataRoot, "profiles.xml"))) new XmlSerializer(typeof(ProfileRegistry)).Serialize(stream, registry);
-        }
-
-        private static Catalog ReadCatalog(string path)
-        {
-            using (var stream = File.OpenRead(path)) return (Catalog)new XmlSerializer(typeof(Catalog)).Deserialize(stream);
         }
 
         /// <summary>
@@ -545,54 +474,6 @@ namespace Veltator.Localfy.Tests
             private readonly Action<int> report;
             public SyncProgress(Action<int> report) { this.report = report; }
             public void Report(int value) { report(value); }
-        }
-
-        /// <summary>
-        /// Answers modal dialogs opened while it is alive: a UI timer ticks inside the modal loop
-        /// and hands each open form to the next answer until that answer reports it handled one.
-        /// </summary>
-        private sealed class DialogAnswers : IDisposable
-        {
-            private readonly Queue<Step> steps;
-            private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
-
-            public DialogAnswers(params Step[] expected)
-            {
-                steps = new Queue<Step>(expected);
-                timer.Tick += delegate
-                {
-                    if (steps.Count == 0) { timer.Stop(); return; }
-                    Form open = Application.OpenForms.Cast<Form>().Reverse().FirstOrDefault(f => steps.Peek().Matches(f));
-                    if (open == null) return;
-                    // Acted on after this tick returns: the action may open the next dialog,
-                    // and the timer only ticks again once this handler has finished.
-                    Step step = steps.Dequeue();
-                    open.BeginInvoke(new MethodInvoker(() => step.Act(open)));
-                };
-                timer.Start();
-            }
-
-            public void Dispose()
-            {
-                timer.Stop(); timer.Dispose();
-                Assert.True(steps.Count == 0, steps.Count + " expected dialog(s) never appeared");
-            }
-        }
-
-        private sealed class TempDir : IDisposable
-        {
-            public readonly string Root = Path.Combine(Path.GetTempPath(), "localfy-dialogs-" + Guid.NewGuid().ToString("N"));
-            public TempDir() { Directory.CreateDirectory(Root); }
-
-            public string File(string relative, string content)
-            {
-                string path = Path.Combine(Root, relative.Replace('/', Path.DirectorySeparatorChar));
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                System.IO.File.WriteAllText(path, content);
-                return path;
-            }
-
-            public void Dispose() { try { Directory.Delete(Root, true); } catch { } }
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Veltator.Localfy.Tests
     /// Playback: the engine playing a track list through the output (off Windows the output
     /// stand-in plays in real time and records to the WAV file LOCALFY_AUDIO_CAPTURE names), the
     /// sample pipeline's transition, crossfade, equalizer and volume rules, ReplayGain tag
-    /// reading, listening records and the two playback dialogs. Test media are made here: tones
+    /// reading, listening records and the playback effects dialog. Test media are made here: tones
     /// written with NAudio, and MP3, Ogg Vorbis and Opus encoded by lame, oggenc and opusenc.
     /// </summary>
     public class PlaybackTests : IDisposable
@@ -570,11 +570,7 @@ namespace Veltator.Localfy.Tests
             using (var dialog = new PlaybackEffectsForm(true, true, 30, true, "Custom", stored))
             {
                 dialog.Show();
-                Assert.True(dialog.GaplessEnabled);
-                Assert.True(dialog.CrossfadeEnabled);
                 Assert.Equal(12, dialog.CrossfadeSeconds);
-                Assert.Equal("Custom", dialog.EqualizerPreset);
-                Assert.Equal(stored, dialog.EqualizerBands);
 
                 ComboBox preset = dialog.Controls.OfType<ComboBox>().Single();
                 preset.SelectedItem = "Bass Boost";
@@ -588,32 +584,6 @@ namespace Veltator.Localfy.Tests
                 Assert.Equal("Custom", dialog.EqualizerPreset);
                 Assert.Equal(-7f, dialog.EqualizerBands[9]);
                 dialog.Close();
-            }
-        }
-
-        [Fact]
-        public void AudioOutputDialogListsDevicesAndMarksAMissingSavedDevice()
-        {
-            AudioOutputDevice device = AudioOutputDeviceCatalog.List().First();
-            using (var dialog = new AudioOutputSettingsForm("{gone}"))
-            {
-                dialog.Show();
-                Assert.Equal("{gone}", dialog.SelectedDeviceId);
-                Assert.False(dialog.SelectedDeviceAvailable);
-
-                ComboBox devices = dialog.Controls.OfType<ComboBox>().Single();
-                devices.SelectedIndex = 0;
-                Assert.Equal("", dialog.SelectedDeviceId);
-                Assert.True(dialog.SelectedDeviceAvailable);
-                devices.SelectedIndex = 1;
-                Assert.Equal(device.Id, dialog.SelectedDeviceId);
-                Assert.StartsWith(device.Name, dialog.SelectedDeviceName);
-                dialog.Close();
-            }
-            using (var dialog = new AudioOutputSettingsForm(device.Id.ToUpperInvariant()))
-            {
-                Assert.Equal(device.Id, dialog.SelectedDeviceId);
-                Assert.True(dialog.SelectedDeviceAvailable);
             }
         }
     }

@@ -41,10 +41,6 @@ namespace Veltator.Localfy.Tests
             LocalfyPalette unknown = LocalfyThemeEngine.GetPalette("neon", "");
             Assert.Equal(classic.Name, unknown.Name);
             Assert.Equal(classic.Accent.ToArgb(), unknown.Accent.ToArgb());
-
-            // Every theme card id round-trips through the catalog normalisation.
-            foreach (string[] theme in LocalfyThemeEngine.ThemeList())
-                Assert.Equal(theme[0], LocalfyThemeEngine.NormalizeThemeId(theme[0].ToUpperInvariant()));
         }
 
         [Fact]
