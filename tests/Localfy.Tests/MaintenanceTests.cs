@@ -48,11 +48,11 @@ namespace Veltator.Localfy.Tests
 
             On<BulkEditForm>(f =>
             {
-                    foreach (CheckBox tick in All(f).OfType<CheckBox>().Where(c => c.Text == "ARTIST" || c.Text == "YEAR")) tick.Checked = true;
-                    Box(f, "ARTIST").Text = "Various";
-                    Box(f, "YEAR").Text = "87";
-                    ((ComboBox)All(f).First(c => c is ComboBox)).SelectedIndex = 1;
-                    ClickButton(f, "Apply");
+                foreach (CheckBox tick in All(f).OfType<CheckBox>().Where(c => c.Text == "ARTIST" || c.Text == "YEAR")) tick.Checked = true;
+                Box(f, "ARTIST").Text = "Various";
+                Box(f, "YEAR").Text = "87";
+                ((ComboBox)All(f).First(c => c is ComboBox)).SelectedIndex = 1;
+                ClickButton(f, "Apply");
             });
             OnMessage("Year is not valid", DialogResult.OK);
             On<BulkEditForm>(f => { Box(f, "YEAR").Text = "1999"; ClickButton(f, "Apply"); });
