@@ -608,6 +608,9 @@ namespace Veltator.Localfy.Setup
                         // If something recreated the legacy folder, moving over it could mix two
                         // installs, so rollback stops and reports instead.
                         if (Directory.Exists(legacyDestination)) throw new IOException("The original VELTATOR install folder was recreated during rollback.");
+                        // Setup's own staging and rollback files are removed first, so they do not
+                        // move into the legacy folder.
+                        TryDeleteFile(staging); TryDeleteFile(noticesStaging); TryDeleteFile(rollback);
                         Directory.Move(destination, legacyDestination);
                         TryDeleteEmptyDirectory(Path.GetDirectoryName(destination));
                     }
@@ -1018,7 +1021,9 @@ Read-Host 'Press Enter to close' | Out-Null
 
         private static void WriteTextAtomically(string path, string content)
         {
-            WriteBytesAtomically(path, Encoding.UTF8.GetBytes(content));
+            // The leading byte-order mark tells Windows PowerShell 5.1 that the script is UTF-8,
+            // so a path with non-ASCII characters reads back as written.
+            WriteBytesAtomically(path, Encoding.UTF8.GetBytes("\uFEFF" + content));
         }
 
         private static void WriteBytesAtomically(string path, byte[] content)

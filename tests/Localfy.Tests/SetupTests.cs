@@ -92,6 +92,37 @@ namespace Veltator.Localfy.Tests
         }
 
         [Fact]
+        public void FailureBeforeTheSwap_MovesTheLegacyFolderBackWithoutSetupFiles()
+        {
+            using (var home = new TemporaryHome())
+            {
+                string legacy = Path.Combine(home.LocalAppData, "Programs", "VELTATOR", "Localfy");
+                Directory.CreateDirectory(legacy);
+                File.WriteAllText(Path.Combine(legacy, "Localfy.exe"), "legacy build");
+                // Notices over 1 MiB stop Setup after its rollback copy of the executable is made.
+                File.WriteAllBytes(Path.Combine(legacy, "Third-party notices.txt"), new byte[1100000]);
+
+                Assert.Equal(new[] { "Setup error" }, InstallWithDialogsAnswered());
+                Assert.Equal(new[] { "Localfy.exe", "Third-party notices.txt" }, Directory.GetFileSystemEntries(legacy).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal).ToArray());
+                Assert.False(Directory.Exists(Path.Combine(home.LocalAppData, "Programs", "Tallelin")));
+            }
+        }
+
+        [Fact]
+        public void Uninstaller_IsUtf8WithAByteOrderMarkForWindowsPowerShell()
+        {
+            using (var home = new TemporaryHome())
+            {
+                string folder = Path.Combine(home.Root, "Jörg", "Localfy");
+                Directory.CreateDirectory(folder);
+                typeof(SetupForm).GetMethod("WriteUninstaller", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { folder, BrandedKey });
+                byte[] script = File.ReadAllBytes(Path.Combine(folder, "Uninstall.ps1"));
+                Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, script.Take(3));
+                Assert.Contains("Jörg", System.Text.Encoding.UTF8.GetString(script));
+            }
+        }
+
+        [Fact]
         public void FailedShortcut_DuringAnUpgrade_RestoresTheOldFilesAndRegistryValues()
         {
             using (var home = new TemporaryHome())
