@@ -344,9 +344,10 @@ namespace Veltator.Localfy
                 var accepted = false;
                 lock (sync)
                 {
-                    // The track is attached only if the engine is not disposed or stopped and the
-                    // pipeline is still the one captured; otherwise it is disposed below.
-                    if (!disposed && !explicitlyStopped && ReferenceEquals(current, transitions))
+                    // The track is attached only if the engine is not disposed or stopped, the
+                    // pipeline is still the one captured and no newer PrepareNext or ClearNext came
+                    // since the check above; otherwise it is disposed below.
+                    if (!disposed && !explicitlyStopped && ReferenceEquals(current, transitions) && generation == Interlocked.CompareExchange(ref prepareGeneration, 0, 0))
                     {
                         current.SetNext(next);
                         accepted = true;

@@ -57,7 +57,7 @@ namespace Veltator.Localfy
                 items.Columns.Add(Localized("columnName", "Name"), 220);
                 items.Columns.Add(Localized("columnLastPlayed", "Last played"), 160);
                 items.Columns.Add(Localized("queueHistoryTracks", "Tracks"), 90);
-                items.Columns.Add(Localized("columnPath", "Location"), 180);
+                items.Columns.Add(Localized("queueHistoryKind", "Kind"), 180);
 
                 // Each row's Tag holds its record, which the button handlers and the selection
                 // handler read back.
@@ -286,6 +286,22 @@ namespace Veltator.Localfy
             {
                 e.Graphics.DrawPath(border, path);
             }
+        }
+
+        /// <summary>
+        /// The parent form draws the grips and the drag strip over this docked panel. Where the
+        /// form answers WM_NCHITTEST (0x0084) with a frame or caption code, above HTCLIENT (1),
+        /// the panel answers HTTRANSPARENT (-1), so Windows hands the hit-test on to the form.
+        /// </summary>
+        protected override void WndProc(ref System.Windows.Forms.Message m)
+        {
+            if (m.Msg == 0x0084 && Parent != null)
+            {
+                System.Windows.Forms.Message parentHit = System.Windows.Forms.Message.Create(Parent.Handle, m.Msg, m.WParam, m.LParam);
+                Parent.WindowTarget.OnMessage(ref parentHit);
+                if (parentHit.Result.ToInt64() > 1) { m.Result = (IntPtr)(-1); return; }
+            }
+            base.WndProc(ref m);
         }
 
         protected override void Dispose(bool disposing)

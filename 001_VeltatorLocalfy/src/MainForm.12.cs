@@ -233,6 +233,8 @@ namespace Veltator.Localfy
                     // buttons wrap and the list fits from the first frame.
                     form.Resize += (sender, e) => layout(); form.Load += (sender, e) => layout();
                     layout(); refill(); DialogMotion.ShowDialog(form, this);
+                    // Controls do not dispose the fonts they are given.
+                    title.Font.Dispose(); list.Font.Dispose();
                 }
             }
         }
@@ -295,6 +297,9 @@ namespace Veltator.Localfy
                     sleepTimerDeadlineUtc = DateTime.MinValue;
                     sleepTimerFadeEnabled = false;
                     sleepTimerFadeRampSeconds = 0;
+                    // A countdown's fade may have lowered the volume, so the bar level is applied
+                    // again.
+                    SetMediaVolume(volumeBar.Value);
                     // The album is identified by album artist, falling back to track artist,
                     // together with album name and the starting track id. The visited set starts
                     // with that track.

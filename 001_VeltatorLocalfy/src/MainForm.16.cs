@@ -84,9 +84,9 @@ namespace Veltator.Localfy
                 // has no current track id. Otherwise it stays open so another queue can be chosen.
                 restore.Click += (_, __) => { if (items.SelectedItems.Count == 1 && items.SelectedItems[0].Tag is SavedQueueRecord record) { bool saved = RestoreSavedQueue(record); if (saved || string.IsNullOrWhiteSpace(record.CurrentTrackId)) form.DialogResult = DialogResult.OK; } };
                 // Runs only after the user confirms. The record is removed from
-                // catalog.RecentQueues, the catalog is persisted, and the button state is
-                // evaluated again.
-                remove.Click += (_, __) => { if (items.SelectedItems.Count == 1 && items.SelectedItems[0].Tag is SavedQueueRecord record && record.IsUserSaved && MessageBox.Show("Remove “" + record.Name + "” from saved queues?", "Localfy", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK) { if (catalog.RecentQueues != null) catalog.RecentQueues.Remove(record); SaveCatalog(); updateSelection(); } };
+                // catalog.RecentQueues and its row from the list, the catalog is persisted, and
+                // the button state is evaluated again.
+                remove.Click += (_, __) => { if (items.SelectedItems.Count == 1 && items.SelectedItems[0].Tag is SavedQueueRecord record && record.IsUserSaved && MessageBox.Show("Remove “" + record.Name + "” from saved queues?", "Localfy", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK) { if (catalog.RecentQueues != null) catalog.RecentQueues.Remove(record); items.SelectedItems[0].Remove(); SaveCatalog(); updateSelection(); } };
                 restore.Location = new Point(20, 460); restore.Size = new Size(140, 34); restore.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
                 remove.Location = new Point(170, 460); remove.Size = new Size(90, 34); remove.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
                 // Done returns Cancel and is also the form's CancelButton, so pressing Escape

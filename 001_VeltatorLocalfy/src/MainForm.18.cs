@@ -650,6 +650,8 @@ namespace Veltator.Localfy
                 item.Click += delegate { SwitchProfile(target); };
                 menu.Items.Add(item);
             }
+            // The menu is disposed once it has closed and its click has run.
+            menu.Closed += delegate { BeginInvoke(new MethodInvoker(delegate { if (!menu.IsDisposed) menu.Dispose(); })); };
             menu.Show(profileButton, new Point(0, profileButton.Height));
         }
 

@@ -94,7 +94,7 @@ namespace Veltator.Localfy
                     // otherwise from the chosen file. For example, FileName "Song.MP3" gives
                     // ".mp3". FileName "Song" with chosen file "x.flac" gives ".flac". If neither
                     // is known, the backup stops.
-                    string extension = Path.GetExtension(track.FileName).ToLowerInvariant();
+                    string extension = Path.GetExtension(track.FileName ?? "").ToLowerInvariant();
                     if (!audioExtensions.Contains(extension))
                     {
                         extension = Path.GetExtension(chosenPath).ToLowerInvariant();
@@ -130,9 +130,25 @@ namespace Veltator.Localfy
                     snapshot.Position = 0;
                     metadataSnapshot = DeserializeXml<Catalog>(snapshot);
                 }
+                // Each artwork file gets one entry, named after the file. A name that artwork from
+                // another folder already took gets a number, so "cover.jpg" becomes "cover-2.jpg".
+                Dictionary<string, string> artworkEntryByPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (Track track in metadataSnapshot.Tracks)
                 {
                     string entryName;
+                    if (!string.IsNullOrWhiteSpace(track.ArtworkPath) && File.Exists(track.ArtworkPath))
+                    {
+                        string fullArtworkPath = Path.GetFullPath(track.ArtworkPath);
+                        if (!artworkEntryByPath.TryGetValue(fullArtworkPath, out string artworkEntry))
+                        {
+                            artworkEntry = Path.GetFileName(fullArtworkPath);
+                            for (int number = 2; artworkEntryByPath.Values.Contains(artworkEntry, StringComparer.OrdinalIgnoreCase); number++)
+                                artworkEntry = Path.GetFileNameWithoutExtension(fullArtworkPath) + "-" + number + Path.GetExtension(fullArtworkPath);
+                            artworkEntryByPath[fullArtworkPath] = artworkEntry;
+                        }
+                        // RestoreFromArchive matches artwork by the file name of this path.
+                        track.ArtworkPath = "Artwork/" + artworkEntry;
+                    }
                     // Tracks without available audio keep their original paths and hash in the
                     // snapshot. On restore, ExtractAndValidateBackup falls back to that path on
                     // this PC if it lies inside the managed music folder.
@@ -196,16 +212,16 @@ namespace Veltator.Localfy
                             }
                         }
 
-                        // Artwork is de-duplicated by full path, so tracks that share a cover add
-                        // it once. The entry name keeps only the file name, which
-                        // RestoreFromArchive later matches with Path.GetFileName of the track's
-                        // ArtworkPath.
+                        // Artwork is added once per entry name chosen above, so tracks that share
+                        // a cover add it once. RestoreFromArchive later matches that name with
+                        // Path.GetFileName of the snapshot's ArtworkPath.
                         if (!string.IsNullOrWhiteSpace(track.ArtworkPath) &&
                             File.Exists(track.ArtworkPath) &&
-                            packagedArtwork.Add(Path.GetFullPath(track.ArtworkPath)))
+                            artworkEntryByPath.TryGetValue(Path.GetFullPath(track.ArtworkPath), out string artworkEntryName) &&
+                            packagedArtwork.Add(artworkEntryName))
                         {
                             RejectReparsePointFile(track.ArtworkPath);
-                            archive.CreateEntryFromFile(track.ArtworkPath, "Artwork/" + Path.GetFileName(track.ArtworkPath));
+                            archive.CreateEntryFromFile(track.ArtworkPath, "Artwork/" + artworkEntryName);
                         }
 
                         string lyricsPath = LyricsSupport.FindMatchingPath(track, root, musicRoot);
@@ -356,13 +372,17 @@ namespace Veltator.Localfy
                     string committedAudioName;
                     // Every restored track must map to committed audio. ExtractAndValidateBackup
                     // copied any audio not in the archive into stage/Music, so each track's file
-                    // name should be among the committed names.
-                    if (!committedAudioNames.TryGetValue(audioName, out committedAudioName))
+                    // name should be among the committed names. Only a safety snapshot's tracks
+                    // that were already missing have none, and they keep their paths.
+                    if (!committedAudioNames.TryGetValue(audioName, out committedAudioName) && !File.Exists(Path.Combine(stage, "restore-safety-notes.txt")))
                     {
                         throw new InvalidDataException("A restored track was not committed to managed storage: " + audioName);
                     }
-                    track.Path = Path.Combine(musicRoot, committedAudioName);
-                    track.SourcePath = track.Path;
+                    if (committedAudioName != null)
+                    {
+                        track.Path = Path.Combine(musicRoot, committedAudioName);
+                        track.SourcePath = track.Path;
+                    }
                     // Lyrics without a committed .lrc under this track's storage key get an empty
                     // LyricsPath rather than a stale path from the backup machine.
                     string lyricsName = LyricsSupport.GetStorageKey(track) + ".lrc";
@@ -721,6 +741,9 @@ namespace Veltator.Localfy
                 // only from inside the managed music folder. This is the path kept in the backup
                 // for tracks that were missing when it was made.
                 string audioSourcePath = File.Exists(stagedPath) ? stagedPath : track.Path;
+                // A safety snapshot also lists the tracks whose audio was already missing when it
+                // was made; they are restored as they were, still missing.
+                if (!File.Exists(audioSourcePath) && File.Exists(Path.Combine(stage, "restore-safety-notes.txt"))) continue;
                 if (!File.Exists(audioSourcePath))
                     throw new FileNotFoundException("A referenced audio file is missing from the backup and this PC: " + expectedFile);
                 if (!File.Exists(stagedPath) && !IsPathWithinDirectory(audioSourcePath, musicRoot))

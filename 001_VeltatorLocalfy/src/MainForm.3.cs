@@ -610,7 +610,7 @@ namespace Veltator.Localfy
             emptyCardRule.Height = 1;
             homeEmptyRule = emptyCardRule;
             var emptyMark = new LocalfyBrandMark();
-            emptyMark.Size = new Size(CollectionCardBatchSize, CollectionCardBatchSize);
+            emptyMark.Size = new Size(48, 48);
             homeEmptyMark = emptyMark;
             var emptyCardTitle = new Label();
             emptyCardTitle.Text = "Your library is empty";

@@ -156,7 +156,7 @@ namespace Veltator.Localfy
             // outside the six months are ignored.
             if (statisticsTrendMode == "Favorites")
             {
-                foreach (FavoriteEventRecord item in catalog.FavoriteHistory.Where(value => value.IsFavorite))
+                foreach (FavoriteEventRecord item in (catalog.FavoriteHistory ?? new List<FavoriteEventRecord>()).Where(value => value.IsFavorite))
                 {
                     DateTime local = item.ChangedUtc.Kind == DateTimeKind.Utc ? item.ChangedUtc.ToLocalTime() : item.ChangedUtc;
                     for (int index = 0; index < buckets.Count; index++)
@@ -174,7 +174,7 @@ namespace Veltator.Localfy
 
             // Each session adds its ListenedSeconds to the bucket that contains its local start
             // time. A session that runs past midnight still counts wholly toward the day it began.
-            foreach (ListeningRecord item in catalog.ListeningHistory)
+            foreach (ListeningRecord item in catalog.ListeningHistory ?? new List<ListeningRecord>())
             {
                 DateTime local = item.StartedUtc.Kind == DateTimeKind.Utc ? item.StartedUtc.ToLocalTime() : item.StartedUtc;
                 for (int index = 0; index < buckets.Count; index++)

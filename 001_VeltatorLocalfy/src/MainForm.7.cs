@@ -54,8 +54,11 @@ namespace Veltator.Localfy
                         var recovered = NormalizeCatalog(ReadCatalogDocument(backupPath));
                         if (isPortableMode) ResolvePortableCatalogPaths(recovered);
                         // A null backup path stops this write from copying the damaged main file
-                        // over the .bak that just proved readable.
-                        WriteCatalogWithPortablePaths(catalogPath, recovered, null);
+                        // over the .bak that just proved readable. If the main file cannot be
+                        // rewritten, the recovered catalog is still opened and the next save
+                        // writes it.
+                        try { WriteCatalogWithPortablePaths(catalogPath, recovered, null); }
+                        catch { }
                         catalogRecoveryNotice =
                             "The library catalog was unreadable and was recovered from its last valid save. The damaged file was preserved at " +
                             damagedPath + ".";

@@ -215,8 +215,8 @@ internal sealed partial class MainForm : Form {
 
   void ClearShelf(FlowLayoutPanel shelf) {
     // Each card's images are disposed before the card itself, and the collection is emptied
-    // afterwards.
-    foreach (Control card in shelf.Controls) { DisposeArtwork(card); card.Dispose(); }
+    // afterwards. The cards are copied first, as disposing one removes it from the collection.
+    foreach (Control card in shelf.Controls.Cast<Control>().ToList()) { DisposeArtwork(card); card.Dispose(); }
     shelf.Controls.Clear();
   }
 

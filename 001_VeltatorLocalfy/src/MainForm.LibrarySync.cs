@@ -49,7 +49,7 @@ namespace Veltator.Localfy
                 // the import with nothing added.
                 if (string.IsNullOrWhiteSpace(importedName)) return;
                 if (catalog.Playlists.Any(item =>
-                    string.Equals(item.Name, importedName, StringComparison.OrdinalIgnoreCase)))
+                    string.Equals(item.Name, importedName.Trim(), StringComparison.OrdinalIgnoreCase)))
                 {
                     MessageBox.Show(this, "A playlist with that name already exists.",
                         "Name already in use", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -25,6 +25,7 @@ namespace Veltator.Localfy
         private const int WM_NCCALCSIZE = 0x0083;
         private const int WM_NCHITTEST = 0x0084;
         private const int WM_NCPAINT = 0x0085;
+        private const int WM_NCLBUTTONDBLCLK = 0x00A3;
         /// <summary>
         /// Added in CreateParams so the borderless window keeps a sizing frame at the system level,
         /// which the HT* results returned from WndProc rely on to resize.
@@ -615,6 +616,7 @@ namespace Veltator.Localfy
             {
                 tips.Dispose();
                 optionsMenu.Dispose();
+                optionsMenu.Font.Dispose();
                 if (miniRegion != null)
                 {
                     miniRegion.Dispose();
@@ -922,6 +924,13 @@ namespace Veltator.Localfy
             if (m.Msg == WM_NCPAINT)
             {
                 m.Result = IntPtr.Zero;
+                return;
+            }
+            // A double-click on the drag strip, which the surface hands on to the form, opens the
+            // full-screen player as a double-click on the surface's top strip does.
+            if (m.Msg == WM_NCLBUTTONDBLCLK && m.WParam.ToInt64() == HTCAPTION && openFullscreenAction != null)
+            {
+                openFullscreenAction();
                 return;
             }
             // Custom hit testing applies only in the normal state; minimized or maximized windows

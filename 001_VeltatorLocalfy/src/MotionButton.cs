@@ -277,7 +277,7 @@ sealed class MotionButton : Button {
     base.OnBackColorChanged(e);
     // Before the handle exists the constructor owns the base colours; afterwards an outside
     // BackColor assignment becomes the new base and shows at once without fading.
-    if (IsHandleCreated) { baseBackColor = BackColor; paintedColor = BackColor; }
+    if (IsHandleCreated) { transitionTimer.Stop(); baseBackColor = BackColor; paintedColor = BackColor; }
   }
 
   protected override void OnForeColorChanged(EventArgs e) {

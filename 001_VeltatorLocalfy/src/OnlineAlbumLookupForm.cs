@@ -179,7 +179,7 @@ namespace Veltator.Localfy {
         // When no cover is found, Apply details + cover stays disabled while Apply details only
         // keeps working.
         if (result.NotFound) status.Text = "No Cover Art Archive image; details can still be applied.";
-        else { selectedCoverBytes = result.Bytes; selectedCoverExtension = result.Extension; coverPreview.Image = OnlineAlbumLookupService.CreatePreview(result.Bytes); status.Text = "Cover preview loaded · 500 px"; applyCoverButton.Enabled = true; }
+        else { selectedCoverBytes = result.Bytes; selectedCoverExtension = result.Extension; DisposePreviewImage(); coverPreview.Image = OnlineAlbumLookupService.CreatePreview(result.Bytes); status.Text = "Cover preview loaded · 500 px"; applyCoverButton.Enabled = true; }
       } catch (OperationCanceledException) { } catch (Exception exception) { if (!IsDisposed && generation == previewGeneration) status.Text = "Cover preview failed: " + exception.GetBaseException().Message; }
       finally { if (ReferenceEquals(previewCancellation, localPreview)) { previewCancellation = null; previewCoverButton.Enabled = selectedMatch != null; } localPreview.Dispose(); }
     }

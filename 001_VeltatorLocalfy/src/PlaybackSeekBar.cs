@@ -266,11 +266,27 @@ namespace Veltator.Localfy
             else base.OnKeyDown(e);
         }
 
+        /// <summary>
+        /// The arrow keys step the value, so they reach OnKeyDown instead of moving the focus.
+        /// </summary>
+        protected override bool IsInputKey(Keys keyData)
+        {
+            if (keyData == Keys.Left || keyData == Keys.Right || keyData == Keys.Up || keyData == Keys.Down) return true;
+            return base.IsInputKey(keyData);
+        }
+
         protected override void OnEnabledChanged(EventArgs e)
         {
             base.OnEnabledChanged(e);
             // Repaints because the track, fill and thumb colours depend on Enabled.
             Invalidate();
         }
+
+        /// <summary>
+        /// Repaints because the focus frame and the larger thumb depend on Focused.
+        /// </summary>
+        protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
+
+        protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
     }
 }

@@ -38,6 +38,8 @@ namespace Veltator.Localfy
             // The empty accent string asks for the palette without a custom accent; SetPalette
             // later passes the user's accent.
             palette = LocalfyThemeEngine.GetPalette(themeId, "");
+            // A card starts unselected, which SetSelected(false) leaves as it is.
+            AccessibleDescription = "Select this theme";
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         }
         public void SetPalette(string customAccentHex)
@@ -72,6 +74,11 @@ namespace Veltator.Localfy
         /// </summary>
         protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); if (e.Button == MouseButtons.Left) { Focus(); pressed = true; Invalidate(); } }
         protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); pressed = false; Invalidate(); }
+        /// <summary>
+        /// Repaints so the dotted focus rectangle appears and goes with the focus.
+        /// </summary>
+        protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
+        protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
         protected override void OnKeyDown(KeyEventArgs e)
         {
             // SuppressKeyPress stops the key from also arriving as a KeyPress character after
@@ -274,6 +281,19 @@ namespace Veltator.Localfy
         {
             base.OnMouseUp(e);
             pressed = false;
+            Invalidate();
+        }
+        /// <summary>
+        /// Repaints so the dotted focus rectangle appears and goes with the focus.
+        /// </summary>
+        protected override void OnGotFocus(EventArgs e)
+        {
+            base.OnGotFocus(e);
+            Invalidate();
+        }
+        protected override void OnLostFocus(EventArgs e)
+        {
+            base.OnLostFocus(e);
             Invalidate();
         }
         protected override void OnKeyDown(KeyEventArgs e)

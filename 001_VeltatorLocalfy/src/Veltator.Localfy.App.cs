@@ -157,7 +157,8 @@ namespace Veltator.Localfy
         }
 
         /// <summary>
-        /// Clearing ended lets a finished track play again after a seek back.
+        /// Clearing ended lets a finished track play again after a seek back. A queued next track
+        /// that the overlap already read from goes back to its start, so it plays from there.
         /// </summary>
         public void Seek(double seconds)
         {
@@ -168,6 +169,7 @@ namespace Veltator.Localfy
                 crossfadeStarted = false;
                 crossfadeProgress = 0;
                 ended = false;
+                if (next != null && next.FramesRead > 0) next.Seek(0);
             }
         }
 

@@ -314,8 +314,24 @@ namespace Veltator.Localfy.Tests
             // Ten steps of 1 % of a 6 s track.
             Assert.InRange(press(bar, Keys.Up), 0.5, 0.7);
             Assert.InRange(press(nowPlayingBar, Keys.Down), -0.7, -0.5);
+            // The arrows reach the focused bar instead of moving the focus.
+            Assert.All(new[] { Keys.Left, Keys.Right, Keys.Up, Keys.Down }, key => Assert.True((bool)Call(typeof(PlaybackSeekBar), bar, "IsInputKey", key)));
             Call(form, "OnShortcut", form, new KeyEventArgs(Keys.Control | Keys.M));
-            Assert.InRange(press(Get<PlaybackSeekBar>(Get<MiniPlayerForm>(form, "miniPlayer"), "progress"), Keys.Up), 0.5, 0.7);
+            MiniPlayerForm mini = Get<MiniPlayerForm>(form, "miniPlayer");
+            Assert.InRange(press(Get<PlaybackSeekBar>(mini, "progress"), Keys.Up), 0.5, 0.7);
+
+            // The mini player's surface hands the hit-test of its drag strip and edges on to the
+            // window (HTTRANSPARENT), and keeps the rest.
+            Control surface = Get<Control>(mini, "surface");
+            Func<Point, long> hitTest = point =>
+            {
+                Point screen = mini.PointToScreen(point);
+                Message message = Message.Create(surface.Handle, 0x0084, IntPtr.Zero, (IntPtr)((screen.Y << 16) | (screen.X & 0xffff)));
+                surface.WindowTarget.OnMessage(ref message);
+                return message.Result.ToInt64();
+            };
+            Assert.Equal(new long[] { -1, -1 }, new[] { hitTest(new Point(60, 10)), hitTest(new Point(2, 200)) });
+            Assert.NotEqual(-1, hitTest(new Point(200, 250)));
         }
 
         /// <summary>Opens the window and plays its library from the first track.</summary>
@@ -684,7 +700,11 @@ namespace Veltator.Localfy.Tests
         [Fact]
         public void RestorePutsTheAudioIntoTheManagedFolderAndKeepsASafetyBackup()
         {
-            MainForm source = Open(LibraryOfThree(out string sharedHash, out string otherHash));
+            Catalog seed = LibraryOfThree(out string sharedHash, out string otherHash);
+            // Two covers with one file name, from two folders.
+            seed.Tracks[0].ArtworkPath = WriteFile(Path.Combine(temp, "art1", "cover.jpg"), "first cover");
+            seed.Tracks[2].ArtworkPath = WriteFile(Path.Combine(temp, "art2", "cover.jpg"), "second cover");
+            MainForm source = Open(seed);
             string zip = Path.Combine(temp, "b.zip");
             Call(source, "CreateBackupArchive", zip);
 
@@ -706,12 +726,33 @@ namespace Veltator.Localfy.Tests
                 Assert.Equal(music, Path.GetDirectoryName(track.Path));
                 Assert.Equal(track.Hash, Sha(track.Path), StringComparer.OrdinalIgnoreCase);
             }
+            Assert.Equal(new[] { "first cover", "", "second cover" }, restored.Tracks.Select(track => track.ArtworkPath == "" ? "" : File.ReadAllText(track.ArtworkPath)));
             Assert.Equal(("kept audio", "same name, other audio"), (File.ReadAllText(musicBefore), File.ReadAllText(squatter)));
             Assert.NotEqual(squatter, restored.Tracks[2].Path);
             Assert.Equal(4, Directory.GetFiles(music).Length);
             string safety = Assert.Single(Directory.GetFiles(DataRoot, "safety-backup-*.zip"));
             using (ZipArchive archive = ZipFile.OpenRead(safety)) Assert.NotNull(archive.GetEntry("Music/" + Sha(musicBefore) + ".wav"));
             Assert.Equal("Beta", ReadCatalog(Get<string>(target, "catalogPath")).Tracks[1].Title);
+            AllDialogsAnswered();
+        }
+
+        [Fact]
+        public void RestoringASafetySnapshotKeepsTheTracksThatWereAlreadyMissing()
+        {
+            Catalog seed = LibraryOfThree(out _, out _);
+            string gone = seed.Tracks[2].Path = seed.Tracks[2].SourcePath = Path.Combine(temp, "gone.wav");
+            MainForm source = Open(seed);
+            string zip = Path.Combine(temp, "safety.zip");
+            Call(source, "CreateBackupArchive", zip, true);
+
+            UseDataHome("restore");
+            MainForm target = Open(null);
+            Call(target, "RestoreFromArchive", zip);
+
+            List<Track> restored = Get<Catalog>(target, "catalog").Tracks;
+            Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, restored.Select(track => track.Title));
+            Assert.Equal(Sha(restored[0].Path), restored[0].Hash, StringComparer.OrdinalIgnoreCase);
+            Assert.Equal(gone, restored[2].Path);
             AllDialogsAnswered();
         }
 

@@ -118,6 +118,10 @@ namespace Veltator.Localfy.Tests
             // The grid is as tall as its cards need, so the panel can scroll to every one.
             Control last = grid.Controls[grid.Controls.Count - 1];
             Assert.True(last.Bottom <= grid.Height && last.Right <= grid.Width, "card " + last.Bounds + " grid " + grid.Size);
+            // A rebuild disposes every card it clears.
+            Control[] cards = grid.Controls.Cast<Control>().ToArray();
+            Call(form, "RefreshCollection");
+            Assert.All(cards, card => Assert.True(card.IsDisposed));
             Catalog catalog = Get<Catalog>(form, "catalog");
             Call(form, "OpenAlbumForTrack", catalog.Tracks.First(track => track.Album == "First"));
             Pump();

@@ -302,6 +302,45 @@ namespace Veltator.Localfy.Tests
             AllDialogsAnswered();
         }
 
+        [Fact]
+        public void RemovingASavedQueueTakesItsRowOutOfTheList()
+        {
+            Catalog seed = new Catalog();
+            Track one = NewTrack("One", "Ann", "First", new DateTime(2021, 1, 1)); one.Path = WriteFile(Path.Combine(temp, "q", "one.wav"), "one"); seed.Tracks.Add(one);
+            seed.RecentQueues.Add(new SavedQueueRecord { Name = "Evening", TrackIds = new List<string> { one.Id }, CurrentTrackId = one.Id, IsUserSaved = true, SavedUtc = DateTime.UtcNow });
+            MainForm form = Open(seed);
+            string[] rows = null;
+            bool removeEnabled = true;
+            Answer(dialog =>
+            {
+                ListView list = All(dialog).OfType<ListView>().FirstOrDefault();
+                if (list == null) return false;
+                dialog.BeginInvoke(new MethodInvoker(() =>
+                {
+                    list.Items[0].Selected = true;
+                    Button remove = All(dialog).OfType<Button>().Single(button => button.Text == "Remove");
+                    remove.PerformClick();
+                    rows = list.Items.Cast<ListViewItem>().Select(row => row.Text).ToArray();
+                    removeEnabled = remove.Enabled;
+                    dialog.DialogResult = DialogResult.Cancel;
+                }));
+                return true;
+            });
+            Answer(dialog =>
+            {
+                if (dialog.Text != "Localfy" || dialog is MainForm) return false;
+                dialog.DialogResult = DialogResult.OK;
+                return true;
+            });
+
+            Call(form, "ShowRecentQueues", new object[] { null });
+
+            Assert.Empty(rows);
+            Assert.False(removeEnabled);
+            Assert.Empty(ReadCatalog(Get<string>(form, "catalogPath")).RecentQueues);
+            AllDialogsAnswered();
+        }
+
         // ---------- rules: duplicates and relinks on import ----------
 
         [Fact]

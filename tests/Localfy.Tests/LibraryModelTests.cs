@@ -76,6 +76,14 @@ namespace Veltator.Localfy.Tests
             Assert.Equal("Kept", loaded.Playlists.Single().Name);
             Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path), "catalog.xml.corrupt-*"));
             Assert.Contains("recovered from its last valid save", (string)Get(form, "catalogRecoveryNotice"));
+
+            // A main file that cannot be rewritten (here its temporary sibling's name is too long)
+            // still opens the recovered catalog.
+            string unwritable = Path.Combine(dir, new string('c', 230) + ".xml");
+            File.Copy(path + ".bak", unwritable + ".bak");
+            File.WriteAllText(unwritable, "<Catalog><Playlists><Playlist>");
+            Set(form, "catalogPath", unwritable);
+            Assert.Equal("Kept", ((Catalog)Call(form, "LoadCatalog")).Playlists.Single().Name);
         }
 
         [Fact]

@@ -394,6 +394,18 @@ namespace Veltator.Localfy.Tests
                 Assert.Equal(0.2, transition.PositionSeconds, 3);
             }
 
+            // A seek back from inside the overlap starts the queued track again from its beginning.
+            using (var pipeline = new SeamlessSampleProvider(TrackAudioSource.Open(first, "out", 0), false, true, 5))
+            {
+                AudioTrackTransitionEventArgs transition = null;
+                pipeline.TrackTransitioned += (sender, e) => transition = e;
+                pipeline.SetNext(TrackAudioSource.Open(second, "in", 1));
+                pipeline.Read(new float[2 * 48510], 0, 2 * 48510);
+                pipeline.Seek(0);
+                Assert.Equal(2 * (52920 + 26460 - 8820), ReadAll(pipeline).Length);
+                Assert.Equal(0.2, transition.PositionSeconds, 3);
+            }
+
             // Settings are clamped to 1..12 s: 0 behaves as a 1 s fade.
             string longFirst = Level("long1.wav", 3.3, 0.5f), longSecond = Level("long2.wav", 3.3, 0.25f);
             using (var pipeline = new SeamlessSampleProvider(TrackAudioSource.Open(longFirst, "a", 0), false, true, 0))

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
@@ -144,6 +145,15 @@ namespace Veltator.Localfy.Tests
                 GradientStyleButton dual = AllControls(form).OfType<GradientStyleButton>().Single(b => b.StyleId == 2);
                 typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dual, new object[] { EventArgs.Empty });
                 Assert.Equal(2, LocalfyThemeEngine.GradientStyle);
+
+                // Focus moving from a theme card to a style button repaints both, so the focus
+                // rectangle follows it.
+                var repainted = new List<Control>();
+                emerald.Invalidated += delegate { repainted.Add(emerald); };
+                dual.Invalidated += delegate { repainted.Add(dual); };
+                emerald.Focus();
+                dual.Focus();
+                Assert.Equal(new Control[] { emerald, emerald, dual }, repainted);
 
                 TextBox accent = AllControls(form).OfType<LocalfyTextBox>().Single();
                 accent.Text = "#12ab34";
