@@ -318,27 +318,27 @@ namespace Veltator.Localfy
 
     internal sealed partial class MainForm : Form
     {
-        private sealed partial class cm
+        private sealed partial class CardMenuContext
         {
             public List<Track> cardTracks;
-            public MainForm apk;
-            internal sealed partial class cn
+            public MainForm form;
+            internal sealed partial class AddToPlaylistAction
             {
-                public cm aqb;
+                public CardMenuContext context;
                 public Playlist target;
                 /// <summary>
-                /// Each track id in aqb.cardTracks is appended to target.TrackIds unless the list
+                /// Each track id in context.cardTracks is appended to target.TrackIds unless the list
                 /// already holds it. The check is case-sensitive, and a repeated id in the source
                 /// is added only once. The catalog is then saved and the track view refreshed.
                 /// </summary>
-                public void aqc(object sender, EventArgs args)
+                public void OnClick(object sender, EventArgs args)
                 {
-                    foreach (Track track in aqb.cardTracks)
+                    foreach (Track track in context.cardTracks)
                     {
                         if (!target.TrackIds.Contains(track.Id)) target.TrackIds.Add(track.Id);
                     }
-                    aqb.apk.SaveCatalog();
-                    aqb.apk.RefreshTracks();
+                    context.form.SaveCatalog();
+                    context.form.RefreshTracks();
                 }
             }
         }

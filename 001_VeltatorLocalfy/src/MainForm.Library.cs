@@ -451,13 +451,13 @@ namespace Veltator.Localfy
         }
 
         /// <summary>
-        /// Runs the card menu's add-to-playlist closure (cm.cn.aqc, LocalfyApp.cs) for the card's
-        /// tracks.
+        /// Runs the card menu's add-to-playlist closure (CardMenuContext.AddToPlaylistAction,
+        /// LocalfyApp.cs) for the card's tracks.
         /// </summary>
         private void AddToPlaylist(List<Track> cardTracks, Playlist target)
         {
             if (cardTracks.Count == 0 || target == null) return;
-            new cm.cn { aqb = new cm { cardTracks = cardTracks, apk = this }, target = target }.aqc(this, EventArgs.Empty);
+            new CardMenuContext.AddToPlaylistAction { context = new CardMenuContext { cardTracks = cardTracks, form = this }, target = target }.OnClick(this, EventArgs.Empty);
             status.Text = "Added to " + target.Name;
         }
 
