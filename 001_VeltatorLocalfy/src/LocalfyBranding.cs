@@ -55,19 +55,19 @@ namespace Veltator.Localfy
             }
 
             using (Pen white = new Pen(Color.FromArgb(235, 241, 248), 2.7f * unit))
-            using (Pen violet = new Pen(LocalfyThemeEngine.Current.AccentBright, 2.7f * unit))
+            using (Pen accent = new Pen(LocalfyThemeEngine.Current.AccentBright, 2.7f * unit))
             {
                 // Round caps extend each stroke by half its width beyond its endpoints.
                 white.StartCap = white.EndCap = LineCap.Round;
-                violet.StartCap = violet.EndCap = LineCap.Round;
+                accent.StartCap = accent.EndCap = LineCap.Round;
                 // The first two strokes form an L shape, a vertical line and a foot along its
                 // bottom; the next three are vertical bars of differing heights sharing the
                 // baseline at 22 units.
                 graphics.DrawLine(white, x + 8f * unit, y + 7f * unit, x + 8f * unit, y + 24f * unit);
                 graphics.DrawLine(white, x + 8f * unit, y + 24f * unit, x + 14f * unit, y + 24f * unit);
-                graphics.DrawLine(violet, x + 17f * unit, y + 22f * unit, x + 17f * unit, y + 16f * unit);
-                graphics.DrawLine(violet, x + 21f * unit, y + 22f * unit, x + 21f * unit, y + 11f * unit);
-                graphics.DrawLine(violet, x + 25f * unit, y + 22f * unit, x + 25f * unit, y + 14f * unit);
+                graphics.DrawLine(accent, x + 17f * unit, y + 22f * unit, x + 17f * unit, y + 16f * unit);
+                graphics.DrawLine(accent, x + 21f * unit, y + 22f * unit, x + 21f * unit, y + 11f * unit);
+                graphics.DrawLine(accent, x + 25f * unit, y + 22f * unit, x + 25f * unit, y + 14f * unit);
             }
         }
     }

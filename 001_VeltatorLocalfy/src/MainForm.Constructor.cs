@@ -140,7 +140,7 @@ namespace Veltator.Localfy
             // Home starts with the active-navigation colours because the heading also starts as
             // "Home".
             homeButton.BackColor = LocalfyThemeEngine.Current.AccentSurface;
-            homeButton.ForeColor = Blue;
+            homeButton.ForeColor = AccentBright;
             homeButton.Click += delegate { ShowHome(); };
             side.Controls.Add(homeButton);
 
@@ -1293,7 +1293,7 @@ namespace Veltator.Localfy
             emptyPanel = new AmbientGradientPanel(0.17F, 0F, 0.72F, 0.17F);
             emptyPanel.BackColor = Black;
             var emptyRule = new Panel();
-            emptyRule.BackColor = Blue;
+            emptyRule.BackColor = AccentBright;
             emptyRule.Size = new Size(28, 2);
             emptyTitle = new Label();
             emptyTitle.Text = "No tracks yet";

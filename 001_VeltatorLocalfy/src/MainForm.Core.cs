@@ -569,7 +569,7 @@ private void ToggleLyricsView()
     showingLyrics = true;
     heading.Text = "Lyrics";
     var activeLyricsButton = lyricsButton as MotionButton;
-    if (activeLyricsButton != null) activeLyricsButton.SetBaseStyle(LocalfyThemeEngine.Current.AccentSurface, Blue);
+    if (activeLyricsButton != null) activeLyricsButton.SetBaseStyle(LocalfyThemeEngine.Current.AccentSurface, AccentBright);
     UpdateNowPlayingButtonState();
     // Lyrics are loaded and the layout is sized before UpdateLyricsAtPosition jumps to the
     // playback position, and the timer is started last.
@@ -707,7 +707,7 @@ private void UpdateNowPlayingButtonState()
         (showingLyrics &&
          string.Equals(lyricsReturnHeading, "Now Playing", StringComparison.OrdinalIgnoreCase));
     var nowPlayingToggle = nowPlayingButton as MotionButton;
-    if (nowPlayingToggle != null) nowPlayingToggle.SetBaseStyle(active ? LocalfyThemeEngine.Current.AccentSurface : Surface, active ? Blue : UiText);
+    if (nowPlayingToggle != null) nowPlayingToggle.SetBaseStyle(active ? LocalfyThemeEngine.Current.AccentSurface : Surface, active ? AccentBright : UiText);
 }
 
 private void OpenMiniPlayer()
@@ -972,12 +972,12 @@ private void SetFilterTab(Button button, bool active)
     var motionButton = button as MotionButton;
     if (motionButton != null)
     {
-        motionButton.SetBaseStyle(active ? LocalfyThemeEngine.Current.AccentSurface : Surface, active ? Blue : Muted);
+        motionButton.SetBaseStyle(active ? LocalfyThemeEngine.Current.AccentSurface : Surface, active ? AccentBright : Muted);
         return;
     }
 
     button.BackColor = active ? LocalfyThemeEngine.Current.AccentSurface : Surface;
-    button.ForeColor = active ? Blue : Muted;
+    button.ForeColor = active ? AccentBright : Muted;
 }
 
 /// <summary>

@@ -103,9 +103,9 @@ internal sealed partial class MainForm : Form {
     // time rather than at build time.
     play.Click += delegate { if (track != null) { var queue = albumTracks ?? HomeRecentTracks(); PlayTrack(track, queue); } };
     // The bounds check keeps an empty queue or a queueIndex of -1 from indexing out of range. A
-    // match only turns the title Blue.
+    // match only turns the title to the accent colour.
     bool active = track != null && queueIndex >= 0 && queueIndex < currentQueue.Count && currentQueue[queueIndex].Id == track.Id;
-    var t1 = new Label { Text = title, Location = new Point(S(10), S(193)), Size = new Size(art, S(22)), Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = active ? Blue : UiText, BackColor = System.Drawing.Color.Transparent, AutoEllipsis=true, Cursor = Cursors.Hand };
+    var t1 = new Label { Text = title, Location = new Point(S(10), S(193)), Size = new Size(art, S(22)), Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = active ? AccentBright : UiText, BackColor = System.Drawing.Color.Transparent, AutoEllipsis=true, Cursor = Cursors.Hand };
     var t2 = new Label { Text = artist, Location = new Point(S(10), S(217)), Size = new Size(art, S(18)), Font = new Font("Segoe UI", 8.5f), ForeColor = Muted, BackColor = System.Drawing.Color.Transparent, AutoEllipsis=true, Cursor=Cursors.Hand };
     // Moving the button to index 0 puts it at the top of the z-order, so it draws over the
     // artwork.

@@ -335,9 +335,9 @@ namespace Veltator.Localfy
         private static void SetStatisticsButtonState(Button button, bool selected)
         {
             MotionButton motionButton = button as MotionButton;
-            if (motionButton != null) { motionButton.SetBaseStyle(selected ? LocalfyThemeEngine.Current.AccentSurface : Surface, selected ? Blue : Muted); return; }
+            if (motionButton != null) { motionButton.SetBaseStyle(selected ? LocalfyThemeEngine.Current.AccentSurface : Surface, selected ? AccentBright : Muted); return; }
             button.BackColor = selected ? LocalfyThemeEngine.Current.AccentSurface : Surface;
-            button.ForeColor = selected ? Blue : Muted;
+            button.ForeColor = selected ? AccentBright : Muted;
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace Veltator.Localfy
         private static Color Line { get { return LocalfyThemeEngine.Current.Border; } }
         private static Color UiText { get { return LocalfyThemeEngine.Current.Text; } }
         private static Color Muted { get { return LocalfyThemeEngine.Current.Muted; } }
-        private static Color Blue { get { return LocalfyThemeEngine.Current.AccentBright; } }
+        private static Color AccentBright { get { return LocalfyThemeEngine.Current.AccentBright; } }
 
         /// <summary>
         /// Lists the same two roots ResolveUserProfileRoot chooses between, with currentProfile

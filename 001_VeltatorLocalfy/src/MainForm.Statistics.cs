@@ -207,7 +207,7 @@ namespace Veltator.Localfy
             int barWidth = Math.Max(S(5), (int)Math.Min(S(28), slot * 0.42f));
             using (Pen axisPen = new Pen(Line)) e.Graphics.DrawLine(axisPen, left, top + height, bounds.Width - right, top + height);
 
-            using (SolidBrush barBrush = new SolidBrush(Blue))
+            using (SolidBrush barBrush = new SolidBrush(AccentBright))
             using (Font smallFont = new Font("Segoe UI", 7f, FontStyle.Regular))
             using (Font valueFont = new Font("Segoe UI", 7f, FontStyle.Regular))
             using (SolidBrush textBrush = new SolidBrush(Muted))

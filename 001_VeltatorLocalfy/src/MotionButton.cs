@@ -23,7 +23,7 @@ sealed class MotionButton : Button {
   readonly bool iconButton;
   readonly bool primary;
   readonly bool keepSquare;
-  static Color ButtonBlue { get { return LocalfyThemeEngine.Current.Accent; } }
+  static Color ButtonAccent { get { return LocalfyThemeEngine.Current.Accent; } }
   static Color ButtonSurface { get { return LocalfyThemeEngine.Current.Surface; } }
   static Color ButtonMuted { get { return LocalfyThemeEngine.Current.Muted; } }
   readonly Timer transitionTimer = new Timer();
@@ -69,7 +69,7 @@ sealed class MotionButton : Button {
     Cursor = Cursors.Hand;
     TabStop = true;
     Font = iconButton ? new Font("Segoe MDL2 Assets", 13F) : new Font("Segoe UI", 8.5F, FontStyle.Bold);
-    baseBackColor = primary ? ButtonBlue : ButtonSurface;
+    baseBackColor = primary ? ButtonAccent : ButtonSurface;
     baseForeColor = primary ? LocalfyThemeEngine.Current.AccentText : LocalfyThemeEngine.Current.Text;
     BackColor = baseBackColor;
     ForeColor = baseForeColor;
@@ -108,7 +108,7 @@ sealed class MotionButton : Button {
       baseForeColor = LocalfyThemeEngine.Current.AccentBright;
       ForeColor = baseForeColor;
     } else if (iconButton) {
-      baseBackColor = primary ? ButtonBlue : LocalfyThemeEngine.Current.Panel;
+      baseBackColor = primary ? ButtonAccent : LocalfyThemeEngine.Current.Panel;
       baseForeColor = primary ? LocalfyThemeEngine.Current.AccentText : ButtonMuted;
       ForeColor = baseForeColor;
     }
