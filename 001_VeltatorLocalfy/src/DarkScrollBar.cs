@@ -138,12 +138,12 @@ namespace Veltator.Localfy
         private Rectangle TrackBounds()
         {
             // The track is inset 4 px at both ends along the axis and centred across it.
-            int padding = quiet ? 2 : 4;
+            int trackThickness = quiet ? 2 : 4;
             if (orientation == Orientation.Vertical)
             {
-                return new Rectangle(Math.Max(0, Width / 2 - padding / 2), 4, padding, Math.Max(0, Height - 8));
+                return new Rectangle(Math.Max(0, Width / 2 - trackThickness / 2), 4, trackThickness, Math.Max(0, Height - 8));
             }
-            return new Rectangle(4, Math.Max(0, Height / 2 - padding / 2), Math.Max(0, Width - 8), padding);
+            return new Rectangle(4, Math.Max(0, Height / 2 - trackThickness / 2), Math.Max(0, Width - 8), trackThickness);
         }
 
         private Rectangle ThumbBounds()

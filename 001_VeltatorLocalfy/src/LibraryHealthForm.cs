@@ -69,9 +69,9 @@ namespace Veltator.Localfy {
                 // The first track supplies the title and the "artist · album" detail. An empty
                 // group falls back to the group's own Title with a blank detail.
                 Track first = group.Tracks.FirstOrDefault();
-                string title2 = first == null ? group.Title : first.Title;
+                string groupTitle = first == null ? group.Title : first.Title;
                 string detail = first == null ? "" : (first.Artist ?? "") + " · " + (first.Album ?? "");
-                list.Items.Add(new ListViewItem(new[] { group.Kind, title2, detail, group.Tracks.Count.ToString() }));
+                list.Items.Add(new ListViewItem(new[] { group.Kind, groupTitle, detail, group.Tracks.Count.ToString() }));
             }
             list.EndUpdate();
 

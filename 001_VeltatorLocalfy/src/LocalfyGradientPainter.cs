@@ -99,8 +99,8 @@ namespace Veltator.Localfy
                     // The centre alpha is (12 + amount * 90) * opacityScale, rounded and capped at
                     // 40; amount 0.3 gives 39, amount 0.5 reaches the cap, and amount 0.3 at
                     // opacity 0.66 gives 26.
-                    int center = Math.Max(0, Math.Min(40, (int)Math.Round((12 + amount * 90) * opacityScale)));
-                    brush.CenterColor = Color.FromArgb(center, accent.R, accent.G, accent.B);
+                    int centerAlpha = Math.Max(0, Math.Min(40, (int)Math.Round((12 + amount * 90) * opacityScale)));
+                    brush.CenterColor = Color.FromArgb(centerAlpha, accent.R, accent.G, accent.B);
                     // A single transparent surround colour makes every edge point fade to zero
                     // alpha.
                     brush.SurroundColors = new[] { Color.FromArgb(0, accent.R, accent.G, accent.B) };

@@ -91,11 +91,11 @@ namespace Veltator.Localfy {
                 // Title falls back from the match title to the row's hint, then to the file name
                 // of the referenced path, for example "C:\Music\a.mp3" gives "a.mp3". A null path
                 // yields null here, which becomes "Untitled track" below.
-                string title2 = row.Match != null ? row.Match.Title : string.IsNullOrWhiteSpace(row.TitleHint) ? System.IO.Path.GetFileName(row.ReferencedPath) : row.TitleHint;
+                string rowTitle = row.Match != null ? row.Match.Title : string.IsNullOrWhiteSpace(row.TitleHint) ? System.IO.Path.GetFileName(row.ReferencedPath) : row.TitleHint;
                 string artist = row.Match == null ? "" : row.Match.Artist;
                 // Tag keeps the source row so SelectedTrackIds can map a checked item back to its
                 // match.
-                var item = new ListViewItem(title2 ?? "Untitled track") { Checked = row.Match != null, Tag = row };
+                var item = new ListViewItem(rowTitle ?? "Untitled track") { Checked = row.Match != null, Tag = row };
                 item.SubItems.Add(artist ?? ""); item.SubItems.Add(row.Status ?? "Unresolved"); item.SubItems.Add(row.ReferencedPath ?? "");
                 entries.Items.Add(item);
             }

@@ -169,13 +169,13 @@ namespace Veltator.Localfy
                 // pixels available, they become 125, 105 and 45, and the last column takes what is
                 // left.
                 int total = listView.Columns.Cast<ColumnHeader>().Sum(column => Math.Max(1, column.Width));
-                int available2 = Math.Max(1, listView.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 2);
-                int remaining = available2;
+                int columnSpace = Math.Max(1, listView.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 2);
+                int remaining = columnSpace;
                 for (int i = 0; i < listView.Columns.Count; i++)
                 {
                     // The last column gets the remainder, so rounding never leaves a gap or forces
                     // a horizontal scroll.
-                    int width = i == listView.Columns.Count - 1 ? remaining : Math.Min(remaining, Math.Max(1, (int)Math.Round(available2 * listView.Columns[i].Width / (double)total)));
+                    int width = i == listView.Columns.Count - 1 ? remaining : Math.Min(remaining, Math.Max(1, (int)Math.Round(columnSpace * listView.Columns[i].Width / (double)total)));
                     listView.Columns[i].Width = Math.Max(1, width); remaining -= width;
                 }
             }

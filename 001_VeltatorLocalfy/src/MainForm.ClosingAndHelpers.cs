@@ -209,47 +209,47 @@ namespace Veltator.Localfy
                     item = player.GetType().InvokeMember("newMedia", System.Reflection.BindingFlags.InvokeMethod, null, player, new object[] { path });
                     // The helper returns the attribute text trimmed, or "" if the call throws, so
                     // a missing attribute counts the same as a blank one.
-                    Func<string, string> value = key =>
+                    Func<string, string> readAttribute = key =>
                     {
                         try { return Convert.ToString(item.GetType().InvokeMember("getItemInfo", System.Reflection.BindingFlags.InvokeMethod, null, item, new object[] { key })).Trim(); }
                         catch { return ""; }
                     };
-                    string title = value("Title"), artist = value("Author"), album = value("Album");
+                    string title = readAttribute("Title"), artist = readAttribute("Author"), album = readAttribute("Album");
                     // Title, artist and album are overwritten only by non-blank values, so
                     // existing values survive untagged files.
                     if (!string.IsNullOrWhiteSpace(title)) track.Title = title;
                     if (!string.IsNullOrWhiteSpace(artist)) track.Artist = artist;
                     if (!string.IsNullOrWhiteSpace(album)) track.Album = album;
-                    string albumArtist = value("WM/AlbumArtist");
-                    if (string.IsNullOrWhiteSpace(albumArtist)) albumArtist = value("Album Artist");
+                    string albumArtist = readAttribute("WM/AlbumArtist");
+                    if (string.IsNullOrWhiteSpace(albumArtist)) albumArtist = readAttribute("Album Artist");
                     if (!string.IsNullOrWhiteSpace(albumArtist)) track.AlbumArtist = albumArtist;
-                    string genre = value("WM/Genre");
-                    if (string.IsNullOrWhiteSpace(genre)) genre = value("Genre");
+                    string genre = readAttribute("WM/Genre");
+                    if (string.IsNullOrWhiteSpace(genre)) genre = readAttribute("Genre");
                     if (!string.IsNullOrWhiteSpace(genre)) track.Genre = genre;
-                    int year = ParseLeadingInteger(value("WM/Year"));
-                    if (year == 0) year = ParseLeadingInteger(value("Year"));
+                    int year = ParseLeadingInteger(readAttribute("WM/Year"));
+                    if (year == 0) year = ParseLeadingInteger(readAttribute("Year"));
                     // The "Year" name is tried only when "WM/Year" parses to 0. A year is stored
                     // only within 1000 to 9999, so a parsed 0 or 99 leaves Year unchanged.
                     if (year >= 1000 && year <= 9999) track.Year = year;
                     // Unlike Year, the track number is always assigned, so it becomes 0 when
                     // neither attribute parses. Disc number below works the same way.
-                    track.TrackNumber = ParseLeadingInteger(value("WM/TrackNumber"));
-                    if (track.TrackNumber == 0) track.TrackNumber = ParseLeadingInteger(value("Track Number"));
-                    track.DiscNumber = ParseLeadingInteger(value("WM/PartOfSet"));
-                    if (track.DiscNumber == 0) track.DiscNumber = ParseLeadingInteger(value("Disc Number"));
+                    track.TrackNumber = ParseLeadingInteger(readAttribute("WM/TrackNumber"));
+                    if (track.TrackNumber == 0) track.TrackNumber = ParseLeadingInteger(readAttribute("Track Number"));
+                    track.DiscNumber = ParseLeadingInteger(readAttribute("WM/PartOfSet"));
+                    if (track.DiscNumber == 0) track.DiscNumber = ParseLeadingInteger(readAttribute("Disc Number"));
                     // Three attribute names are tried in order, and the first non-blank one is
                     // used even if it then fails to parse.
-                    string trackGain = value("replaygain_track_gain");
-                    if (string.IsNullOrWhiteSpace(trackGain)) trackGain = value("ReplayGain Track Gain");
-                    if (string.IsNullOrWhiteSpace(trackGain)) trackGain = value("WM/ReplayGainTrackGain");
+                    string trackGain = readAttribute("replaygain_track_gain");
+                    if (string.IsNullOrWhiteSpace(trackGain)) trackGain = readAttribute("ReplayGain Track Gain");
+                    if (string.IsNullOrWhiteSpace(trackGain)) trackGain = readAttribute("WM/ReplayGainTrackGain");
                     double parsedTrackGain;
                     // The flag and decibel value are set only when parsing succeeds. Otherwise any
                     // earlier HasTrackReplayGain state is left untouched, and album gain below
                     // follows the same rule.
                     if (ReplayGainPolicy.TryParseDecibels(trackGain, out parsedTrackGain)) { track.HasTrackReplayGain = true; track.TrackReplayGainDb = parsedTrackGain; }
-                    string albumGain = value("replaygain_album_gain");
-                    if (string.IsNullOrWhiteSpace(albumGain)) albumGain = value("ReplayGain Album Gain");
-                    if (string.IsNullOrWhiteSpace(albumGain)) albumGain = value("WM/ReplayGainAlbumGain");
+                    string albumGain = readAttribute("replaygain_album_gain");
+                    if (string.IsNullOrWhiteSpace(albumGain)) albumGain = readAttribute("ReplayGain Album Gain");
+                    if (string.IsNullOrWhiteSpace(albumGain)) albumGain = readAttribute("WM/ReplayGainAlbumGain");
                     double parsedAlbumGain;
                     if (ReplayGainPolicy.TryParseDecibels(albumGain, out parsedAlbumGain)) { track.HasAlbumReplayGain = true; track.AlbumReplayGainDb = parsedAlbumGain; }
                 }

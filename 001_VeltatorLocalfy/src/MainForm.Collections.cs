@@ -178,18 +178,18 @@ namespace Veltator.Localfy {
             // True only when the heading is "Search". The title then shows, with the subtitle at
             // S(36) and the grid at S(67). Otherwise the title hides, with the subtitle at S(5)
             // and the grid at S(34).
-            bool hideBackButton = string.Equals(heading.Text, "Search", StringComparison.OrdinalIgnoreCase);
-            collectionTitle.Visible = hideBackButton;
+            bool searching = string.Equals(heading.Text, "Search", StringComparison.OrdinalIgnoreCase);
+            collectionTitle.Visible = searching;
             collectionSubtitle.Visible = true;
-            collectionSubtitle.Location = new Point(S(1), hideBackButton ? S(36) : S(5));
-            collectionGrid.Top = hideBackButton ? S(67) : S(34);
+            collectionSubtitle.Location = new Point(S(1), searching ? S(36) : S(5));
+            collectionGrid.Top = searching ? S(67) : S(34);
 
             collectionTotalCardCount = count;
             collectionGrid.ResumeLayout(false);
             UpdateCollectionSubtitle();
 
             collectionEmpty.Visible = count == 0;
-            collectionEmpty.Location = new Point(S(14), hideBackButton ? S(92) : S(58));
+            collectionEmpty.Location = new Point(S(14), searching ? S(92) : S(58));
             // With no cards, the empty label is raised above the grid and the grid is laid out.
             // Otherwise only the first batch of cards is appended here.
             if (count == 0) {

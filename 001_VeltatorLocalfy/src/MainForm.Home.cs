@@ -85,7 +85,7 @@ internal sealed partial class MainForm : Form {
   /// <summary>
   /// Create a fixed-size home-grid card with artwork, title, subtitle and a play button shown on hover.
   /// </summary>
-  Control CreateHomeCard(string title, string artist, Track track, List<Track> albumTracks, bool artistCard = false, string detailKind = "", string detailId = "") {
+  Control CreateHomeCard(string title, string subtitle, Track track, List<Track> queue, bool artistCard = false, string detailKind = "", string detailId = "") {
     // Tag holds the card's track, which may be null.
     int art = S(176); var card = new HoverCardPanel { Size = new Size(S(196), S(250)), BackColor = Black, Margin = new Padding(0,0,S(14),S(12)), Cursor = Cursors.Hand, Tag = track };
     // The image is a private copy of any cached bitmap, so disposing it when the shelf is cleared
@@ -101,27 +101,27 @@ internal sealed partial class MainForm : Form {
     play.Size = new Size(S(38), S(38)); play.Location = new Point(S(140), S(140)); play.Visible = false; using (var path=new GraphicsPath()) { path.AddEllipse(0,0,play.Width-1,play.Height-1); play.Region=new Region(path); }
     // Cards without their own queue, such as recent cards, fetch the recent list again at click
     // time rather than at build time.
-    play.Click += delegate { if (track != null) { var queue = albumTracks ?? HomeRecentTracks(); PlayTrack(track, queue); } };
+    play.Click += delegate { if (track != null) PlayTrack(track, queue ?? HomeRecentTracks()); };
     // The bounds check keeps an empty queue or a queueIndex of -1 from indexing out of range. A
     // match only turns the title to the accent colour.
     bool active = track != null && queueIndex >= 0 && queueIndex < currentQueue.Count && currentQueue[queueIndex].Id == track.Id;
-    var t1 = new Label { Text = title, Location = new Point(S(10), S(193)), Size = new Size(art, S(22)), Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = active ? AccentBright : UiText, BackColor = System.Drawing.Color.Transparent, AutoEllipsis=true, Cursor = Cursors.Hand };
-    var t2 = new Label { Text = artist, Location = new Point(S(10), S(217)), Size = new Size(art, S(18)), Font = new Font("Segoe UI", 8.5f), ForeColor = Muted, BackColor = System.Drawing.Color.Transparent, AutoEllipsis=true, Cursor=Cursors.Hand };
+    var titleLabel = new Label { Text = title, Location = new Point(S(10), S(193)), Size = new Size(art, S(22)), Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = active ? AccentBright : UiText, BackColor = System.Drawing.Color.Transparent, AutoEllipsis=true, Cursor = Cursors.Hand };
+    var subtitleLabel = new Label { Text = subtitle, Location = new Point(S(10), S(217)), Size = new Size(art, S(18)), Font = new Font("Segoe UI", 8.5f), ForeColor = Muted, BackColor = System.Drawing.Color.Transparent, AutoEllipsis=true, Cursor=Cursors.Hand };
     // Moving the button to index 0 puts it at the top of the z-order, so it draws over the
     // artwork.
-    card.Controls.Add(pb); card.Controls.Add(play); card.Controls.Add(t1); card.Controls.Add(t2); card.Controls.SetChildIndex(play,0);
+    card.Controls.Add(pb); card.Controls.Add(play); card.Controls.Add(titleLabel); card.Controls.Add(subtitleLabel); card.Controls.SetChildIndex(play,0);
     // The card and all its labels share one context menu instance.
-    card.ContextMenuStrip = CreateCardMenu(title, track, albumTracks); pb.ContextMenuStrip = card.ContextMenuStrip; t1.ContextMenuStrip = card.ContextMenuStrip; t2.ContextMenuStrip = card.ContextMenuStrip;
-    EnableMusicDrop(card); EnableMusicDrop(pb); EnableMusicDrop(t1); EnableMusicDrop(t2); EnableMusicDrop(play);
+    card.ContextMenuStrip = CreateCardMenu(title, track, queue); pb.ContextMenuStrip = card.ContextMenuStrip; titleLabel.ContextMenuStrip = card.ContextMenuStrip; subtitleLabel.ContextMenuStrip = card.ContextMenuStrip;
+    EnableMusicDrop(card); EnableMusicDrop(pb); EnableMusicDrop(titleLabel); EnableMusicDrop(subtitleLabel); EnableMusicDrop(play);
     // A single click on a card with a destination opens the album/artist view;
     // other cards play on double click. The play button and context menu own playback.
-    EventHandler open = delegate { if (track != null) { var queue = albumTracks ?? HomeRecentTracks(); PlayTrack(track, queue); } };
+    EventHandler open = delegate { if (track != null) PlayTrack(track, queue ?? HomeRecentTracks()); };
     EventHandler navigate = delegate {
       if (string.IsNullOrWhiteSpace(detailKind)) return;
       // Matching is case-insensitive, so "artist" switches to the Artists collection and any other
       // kind switches to Albums, before the detail opens.
       if (showingHome) ShowCollection(string.Equals(detailKind, "Artist", StringComparison.OrdinalIgnoreCase) ? "Artists" : "Albums");
-      OpenCollectionDetail(detailKind, title, artist, track, albumTracks, detailId);
+      OpenCollectionDetail(detailKind, title, subtitle, track, queue, detailId);
     };
     // Each card's closures capture their own flag, so each card samples its accent at most once.
     bool artAccentSampled = false;
@@ -137,10 +137,10 @@ internal sealed partial class MainForm : Form {
       Point p = card.PointToClient(Cursor.Position);
       if (!card.ClientRectangle.Contains(p)) { card.SetHovered(false); play.Visible = false; }
     };
-    card.MouseEnter += enter; pb.MouseEnter += enter; t1.MouseEnter += enter; t2.MouseEnter += enter;
-    card.MouseLeave += leave; pb.MouseLeave += leave; t1.MouseLeave += leave; t2.MouseLeave += leave;
-    if (!string.IsNullOrWhiteSpace(detailKind)) { card.Click += navigate; pb.Click += navigate; t1.Click += navigate; t2.Click += navigate; }
-    else { card.DoubleClick += open; pb.DoubleClick += open; t1.DoubleClick += open; t2.DoubleClick += open; }
+    card.MouseEnter += enter; pb.MouseEnter += enter; titleLabel.MouseEnter += enter; subtitleLabel.MouseEnter += enter;
+    card.MouseLeave += leave; pb.MouseLeave += leave; titleLabel.MouseLeave += leave; subtitleLabel.MouseLeave += leave;
+    if (!string.IsNullOrWhiteSpace(detailKind)) { card.Click += navigate; pb.Click += navigate; titleLabel.Click += navigate; subtitleLabel.Click += navigate; }
+    else { card.DoubleClick += open; pb.DoubleClick += open; titleLabel.DoubleClick += open; subtitleLabel.DoubleClick += open; }
     // Only cards with a detail kind trigger batch-load checks. Every card forwards wheel scrolling
     // to the home scroll bar.
     if (!string.IsNullOrWhiteSpace(detailKind)) WireCollectionMouseWheel(card);
@@ -440,13 +440,13 @@ internal sealed partial class MainForm : Form {
       // Variant 5 reaches this block only because every other variant returns early.
       RectangleF target = new RectangleF(size * .1f, size * .1f, size * .8f, size * .8f);
       using (var pen = new Pen(Color.FromArgb(42, accent.R, accent.G, accent.B), Math.Max(1f, size * .013f)))
-      using (var stroke2 = new Pen(Color.FromArgb(62, accent.R, accent.G, accent.B), stroke))
+      using (var innerPen = new Pen(Color.FromArgb(62, accent.R, accent.G, accent.B), stroke))
       using (var glint = new SolidBrush(Color.FromArgb(18, accent.R, accent.G, accent.B))) {
         graphics.FillEllipse(glint, target);
         graphics.DrawArc(pen, target, 205, 145);
         RectangleF inner = new RectangleF(size * .27f, size * .27f, size * .46f, size * .46f);
-        graphics.DrawArc(stroke2, inner, 28, 132);
-        graphics.DrawArc(stroke2, inner, 208, 112);
+        graphics.DrawArc(innerPen, inner, 28, 132);
+        graphics.DrawArc(innerPen, inner, 208, 112);
       }
     }
   }

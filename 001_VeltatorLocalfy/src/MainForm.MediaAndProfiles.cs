@@ -58,14 +58,14 @@ namespace Veltator.Localfy
             if (hasTrack) nowPlayingArtwork.SetBounds(margin, artworkY, artworkSize, artworkSize);
 
             // Text scales within the detail therefore no text expands into the artwork.
-            int flagSize = Math.Min(S(isFullscreenNowPlaying ? 84 : 72), Math.Max(S(28), textWidth / 5 - S(6)));
+            int playButtonSize = Math.Min(S(isFullscreenNowPlaying ? 84 : 72), Math.Max(S(28), textWidth / 5 - S(6)));
             int actionSize = Math.Min(S(50), Math.Max(S(24), textWidth / 5 - S(10)));
             // The title takes whatever height is left after the button row and the artist and
             // album lines. It is clamped so it never collapses below a minimum or grows past a
             // mode-dependent cap.
-            int titleHeight = Math.Max(S(20), Math.Min(S(isFullscreenNowPlaying ? 72 : 60), contentHeight - flagSize - S(58)));
+            int titleHeight = Math.Max(S(20), Math.Min(S(isFullscreenNowPlaying ? 72 : 60), contentHeight - playButtonSize - S(58)));
             int actionGroupTop = titleHeight + S(CollectionCardBatchSize);
-            int groupHeight = actionGroupTop + S(10) + flagSize;
+            int groupHeight = actionGroupTop + S(10) + playButtonSize;
             // The title, the two detail lines and the button row are centred together as one
             // block, so their relative spacing stays fixed.
             int textY = contentTop + Math.Max(0, (contentHeight - groupHeight) / 2);
@@ -80,7 +80,7 @@ namespace Veltator.Localfy
             // The favorite button sits at the right of the title.
             // The five transport buttons are centred in equal slots.
             nowPlayingFavoriteButton.SetBounds(textLeft + textWidth - favoriteSize, textY + S(4), favoriteSize, favoriteSize);
-            // The button row starts just below the title group. Its row height is flagSize, the
+            // The button row starts just below the title group. Its row height is playButtonSize, the
             // size of the largest, middle button.
             int actionTop = textY + actionGroupTop + S(10);
             Button[] buttons = new[] { nowPlayingShuffleButton, nowPlayingPreviousButton, nowPlayingPlayButton, nowPlayingNextButton, nowPlayingRepeatButton };
@@ -89,11 +89,11 @@ namespace Veltator.Localfy
                 // Index 2 is the play button in the array above, so it gets the larger size. The
                 // smaller buttons are offset down by half the difference so all five share one
                 // centre line.
-                int size = i == 2 ? flagSize : actionSize;
+                int size = i == 2 ? playButtonSize : actionSize;
                 // Each button is centred in one fifth of the text width. With a textWidth of 400,
                 // the centres fall 40, 120, 200, 280 and 360 pixels from textLeft.
                 int centre = textLeft + (int)Math.Round(textWidth * (i + .5) / buttons.Length);
-                buttons[i].SetBounds(centre - size / 2, actionTop + (flagSize - size) / 2, size, size);
+                buttons[i].SetBounds(centre - size / 2, actionTop + (playButtonSize - size) / 2, size, size);
             }
 
             // The rounded timeline surface is capped in width and centred.

@@ -277,12 +277,12 @@ namespace Veltator.Localfy
             statisticsTrendHeading.Location = new Point(S(14), S(6));
             // The widths line up by index with statisticsTrendButtons, so there must be at least
             // as many widths as buttons.
-            int[] graphWidths = new[] { S(46), S(56), S(62), S(76) }; int rightPosition = width - S(10);
+            int[] trendButtonWidths = new[] { S(46), S(56), S(62), S(76) }; int rightPosition = width - S(10);
             // Places buttons from the right: each one ends where the previous started, minus S(4).
             // rightPosition finishes at the left edge of the leftmost button.
             for (int index = statisticsTrendButtons.Length - 1; index >= 0; index--)
             {
-                Button button = statisticsTrendButtons[index]; button.Size = new Size(graphWidths[index], S(25));
+                Button button = statisticsTrendButtons[index]; button.Size = new Size(trendButtonWidths[index], S(25));
                 button.Location = new Point(rightPosition - button.Width, S(5)); rightPosition -= button.Width + S(4);
                 // A button counts as selected when its caption equals statisticsTrendMode, so mode
                 // strings must match the button texts exactly.

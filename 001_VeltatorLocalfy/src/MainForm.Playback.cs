@@ -75,14 +75,14 @@ namespace Veltator.Localfy
                 // Remove is enabled only when exactly one user-saved record is selected, so recent
                 // queues cannot be removed from here. This handler never changes whether restore
                 // is enabled.
-                Action updateSelection = () => { bool saved = items.SelectedItems.Count == 1 && items.SelectedItems[0].Tag is SavedQueueRecord r && r.IsUserSaved; remove.Enabled = saved; };
+                Action updateSelection = () => { remove.Enabled = items.SelectedItems.Count == 1 && items.SelectedItems[0].Tag is SavedQueueRecord r && r.IsUserSaved; };
                 items.SelectedIndexChanged += (_, __) => updateSelection();
                 // Double-click reuses the restore handler. PerformClick only raises Click while
                 // the button is enabled.
                 items.DoubleClick += (_, __) => { if (restore.Enabled) restore.PerformClick(); };
                 // The dialog closes with OK when RestoreSavedQueue returns true or when the record
                 // has no current track id. Otherwise it stays open so another queue can be chosen.
-                restore.Click += (_, __) => { if (items.SelectedItems.Count == 1 && items.SelectedItems[0].Tag is SavedQueueRecord record) { bool saved = RestoreSavedQueue(record); if (saved || string.IsNullOrWhiteSpace(record.CurrentTrackId)) form.DialogResult = DialogResult.OK; } };
+                restore.Click += (_, __) => { if (items.SelectedItems.Count == 1 && items.SelectedItems[0].Tag is SavedQueueRecord record) { if (RestoreSavedQueue(record) || string.IsNullOrWhiteSpace(record.CurrentTrackId)) form.DialogResult = DialogResult.OK; } };
                 // Runs only after the user confirms. The record is removed from
                 // catalog.RecentQueues and its row from the list, the catalog is persisted, and
                 // the button state is evaluated again.
@@ -403,7 +403,7 @@ namespace Veltator.Localfy
         /// Updates the selected state of the shuffle and repeat buttons, plus the repeat button's
         /// text, accessible name and tooltip, to match the current modes.
         /// </summary>
-        private void ApplyPlaybackModes() { MotionButton motion = repeatButton as MotionButton; if (shuffleButton != null) { MotionButton shuffleMotion = shuffleButton as MotionButton; if (shuffleMotion != null) shuffleMotion.SetSelected(shuffle); } if (repeatButton != null) { if (motion != null) motion.SetSelected(repeatMode != RepeatMode.Off); repeatButton.Text = repeatMode == RepeatMode.Track ? "1" : "\uE8EE"; repeatButton.AccessibleName = repeatMode == RepeatMode.Off ? "Repeat off" : repeatMode == RepeatMode.Queue ? "Repeat queue" : "Repeat track"; if (tips != null) tips.SetToolTip(repeatButton, repeatButton.AccessibleName); } RefreshNowPlayingControls(); }
+        private void ApplyPlaybackModes() { MotionButton repeatMotion = repeatButton as MotionButton; if (shuffleButton != null) { MotionButton shuffleMotion = shuffleButton as MotionButton; if (shuffleMotion != null) shuffleMotion.SetSelected(shuffle); } if (repeatButton != null) { if (repeatMotion != null) repeatMotion.SetSelected(repeatMode != RepeatMode.Off); repeatButton.Text = repeatMode == RepeatMode.Track ? "1" : "\uE8EE"; repeatButton.AccessibleName = repeatMode == RepeatMode.Off ? "Repeat off" : repeatMode == RepeatMode.Queue ? "Repeat queue" : "Repeat track"; if (tips != null) tips.SetToolTip(repeatButton, repeatButton.AccessibleName); } RefreshNowPlayingControls(); }
         private void CapturePlaybackPosition()
         {
             try

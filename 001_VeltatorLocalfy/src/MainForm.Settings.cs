@@ -210,9 +210,9 @@ namespace Veltator.Localfy
             }
             // Counts how many managed files are already protected, for the status text in the
             // prompt.
-            int managedCount = managedFiles.Count(ProtectedLibraryStorage.IsProtectedAudio);
+            int protectedCount = managedFiles.Count(ProtectedLibraryStorage.IsProtectedAudio);
             DialogResult choice = currentlyProtected
-                ? MessageBox.Show(this, "Library protection is on. " + managedCount + " of " + managedFiles.Count +
+                ? MessageBox.Show(this, "Library protection is on. " + protectedCount + " of " + managedFiles.Count +
                     " managed audio files are protected.\r\n\r\n" +
                     "Yes: protect any remaining files.\r\nNo: decrypt managed files and turn protection off.\r\nCancel: keep the current setting.\r\n\r\n" +
                     "Original imported files and ZIP backups are not encrypted. Playback uses temporary decrypted files; Localfy attempts cleanup at startup and normal exit. Standard file deletion is not a secure erase.",

@@ -218,12 +218,12 @@ namespace Veltator.Localfy
                     // Bars scale linearly to the tallest bucket: height 100, value 30 and max 120
                     // give 25. Any non-zero value gets at least S(2), so a tiny total still shows.
                     int barHeight = bucket.Value <= 0 ? 0 : Math.Max(S(2), (int)Math.Round(height * bucket.Value / max));
-                    // Despite its name, this is the bar's left edge, offset by half the unused
-                    // slot width so the bar sits in the middle of its slot.
-                    int centerX = left + (int)Math.Round(index * slot + (slot - barWidth) / 2f);
+                    // The bar's left edge is offset by half the unused slot width so the bar sits
+                    // in the middle of its slot.
+                    int barLeft = left + (int)Math.Round(index * slot + (slot - barWidth) / 2f);
                     if (barHeight > 0)
                     {
-                        e.Graphics.FillRectangle(barBrush, centerX, top + height - barHeight, barWidth, barHeight);
+                        e.Graphics.FillRectangle(barBrush, barLeft, top + height - barHeight, barWidth, barHeight);
                         // Listening values are shown as whole minutes with a minimum of 1. For
                         // example, 30 seconds rounds to 0 and is shown as "1m", and 150 seconds
                         // rounds to "2m" (Math.Round rounds halves to even). Favorite counts are

@@ -948,15 +948,15 @@ namespace Veltator.Localfy
                 int grip = S(8);
                 int right = ClientSize.Width;
                 int bottom = ClientSize.Height;
-                bool left = client.X >= 0 && client.X < grip;
+                bool resizeLeft = client.X >= 0 && client.X < grip;
                 bool resizeRight = client.X < right && client.X >= right - grip;
                 bool resizeTop = client.Y >= 0 && client.Y < grip;
                 bool resizeBottom = client.Y < bottom && client.Y >= bottom - grip;
-                if (resizeTop && left) { m.Result = (IntPtr)HTTOPLEFT; return; }
+                if (resizeTop && resizeLeft) { m.Result = (IntPtr)HTTOPLEFT; return; }
                 if (resizeTop && resizeRight) { m.Result = (IntPtr)HTTOPRIGHT; return; }
-                if (resizeBottom && left) { m.Result = (IntPtr)HTBOTTOMLEFT; return; }
+                if (resizeBottom && resizeLeft) { m.Result = (IntPtr)HTBOTTOMLEFT; return; }
                 if (resizeBottom && resizeRight) { m.Result = (IntPtr)HTBOTTOMRIGHT; return; }
-                if (left) { m.Result = (IntPtr)HTLEFT; return; }
+                if (resizeLeft) { m.Result = (IntPtr)HTLEFT; return; }
                 if (resizeRight) { m.Result = (IntPtr)HTRIGHT; return; }
                 if (resizeTop) { m.Result = (IntPtr)HTTOP; return; }
                 if (resizeBottom) { m.Result = (IntPtr)HTBOTTOM; return; }

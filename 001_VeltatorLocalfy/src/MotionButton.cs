@@ -292,7 +292,7 @@ sealed class MotionButton : Button {
     float size = Math.Min(bounds.Width, bounds.Height) * 0.82F;
     if (size < 2F) return;
     const double sourceSize = 24.0;
-    float radius = Math.Max(1.25F, size / 16F);
+    float penWidth = Math.Max(1.25F, size / 16F);
     float scale = (float)(size / sourceSize);
     float left = bounds.Left + ((float)bounds.Width - size) / 2F;
     float top = bounds.Top + ((float)bounds.Height - size) / 2F;
@@ -312,7 +312,7 @@ sealed class MotionButton : Button {
           if (filled) {
             using (SolidBrush brush = new SolidBrush(color)) graphics.FillPath(brush, path);
           } else {
-            using (Pen pen = new Pen(color, radius)) {
+            using (Pen pen = new Pen(color, penWidth)) {
               pen.LineJoin = LineJoin.Round;
               graphics.DrawPath(pen, path);
             }
@@ -367,13 +367,13 @@ sealed class MotionButton : Button {
     else flags |= TextFormatFlags.HorizontalCenter;
     // The fitted font is measured against this same padded rectangle, 5 pixels in horizontally and
     // 2 vertically.
-    Rectangle text = ClientRectangle; text.Inflate(-5, -2);
+    Rectangle textBounds = ClientRectangle; textBounds.Inflate(-5, -2);
     // These two glyph codes are replaced by the vector heart drawn over the whole client area,
     // filled only for the second code.
     if (iconButton && (Text == "\uE00B" || Text == "\uEB52")) {
       DrawFavoriteIcon(e.Graphics, ClientRectangle, foreColor, Text == "\uEB52");
     } else {
-      TextRenderer.DrawText(e.Graphics, Text, GetFittedTextFont(text), text, foreColor,
+      TextRenderer.DrawText(e.Graphics, Text, GetFittedTextFont(textBounds), textBounds, foreColor,
         flags | TextFormatFlags.PreserveGraphicsClipping);
     }
     // The semi-transparent ring appears only for keyboard focus on an enabled tab stop, 3 pixels

@@ -599,8 +599,8 @@ namespace Veltator.Localfy
             }
             string host = address.Host.TrimEnd('.');
             bool isMusicBrainz = string.Equals(host, "musicbrainz.org", StringComparison.OrdinalIgnoreCase);
-            bool isArchiveHost = string.Equals(host, "coverartarchive.org", StringComparison.OrdinalIgnoreCase);
-            if (!isMusicBrainz && !(allowArchiveRedirects && (isArchiveHost || IsArchiveHost(host))))
+            bool isCoverArtArchive = string.Equals(host, "coverartarchive.org", StringComparison.OrdinalIgnoreCase);
+            if (!isMusicBrainz && !(allowArchiveRedirects && (isCoverArtArchive || IsArchiveHost(host))))
             {
                 throw new InvalidOperationException("Localfy blocked a redirect outside the approved album-information hosts.");
             }

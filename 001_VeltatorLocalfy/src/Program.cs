@@ -233,13 +233,13 @@ namespace Veltator.Localfy
                 {
                     Assembly existing;
                     if (bundledAudioAssemblies.TryGetValue(assemblyName, out existing)) return existing;
-                    using (Stream bytes = Assembly.GetExecutingAssembly().GetManifestResourceStream("Localfy.AudioDependencies." + assemblyName + ".dll"))
+                    using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("Localfy.AudioDependencies." + assemblyName + ".dll"))
                     {
                         // Null lets the runtime report its normal load failure.
-                        if (bytes == null) return null;
+                        if (resource == null) return null;
                         using (MemoryStream copy = new MemoryStream())
                         {
-                            bytes.CopyTo(copy);
+                            resource.CopyTo(copy);
                             Assembly loaded = Assembly.Load(copy.ToArray());
                             bundledAudioAssemblies[assemblyName] = loaded;
                             return loaded;

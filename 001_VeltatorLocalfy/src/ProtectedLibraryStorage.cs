@@ -272,10 +272,10 @@ namespace Veltator.Localfy {
             using (BinaryReader reader = new BinaryReader(input, Encoding.UTF8)) {
                 byte[] first = reader.ReadBytes(AudioMagicV2.Length);
                 bool v2 = first.SequenceEqual(AudioMagicV2);
-                // v1 is true for both versions because they share a layout. v2 only adds the
-                // integrity check and drops the trailing-data rule.
-                bool v1 = v2 || first.SequenceEqual(AudioMagicV1);
-                if (v1) {
+                // protectedLayout is true for both versions because they share a layout. v2 only
+                // adds the integrity check and drops the trailing-data rule.
+                bool protectedLayout = v2 || first.SequenceEqual(AudioMagicV1);
+                if (protectedLayout) {
                     // Integrity is verified before any chunk is decrypted or handed to consume,
                     // and VerifyAudioIntegrity leaves the stream just after the magic so the
                     // header is read next.

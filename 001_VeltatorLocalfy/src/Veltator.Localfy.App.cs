@@ -692,10 +692,10 @@ namespace Veltator.Localfy
         {
             int read = source.Read(buffer, offset, count);
             // One snapshot per buffer keeps a single gain across the whole read.
-            float local = volume;
+            float gain = volume;
             for (int i = 0; i < read; i++)
             {
-                float v = buffer[offset + i] * local;
+                float v = buffer[offset + i] * gain;
                 // Hard clip: a sample of 1.3 at volume 1 is written as 1.0.
                 if (v > 1f) v = 1f; else if (v < -1f) v = -1f;
                 buffer[offset + i] = v;
