@@ -533,9 +533,9 @@ namespace Veltator.Localfy
             lyricsTrackTitle.Location = new Point(columnLeft + padding, topInset + S(5));
             lyricsTrackTitle.Size = new Size(textWidth, S(44));
             // The button width is the smaller of the column and the larger of two candidates:
-            // S(CollectionCardBatchSize), and a third of the column capped at S(96). When the
-            // button is hidden, the artist line takes the full text width.
-            int controlLeft = columnLeft + padding, controlWidth = Math.Min(column, Math.Max(S(CollectionCardBatchSize), Math.Min(S(96), column / 3)));
+            // S(48), and a third of the column capped at S(96). When the button is hidden, the
+            // artist line takes the full text width.
+            int controlLeft = columnLeft + padding, controlWidth = Math.Min(column, Math.Max(S(48), Math.Min(S(96), column / 3)));
             int controlRight = columnLeft + column - padding, controlX = controlRight - controlWidth;
             int artistWidth = lyricsEditButton.Visible ? Math.Max(1, controlX - controlLeft - S(10)) : textWidth;
             lyricsTrackArtist.Location = new Point(controlLeft, topInset + S(49));

@@ -64,7 +64,7 @@ namespace Veltator.Localfy
             // album lines. It is clamped so it never collapses below a minimum or grows past a
             // mode-dependent cap.
             int titleHeight = Math.Max(S(20), Math.Min(S(isFullscreenNowPlaying ? 72 : 60), contentHeight - playButtonSize - S(58)));
-            int actionGroupTop = titleHeight + S(CollectionCardBatchSize);
+            int actionGroupTop = titleHeight + S(48);
             int groupHeight = actionGroupTop + S(10) + playButtonSize;
             // The title, the two detail lines and the button row are centred together as one
             // block, so their relative spacing stays fixed.

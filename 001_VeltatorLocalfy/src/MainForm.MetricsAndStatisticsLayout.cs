@@ -400,9 +400,8 @@ namespace Veltator.Localfy
         {
             List<Panel> rows = content.Tag as List<Panel>;
             if (rows == null) { rows = new List<Panel>(); content.Tag = rows; }
-            // The row height is S(CollectionCardBatchSize), and rows are spaced at height plus
-            // S(2).
-            int height = S(CollectionCardBatchSize), gap = S(2), width = Math.Max(1, content.ClientSize.Width - S(4));
+            // The row height is S(48), and rows are spaced at height plus S(2).
+            int height = S(48), gap = S(2), width = Math.Max(1, content.ClientSize.Width - S(4));
             // Grows the list until index exists. For example, index 3 with one cached row creates
             // rows 1, 2 and 3, and all new rows start hidden.
             while (rows.Count <= index)
