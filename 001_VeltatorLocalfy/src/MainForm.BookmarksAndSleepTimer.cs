@@ -113,9 +113,9 @@ namespace Veltator.Localfy
             if (track == null || currentDuration <= 0 || double.IsNaN(currentDuration) || double.IsInfinity(currentDuration)) { MessageBox.Show(this, "Play a track and wait for its duration to load before saving a bookmark.", "Bookmark unavailable", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             if (!PlaybackBookmarkPolicy.IsValidPosition(position, currentDuration))
             {
-                // 604800 seconds is seven days, so this chooses between the too-far message and
+                // MaximumPositionSeconds is seven days, so this chooses between the too-far message and
                 // the past-the-end message.
-                string message = position > 604800d
+                string message = position > PlaybackBookmarkPolicy.MaximumPositionSeconds
                     ? "Bookmarks support positions up to seven days in a track."
                     : "Choose a position before the end of the track.";
                 MessageBox.Show(this, message, "Bookmark unavailable", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -132,7 +132,7 @@ namespace Veltator.Localfy
                 // New bookmarks go to the front, so taking 300 keeps the newest 300 and drops the
                 // oldest ones.
                 catalog.PlaybackBookmarks.Insert(0, bookmark);
-                catalog.PlaybackBookmarks = catalog.PlaybackBookmarks.Take(300).ToList();
+                catalog.PlaybackBookmarks = catalog.PlaybackBookmarks.Take(PlaybackBookmarkPolicy.MaximumBookmarks).ToList();
                 SaveCatalog(); status.Text = "Playback bookmark saved · " + FormatTime(position);
             }
         }
@@ -216,7 +216,7 @@ namespace Veltator.Localfy
                     // with the same Id, and uses currentDuration when none match. It then asks for
                     // details, inserts at the front with the same 300-entry cap and refreshes the
                     // list.
-                    add.Click += (sender, e) => { var current = CurrentTrack(); double value = ReadPlaybackPosition(); if (current == null || currentDuration <= 0 || value > catalog.Tracks.Where(item => string.Equals(item.Id, current.Id, StringComparison.OrdinalIgnoreCase)).Select(item => item.DurationSeconds).DefaultIfEmpty(currentDuration).Max()) { MessageBox.Show(form, "Play the bookmarked track and let its position finish updating first.", "Bookmark unavailable", MessageBoxButtons.OK, MessageBoxIcon.Information); return; } using (var create = new PlaybackBookmarkCreateForm(current, value)) if (DialogMotion.ShowDialog(create, form) == DialogResult.OK) { var newBookmark = PlaybackBookmarkPolicy.Create(current, value, currentDuration, create.LabelValue, create.NoteValue); if (newBookmark != null) { catalog.PlaybackBookmarks.Insert(0, newBookmark); catalog.PlaybackBookmarks = catalog.PlaybackBookmarks.Take(300).ToList(); SaveCatalog(); refill(); } } };
+                    add.Click += (sender, e) => { var current = CurrentTrack(); double value = ReadPlaybackPosition(); if (current == null || currentDuration <= 0 || value > catalog.Tracks.Where(item => string.Equals(item.Id, current.Id, StringComparison.OrdinalIgnoreCase)).Select(item => item.DurationSeconds).DefaultIfEmpty(currentDuration).Max()) { MessageBox.Show(form, "Play the bookmarked track and let its position finish updating first.", "Bookmark unavailable", MessageBoxButtons.OK, MessageBoxIcon.Information); return; } using (var create = new PlaybackBookmarkCreateForm(current, value)) if (DialogMotion.ShowDialog(create, form) == DialogResult.OK) { var newBookmark = PlaybackBookmarkPolicy.Create(current, value, currentDuration, create.LabelValue, create.NoteValue); if (newBookmark != null) { catalog.PlaybackBookmarks.Insert(0, newBookmark); catalog.PlaybackBookmarks = catalog.PlaybackBookmarks.Take(PlaybackBookmarkPolicy.MaximumBookmarks).ToList(); SaveCatalog(); refill(); } } };
                     jump.Location = new Point(224, 436); jump.Size = new Size(148, 34); jump.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
                     jump.Click += (sender, e) => jumpSelected();
                     remove.Location = new Point(382, 436); remove.Size = new Size(98, 34); remove.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;

@@ -143,7 +143,7 @@ namespace Veltator.Localfy
                 // Unlike playlists, queues keep repeated track ids, because a queue may list a
                 // track more than once. Only unknown or blank ids are dropped, and at most 5000
                 // entries are kept.
-                queue.TrackIds = queue.TrackIds.Where(trackId => !string.IsNullOrWhiteSpace(trackId) && trackIds.Contains(trackId)).Take(5000).ToList();
+                queue.TrackIds = queue.TrackIds.Where(trackId => !string.IsNullOrWhiteSpace(trackId) && trackIds.Contains(trackId)).Take(QueueHistoryPolicy.MaximumTracksPerQueue).ToList();
                 // The current track is cleared when the filtered queue no longer contains it.
                 queue.CurrentTrackId = queue.TrackIds.Contains(queue.CurrentTrackId ?? "", StringComparer.OrdinalIgnoreCase) ? queue.CurrentTrackId : "";
                 // A missing time becomes now, a local time is converted to UTC, and an unspecified
@@ -160,7 +160,7 @@ namespace Veltator.Localfy
             // Every user-saved queue survives, while only the ten newest automatic ones are kept.
             // The rebuilt list puts the saved queues first, each group ordered newest first.
             List<SavedQueueRecord> savedQueues = result.RecentQueues.Where(queue => queue.IsUserSaved).OrderByDescending(queue => queue.SavedUtc).ToList();
-            List<SavedQueueRecord> automaticQueues = result.RecentQueues.Where(queue => !queue.IsUserSaved).OrderByDescending(queue => queue.SavedUtc).Take(10).ToList();
+            List<SavedQueueRecord> automaticQueues = result.RecentQueues.Where(queue => !queue.IsUserSaved).OrderByDescending(queue => queue.SavedUtc).Take(QueueHistoryPolicy.MaximumRecentQueues).ToList();
             result.RecentQueues = savedQueues.Concat(automaticQueues).ToList();
             if (result.PlaybackBookmarks == null) result.PlaybackBookmarks = new List<PlaybackBookmark>();
             result.PlaybackBookmarks.RemoveAll(bookmark => bookmark == null);
@@ -174,7 +174,7 @@ namespace Veltator.Localfy
                 bookmark.TrackId = trackIds.Contains(bookmark.TrackId ?? "") ? bookmark.TrackId : "";
                 // A position outside 0..604800, or one that is not finite, is reset to 0 rather
                 // than clamped.
-                if (double.IsNaN(bookmark.PositionSeconds) || double.IsInfinity(bookmark.PositionSeconds) || bookmark.PositionSeconds < 0 || bookmark.PositionSeconds > 604800) bookmark.PositionSeconds = 0;
+                if (double.IsNaN(bookmark.PositionSeconds) || double.IsInfinity(bookmark.PositionSeconds) || bookmark.PositionSeconds < 0 || bookmark.PositionSeconds > PlaybackBookmarkPolicy.MaximumPositionSeconds) bookmark.PositionSeconds = 0;
                 bookmark.Label = CleanHistoryText(bookmark.Label, 100);
                 bookmark.Note = CleanHistoryText(bookmark.Note, 500);
                 if (bookmark.CreatedUtc == DateTime.MinValue) bookmark.CreatedUtc = DateTime.UtcNow;
@@ -183,7 +183,7 @@ namespace Veltator.Localfy
                 if (bookmark.CreatedUtc > DateTime.UtcNow.AddDays(1)) bookmark.CreatedUtc = DateTime.UtcNow;
             }
             // Keeps the 300 newest bookmarks that still point at a track.
-            result.PlaybackBookmarks = result.PlaybackBookmarks.Where(bookmark => !string.IsNullOrWhiteSpace(bookmark.TrackId)).OrderByDescending(bookmark => bookmark.CreatedUtc).Take(300).ToList();
+            result.PlaybackBookmarks = result.PlaybackBookmarks.Where(bookmark => !string.IsNullOrWhiteSpace(bookmark.TrackId)).OrderByDescending(bookmark => bookmark.CreatedUtc).Take(PlaybackBookmarkPolicy.MaximumBookmarks).ToList();
             if (result.ListeningHistory == null) result.ListeningHistory = new List<ListeningRecord>();
             result.ListeningHistory.RemoveAll(record => record == null);
             HashSet<string> listeningIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -211,7 +211,7 @@ namespace Veltator.Localfy
                 record.Completed = record.Completed && record.DurationSeconds > 0;
             }
             // Keeps the 10000 newest records, then stores them oldest first.
-            result.ListeningHistory = result.ListeningHistory.OrderByDescending(record => record.StartedUtc).Take(10000).OrderBy(record => record.StartedUtc).ToList();
+            result.ListeningHistory = result.ListeningHistory.OrderByDescending(record => record.StartedUtc).Take(ListeningStatsPolicy.MaximumHistoryRecords).OrderBy(record => record.StartedUtc).ToList();
             if (result.FavoriteHistory == null) result.FavoriteHistory = new List<FavoriteEventRecord>();
             result.FavoriteHistory.RemoveAll(record => record == null);
             HashSet<string> favoriteIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

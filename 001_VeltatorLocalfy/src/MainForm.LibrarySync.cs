@@ -484,9 +484,9 @@ namespace Veltator.Localfy
                 if (result != DialogResult.Yes) return;
                 catalog.RecentQueues.Remove(existing);
             }
-            else if (QueueHistoryPolicy.CountNamed(catalog) >= 20)
+            else if (QueueHistoryPolicy.CountNamed(catalog) >= QueueHistoryPolicy.MaximumNamedQueues)
             {
-                MessageBox.Show(this, "You have reached the limit of " + 20 +
+                MessageBox.Show(this, "You have reached the limit of " + QueueHistoryPolicy.MaximumNamedQueues +
                     " saved queues. Remove one from Saved & recent queues before saving another.",
                     "Saved queue limit reached", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -498,8 +498,8 @@ namespace Veltator.Localfy
             SaveCatalog();
             status.Text = "Queue snapshot saved · " + snapshot.Name;
             // The status bar adds a note when the queue is longer than 5000 tracks.
-            if (linkedQueue.Count > 5000)
-                status.Text += " · first " + 5000 + " tracks saved";
+            if (linkedQueue.Count > QueueHistoryPolicy.MaximumTracksPerQueue)
+                status.Text += " · first " + QueueHistoryPolicy.MaximumTracksPerQueue + " tracks saved";
         }
 
         /// <summary>

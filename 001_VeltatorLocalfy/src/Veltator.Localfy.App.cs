@@ -48,7 +48,7 @@ namespace Veltator.Localfy
         private float[] outgoing = new float[0];
         private float[] incoming = new float[0];
 
-        public static readonly WaveFormat OutputFormat = WaveFormat.CreateIeeeFloatWaveFormat(44100, 2);
+        public static readonly WaveFormat OutputFormat = WaveFormat.CreateIeeeFloatWaveFormat(AudioPlaybackEngine.OutputSampleRate, 2);
 
         public SeamlessSampleProvider(TrackAudioSource source, bool gapless, bool crossfade, int seconds)
         {
@@ -341,7 +341,7 @@ namespace Veltator.Localfy
         private long GetFadeFrames(long currentDurationFrames, long nextDurationFrames)
         {
             if (!crossfadeEnabled || currentDurationFrames <= 0 || nextDurationFrames <= 0) return 0;
-            long requested = (long)Math.Round(crossfadeSeconds * 44100d);
+            long requested = (long)Math.Round(crossfadeSeconds * (double)AudioPlaybackEngine.OutputSampleRate);
             return Math.Max(0, Math.Min(requested, Math.Min(currentDurationFrames / 3, nextDurationFrames / 3)));
         }
 
@@ -543,7 +543,7 @@ namespace Veltator.Localfy
             int channels = p.WaveFormat.Channels;
             if (channels == 1) p = new MonoToStereoSampleProvider(p);
             else if (channels != 2) p = new DownmixStereoSampleProvider(p);
-            if (p.WaveFormat.SampleRate != 44100) p = new WdlResamplingSampleProvider(p, 44100);
+            if (p.WaveFormat.SampleRate != AudioPlaybackEngine.OutputSampleRate) p = new WdlResamplingSampleProvider(p, AudioPlaybackEngine.OutputSampleRate);
             return p;
         }
 
@@ -574,7 +574,7 @@ namespace Veltator.Localfy
                 if (!reader.CanSeek) throw new InvalidOperationException("This audio decoder does not support seeking.");
                 reader.Position = Math.Max(0, Math.Min(reader.Length, (long)(target * reader.WaveFormat.AverageBytesPerSecond)));
                 provider = Normalize(reader);
-                framesRead = (long)Math.Round(target * 44100);
+                framesRead = (long)Math.Round(target * AudioPlaybackEngine.OutputSampleRate);
             }
         }
 
