@@ -369,9 +369,8 @@ namespace Veltator.Localfy
                 CompleteLyricsAnimations();
                 showingLyrics = false;
                 lyricsPanel.Visible = false;
-                // Casting through object lets the button keep any type, and its style is reset
-                // only when it is a MotionButton.
-                MotionButton button = (object)lyricsButton as MotionButton;
+                // Its style is reset only when it is a MotionButton.
+                MotionButton button = lyricsButton as MotionButton;
                 if (button != null) button.SetBaseStyle(Surface, UiText);
             }
             if (showingNowPlaying)

@@ -249,7 +249,7 @@ namespace Veltator.Localfy
             if (double.IsNaN(seconds) || double.IsInfinity(seconds) || seconds <= 0) return "0 min";
             // Whole minutes are capped at long.MaxValue / 60 before the cast, so huge inputs
             // cannot overflow. For example, 3725 seconds gives floor(62.08) = 62 minutes.
-            long totalMinutes = (long)Math.Min((double)long.MaxValue / 60d, Math.Floor(seconds / 60d));
+            long totalMinutes = (long)Math.Min(long.MaxValue / 60d, Math.Floor(seconds / 60d));
             if (totalMinutes < 60) return totalMinutes.ToString("N0", CultureInfo.CurrentCulture) + " min";
             long hours = totalMinutes / 60;
             long minutes = totalMinutes % 60;

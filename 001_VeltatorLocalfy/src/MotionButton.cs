@@ -294,8 +294,8 @@ sealed class MotionButton : Button {
     const double sourceSize = 24.0;
     float penWidth = Math.Max(1.25F, size / 16F);
     float scale = (float)(size / sourceSize);
-    float left = bounds.Left + ((float)bounds.Width - size) / 2F;
-    float top = bounds.Top + ((float)bounds.Height - size) / 2F;
+    float left = bounds.Left + (bounds.Width - size) / 2F;
+    float top = bounds.Top + (bounds.Height - size) / 2F;
     // Saving and restoring the state keeps this antialiasing change from leaking into the rest of
     // OnPaint.
     GraphicsState state = graphics.Save();

@@ -239,7 +239,7 @@ namespace Veltator.Localfy
                     height = image.Height;
                     // The product is computed as long to avoid overflow. At the edge, 10000 × 5000
                     // = 50,000,000 passes and 10000 × 5001 fails.
-                    long pixels = (long)width * (long)height;
+                    long pixels = (long)width * height;
                     if (width < 1 || height < 1 || width > 10000 || height > 10000 || pixels > 50L * 1000L * 1000L)
                     {
                         error = "The image dimensions exceed Localfy's safe cover limits.";

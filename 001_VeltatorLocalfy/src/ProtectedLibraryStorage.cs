@@ -170,7 +170,7 @@ namespace Veltator.Localfy {
                     // bytes with indices 0, 1 and 2. An empty file writes no chunks.
                     while (remaining > 0) {
                         cancellationToken.ThrowIfCancellationRequested();
-                        int read = (int)Math.Min((long)AudioChunkSize, remaining);
+                        int read = (int)Math.Min(AudioChunkSize, remaining);
                         ReadExactly(input, readBuffer, read);
                         // An exact-size copy is needed because Protect seals the whole array.
                         // Passing readBuffer for a short last chunk would also seal leftover
@@ -298,7 +298,7 @@ namespace Veltator.Localfy {
                         // Unprotect fails if a chunk was moved to another index or taken from a
                         // file with a different salt or length, because the entropy would differ.
                         byte[] plain = ProtectedData.Unprotect(sealedBytes, AudioEntropy(fileSalt, chunkIndex++, originalLength), DataProtectionScope.CurrentUser);
-                        int expectedChunk = (int)Math.Min((long)configuredChunkSize, remaining);
+                        int expectedChunk = (int)Math.Min(configuredChunkSize, remaining);
                         // Each chunk must decrypt to the full chunk size, except the final
                         // remainder.
                         if (plain.Length != expectedChunk) throw new InvalidDataException("Protected audio chunk length did not match.");
@@ -363,7 +363,7 @@ namespace Veltator.Localfy {
                 input.Position += sealedLength;
                 // Mirrors the writer's chunk arithmetic, so the walk stops after the same number
                 // of records.
-                remaining -= Math.Min((long)configuredChunkSize, remaining);
+                remaining -= Math.Min(configuredChunkSize, remaining);
             }
             long integrityOffset = input.Position;
             if (input.Length - input.Position < 4) throw new InvalidDataException("Protected audio integrity data is missing.");
@@ -396,7 +396,7 @@ namespace Veltator.Localfy {
                 byte[] buffer = new byte[64 * 1024];
                 while (length > 0) {
                     cancellationToken.ThrowIfCancellationRequested();
-                    int read = input.Read(buffer, 0, (int)Math.Min((long)buffer.Length, length));
+                    int read = input.Read(buffer, 0, (int)Math.Min(buffer.Length, length));
                     // A stream shorter than length throws instead of returning a hash of fewer
                     // bytes.
                     if (read <= 0) throw new EndOfStreamException("Protected audio ended unexpectedly.");

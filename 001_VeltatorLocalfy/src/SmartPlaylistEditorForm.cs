@@ -209,7 +209,7 @@ namespace Veltator.Localfy
             RuleRow row = new RuleRow();
             row.Panel = new Panel { Height = 38, Width = Math.Max(620, rulesPanel.ClientSize.Width - 22), Margin = new Padding(0, 0, 0, 5), BackColor = LocalfyThemeEngine.Current.Panel };
             row.Field = NewCombo(new Point(0, 4), new Size(160, 28));
-            row.Field.Items.AddRange(Fields.Cast<object>().ToArray());
+            row.Field.Items.AddRange(Fields);
             row.Operation = NewCombo(new Point(168, 4), new Size(180, 28));
             row.Value = new LocalfyTextBox { Location = new Point(356, 5), Size = new Size(280, 27), BackColor = LocalfyThemeEngine.Current.Background, ForeColor = ForeColor, BorderStyle = BorderStyle.FixedSingle, MaxLength = 256, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             Button remove = new Button { Text = "Remove", Location = new Point(644, 3), Size = new Size(74, 30), Anchor = AnchorStyles.Top | AnchorStyles.Right, FlatStyle = FlatStyle.Flat, BackColor = LocalfyThemeEngine.Current.Surface, ForeColor = ForeColor };
@@ -295,7 +295,7 @@ namespace Veltator.Localfy
             else
                 operations = new[] { "IsNeverPlayed" };
             row.Operation.Items.Clear();
-            row.Operation.Items.AddRange(operations.Cast<object>().ToArray());
+            row.Operation.Items.AddRange(operations);
             row.Operation.SelectedItem = operations.Contains(preferred) ? preferred : operations[0];
             UpdateValueState(row);
         }
