@@ -167,8 +167,7 @@ namespace Veltator.Localfy
             {
                 float progress = (float)(DateTime.UtcNow - hoverStarted).TotalMilliseconds / TransitionDurationMs;
                 if (progress >= 1f) motionTimer.Stop();
-                float eased = UiMotion.EaseOut(progress);
-                hoverAmount = hoverStart + ((hovered ? 1f : 0f) - hoverStart) * eased;
+                hoverAmount = hoverStart + ((hovered ? 1f : 0f) - hoverStart) * UiMotion.EaseOut(progress);
                 // Children with a transparent background show the card fill, so they repaint too.
                 Invalidate(true);
             };

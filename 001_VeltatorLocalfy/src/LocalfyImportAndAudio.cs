@@ -100,8 +100,7 @@ internal sealed class ImportProgressForm : Form {
             // Negative Current counts as 0, and the result is clamped to 0..1000. Example: Current
             // 37 and Total 150 give 37000 / 150 = 246 with integer division, so the bar shows
             // 24.6%. If Current exceeds Total, the bar stays full at 1000.
-            int value = (int)Math.Max(0L, Math.Min(1000L, (long)Math.Max(0, update.Current) * 1000L / Math.Max(1, update.Total)));
-            progress.Value = value;
+            progress.Value = (int)Math.Max(0L, Math.Min(1000L, (long)Math.Max(0, update.Current) * 1000L / Math.Max(1, update.Total)));
             // Min keeps the text from showing more files than the total, matching the clamped bar.
             detail.Text = Math.Min(update.Current, update.Total).ToString("N0") + " of " + update.Total.ToString("N0") + " files";
             if (!string.IsNullOrWhiteSpace(update.Item)) detail.Text += " · " + update.Item;

@@ -45,8 +45,7 @@ namespace Veltator.Localfy
                 }
             }
             else if (Math.Abs(previous.Size - size) >= 0.04F || previous.Style != style) {
-                var next = new Font(lyricInactiveFont.FontFamily, size, style, GraphicsUnit.Point);
-                label.Font = next;
+                label.Font = new Font(lyricInactiveFont.FontFamily, size, style, GraphicsUnit.Point);
                 if (!ReferenceEquals(previous, lyricInactiveFont) && !ReferenceEquals(previous, lyricActiveFont)) previous.Dispose();
             }
         }
@@ -397,7 +396,7 @@ namespace Veltator.Localfy
             {
                 // The catalog is saved only when ending the session reports that it stored
                 // something. The lyrics timer is stopped along with the main timer.
-                bool saved = EndListeningSession(); if (saved) SaveCatalog(); isPlaying = false; timer.Stop(); lyricsPlaybackTimer.Stop(); playButton.Text = "\uE768";
+                if (EndListeningSession()) SaveCatalog(); isPlaying = false; timer.Stop(); lyricsPlaybackTimer.Stop(); playButton.Text = "\uE768";
                 if (showingLyrics) CompleteLyricsAnimations();
             }
             if (!string.IsNullOrWhiteSpace(message)) status.Text = message;

@@ -392,8 +392,7 @@ namespace Veltator.Localfy
                 // throw.
                 if (transition.Index >= 0 && transition.Index < lyricLineLabels.Count)
                 {
-                    Label label = lyricLineLabels[transition.Index];
-                    SetLyricsLabelStyle(label, transition.TargetColor, transition.TargetSize, transition.TargetStyle, true);
+                    SetLyricsLabelStyle(lyricLineLabels[transition.Index], transition.TargetColor, transition.TargetSize, transition.TargetStyle, true);
                 }
             }
             lyricStyleTransitions.Clear();

@@ -188,8 +188,7 @@ internal sealed partial class MainForm : Form {
     try {
       while (collectionRenderedCardCount < count) {
         var entry = collectionCardEntries[collectionRenderedCardCount];
-        var card = CreateHomeCard(entry.Title, entry.Subtitle, entry.Track, entry.Tracks, entry.IsArtist, entry.DetailKind, entry.DetailId);
-        collectionGrid.Controls.Add(card);
+        collectionGrid.Controls.Add(CreateHomeCard(entry.Title, entry.Subtitle, entry.Track, entry.Tracks, entry.IsArtist, entry.DetailKind, entry.DetailId));
         collectionRenderedCardCount++;
       }
     } finally { collectionGrid.ResumeLayout(true); }
@@ -301,8 +300,7 @@ internal sealed partial class MainForm : Form {
     // If the path cannot be resolved, FilePath stays empty.
     try { if (track != null && !string.IsNullOrWhiteSpace(track.ArtworkPath)) filePath = Path.GetFullPath(track.ArtworkPath); } catch { }
     var entry = new ArtworkCacheEntry { Key = key, FilePath = filePath, Bitmap = cached, ByteSize = byteSize, IsSourceArtwork = isSourceArtwork };
-    var entryNode = artworkCacheLru.AddFirst(entry);
-    artworkCache.Add(key, entryNode);
+    artworkCache.Add(key, artworkCacheLru.AddFirst(entry));
     artworkCacheBytes += byteSize;
     // The new entry sits at the front of the list, so trimming evicts older entries first.
     TrimArtworkCache();

@@ -174,8 +174,7 @@ namespace Veltator.Localfy
         /// </summary>
         private static void CopyFileAtomically(string source, string destination, bool overwrite)
         {
-            string folder = Path.GetDirectoryName(destination);
-            Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(Path.GetDirectoryName(destination));
             // The random GUID suffix keeps concurrent copies to the same destination from sharing
             // a temporary name, and CreateNew fails rather than reuse a file that already exists.
             string temp = destination + ".tmp-" + Guid.NewGuid().ToString("N");
@@ -221,8 +220,7 @@ namespace Veltator.Localfy
         /// </summary>
         private static bool CopyFileAtomicallyIfMissing(string source, string destination, CancellationToken cancellationToken)
         {
-            string folder = Path.GetDirectoryName(destination);
-            Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(Path.GetDirectoryName(destination));
             string temp = destination + ".tmp-" + Guid.NewGuid().ToString("N");
             try
             {

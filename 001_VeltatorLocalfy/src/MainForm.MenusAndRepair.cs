@@ -83,10 +83,7 @@ namespace Veltator.Localfy
                 add.DropDownItems.Clear();
                 foreach (Playlist playlist in catalog.Playlists.Where(item => !item.IsSmart))
                 {
-                    // Each handler keeps its own reference to the playlist it was created for, so
-                    // a click adds to that list and not the last one iterated.
-                    Playlist target = playlist;
-                    add.DropDownItems.Add(playlist.Name, null, delegate { AddSelectedToPlaylist(target); });
+                    add.DropDownItems.Add(playlist.Name, null, delegate { AddSelectedToPlaylist(playlist); });
                 }
                 add.Enabled = catalog.Playlists.Any(item => !item.IsSmart);
             };
@@ -342,8 +339,7 @@ namespace Veltator.Localfy
                 add.DropDownItems.Clear();
                 foreach (Playlist playlist in catalog.Playlists.Where(item => !item.IsSmart))
                 {
-                    Playlist target = playlist;
-                    add.DropDownItems.Add(playlist.Name, null, delegate { AddToPlaylist(cardTracks, target); });
+                    add.DropDownItems.Add(playlist.Name, null, delegate { AddToPlaylist(cardTracks, playlist); });
                 }
             };
             m.Items.Add(add);

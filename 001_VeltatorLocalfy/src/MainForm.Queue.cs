@@ -155,7 +155,6 @@ internal sealed partial class MainForm : Form
         using var saveAs = MakeButton("Save as playlist", false);
         using var recent = MakeButton("Saved & recent", false);
         using var close = MakeButton("Close", false);
-        EventHandler queueActionsResize = null; EventHandler queueActionsLoad = null;
         var title = new Label { Text = "Queue", Font = new Font("Segoe UI Semibold", 20, FontStyle.Bold), ForeColor = UiText, AutoSize = true, Location = new Point(20, 18) };
         var sub = new Label { Text = currentQueue.Count + (currentQueue.Count == 1 ? " track in the current queue" : " tracks in the current queue"), ForeColor = Muted, AutoSize = true, Location = new Point(21, 54) };
         items.Location = new Point(20, 83); items.Size = new Size(660, 400);
@@ -191,8 +190,7 @@ internal sealed partial class MainForm : Form
         {
             if (!e.Data.GetDataPresent(typeof(int))) return;
             int from = (int)e.Data.GetData(typeof(int));
-            var point = items.PointToClient(new Point(e.X, e.Y));
-            int to = items.IndexFromPoint(point);
+            int to = items.IndexFromPoint(items.PointToClient(new Point(e.X, e.Y)));
             // `IndexFromPoint` gives −1 below the last row, so a drop there is ignored rather than
             // moving to the end.
             if (to < 0 || from < 0 || from >= currentQueue.Count || to >= currentQueue.Count || from == to) return;
@@ -277,10 +275,8 @@ internal sealed partial class MainForm : Form
         queueDialog.CancelButton = close;
         // Actions are laid out immediately, on `Load` and on every `Resize`, so the button rows
         // track the sizable window.
-        queueActionsResize = (_, _) => LayoutDialogActions(queueDialog, items, saveSnapshot, saveAs, recent, play, remove, clear, close);
-        queueActionsLoad = (_, _) => LayoutDialogActions(queueDialog, items, saveSnapshot, saveAs, recent, play, remove, clear, close);
-        queueDialog.Resize += queueActionsResize;
-        queueDialog.Load += queueActionsLoad;
+        queueDialog.Resize += (_, _) => LayoutDialogActions(queueDialog, items, saveSnapshot, saveAs, recent, play, remove, clear, close);
+        queueDialog.Load += (_, _) => LayoutDialogActions(queueDialog, items, saveSnapshot, saveAs, recent, play, remove, clear, close);
         LayoutDialogActions(queueDialog, items, saveSnapshot, saveAs, recent, play, remove, clear, close);
         DialogMotion.ShowDialog(queueDialog, this);
     }

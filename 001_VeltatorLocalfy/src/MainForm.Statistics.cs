@@ -296,8 +296,7 @@ namespace Veltator.Localfy
                 // Moving from the card onto one of its children raises MouseLeave on the card. The
                 // cursor position is checked so the highlight only turns off when the pointer has
                 // really left the card's area.
-                Point point = card.PointToClient(Cursor.Position);
-                if (!card.ClientRectangle.Contains(point)) card.SetHovered(false);
+                if (!card.ClientRectangle.Contains(card.PointToClient(Cursor.Position))) card.SetHovered(false);
             };
             foreach (Control child in current.Controls) WireCardHover(card, child);
         }

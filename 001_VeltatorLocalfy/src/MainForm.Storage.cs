@@ -419,8 +419,7 @@ namespace Veltator.Localfy
         /// </summary>
         private static void WriteXmlAtomic<T>(string path, T value, string backupPath)
         {
-            string directory = Path.GetDirectoryName(path);
-            Directory.CreateDirectory(directory);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             string token = ".tmp-" + Guid.NewGuid().ToString("N");
             string temp = path + token;
             string backupTemp = string.IsNullOrWhiteSpace(backupPath) ? "" : backupPath + token;

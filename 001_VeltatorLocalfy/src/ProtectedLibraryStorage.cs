@@ -250,8 +250,7 @@ namespace Veltator.Localfy {
             using (SHA256 sha = SHA256.Create()) {
                 // TransformBlock is given the input array as its output buffer, so the bytes only
                 // feed the hash.
-                Action<byte[], int> consume = delegate(byte[] bytes, int count) { sha.TransformBlock(bytes, 0, count, bytes, 0); };
-                ProcessPlainChunks(path, consume, cancellationToken);
+                ProcessPlainChunks(path, delegate(byte[] bytes, int count) { sha.TransformBlock(bytes, 0, count, bytes, 0); }, cancellationToken);
                 sha.TransformFinalBlock(new byte[0], 0, 0);
                 return BitConverter.ToString(sha.Hash).Replace("-", "");
             }
