@@ -1,7 +1,5 @@
 /*
- * Declares the main window's shared state used by the partial class files: the loaded catalog, the
- * track and playlist views, the status label, the play queue and its position, and the playback
- * modes.
+ * Declares the audio file extensions that the main window accepts when files are dropped on it.
  */
 using System;
 using System.Collections.Generic;
