@@ -525,7 +525,7 @@ namespace Veltator.Localfy.Setup
                 {
                     // When an opt-out failed to save, sharing would still be on, so the app is not
                     // launched.
-                    if (!metricsValueOk && metricsSaved != false)
+                    if (!metricsValueOk && metricsSaved)
                     {
                         status.Text += " Localfy was not opened because the opt-out was not saved.";
                     }
@@ -669,8 +669,7 @@ namespace Veltator.Localfy.Setup
 
         public void InstallNow()
         {
-            string destination = GetInstallDestination();
-            InstallApplication(destination);
+            InstallApplication(GetInstallDestination());
         }
 
         private static void CreateShortcut(string target)
@@ -714,10 +713,10 @@ namespace Veltator.Localfy.Setup
             string shortcutTarget = ReadShortcutTarget(shortcut);
             // A shortcut is removed only when its target is the new or the legacy executable;
             // shortcuts pointing elsewhere are left.
-            bool currentTarget = string.Equals(shortcutTarget, Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase);
-            bool snapshottedPreviousTarget = !string.IsNullOrWhiteSpace(previousTarget)
+            bool pointsAtTarget = string.Equals(shortcutTarget, Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase);
+            bool pointsAtPreviousTarget = !string.IsNullOrWhiteSpace(previousTarget)
                 && string.Equals(shortcutTarget, Path.GetFullPath(previousTarget), StringComparison.OrdinalIgnoreCase);
-            if (!currentTarget && !snapshottedPreviousTarget) return;
+            if (!pointsAtTarget && !pointsAtPreviousTarget) return;
             File.Delete(shortcut);
             // The now-empty Start menu folder is removed best effort; failure here must not undo a
             // finished install.
