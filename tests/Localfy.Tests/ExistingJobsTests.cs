@@ -1,11 +1,10 @@
 /*
- * Jobs whose code the first commit already held: embedded audio libraries (A1), crash reports and
- * their viewer (A5, F4), listening statistics and clearing them (B10, B11), the sleep timer (C8),
- * resuming after a restart (C4), choosing the output device and its fallback (C6), seek-bar keys
- * (G2), play next / add to queue (C10), Local Radio (C13), liking (C14), removing a track (D5), the
- * online album lookup without network (D6), relinking (D7), backup and restore (D11, D12) and the
- * weekly goal (F6). MainForm jobs run on a shown MainForm whose data lives under a private
- * XDG_DATA_HOME (Mono's LocalApplicationData); modal dialogs are answered by a UI timer.
+ * Player jobs: embedded audio libraries, crash reports and their viewer, listening statistics and
+ * clearing them, the sleep timer, resuming after a restart, choosing the output device and its
+ * fallback, seek-bar keys, play next / add to queue, Local Radio, liking, removing a track, the
+ * online album lookup without network, relinking, backup and restore and the weekly goal. MainForm
+ * jobs run on a shown MainForm whose data lives under a private XDG_DATA_HOME (Mono's
+ * LocalApplicationData); modal dialogs are answered by a UI timer.
  */
 using System;
 using System.Collections.Generic;
@@ -26,7 +25,7 @@ namespace Veltator.Localfy.Tests
     {
         public ExistingJobsTests() : base("localfy-jobtests-") { }
 
-        // ---------- A1 embedded audio libraries ----------
+        // ---------- embedded audio libraries ----------
 
         [Fact]
         public void BundledAudioLibrariesAreEmbeddedAndResolvedOncePerName()
@@ -49,7 +48,7 @@ namespace Veltator.Localfy.Tests
             Assert.Null(Resolve(name));
         }
 
-        // ---------- A5 crash capture, F4 viewer ----------
+        // ---------- crash capture, viewer ----------
 
         [Fact]
         public void CrashCaptureWritesAReadableScrubbedReportOnlyWithConsent()
@@ -145,7 +144,7 @@ namespace Veltator.Localfy.Tests
             });
         }
 
-        // ---------- B10, B11 listening statistics ----------
+        // ---------- listening statistics ----------
 
         [Fact]
         public void StatisticsShowPlaysTimeAndUniqueTracksAndClearingEmptiesThem()
@@ -179,7 +178,7 @@ namespace Veltator.Localfy.Tests
             AllDialogsAnswered();
         }
 
-        // ---------- C8 sleep timer ----------
+        // ---------- sleep timer ----------
 
         [Fact]
         public void SleepTimerFromTheDialogCountsDownAndStopsAtTheDeadline()
@@ -241,7 +240,7 @@ namespace Veltator.Localfy.Tests
             AllDialogsAnswered();
         }
 
-        // ---------- C4 resume after a restart, C6 output device, G2 seek-bar keys ----------
+        // ---------- resume after a restart, output device, seek-bar keys ----------
 
         [Fact]
         public void RestartResumesTheSavedPositionAlsoAfterAStartWithoutPlaying()
@@ -396,7 +395,7 @@ namespace Veltator.Localfy.Tests
             Assert.Equal(expected, Call(form, "SleepTimerMatchesAlbum", track));
         }
 
-        // ---------- C10 queue ----------
+        // ---------- queue ----------
 
         [Theory]
         [InlineData(1, "Play next", 2)]
@@ -416,7 +415,7 @@ namespace Veltator.Localfy.Tests
             Assert.Same(added, queue[expectedIndex]);
         }
 
-        // ---------- C13 Local Radio ----------
+        // ---------- Local Radio ----------
 
         [Fact]
         public void LocalRadioRanksAlbumArtistGenreAndHistoryLinksAndDropsTheRest()
@@ -470,7 +469,7 @@ namespace Veltator.Localfy.Tests
             Assert.Equal(2, LocalRadioEngine.Build(catalog, "Track", seed.Id, 40).Count);
         }
 
-        // ---------- C14 like / unlike ----------
+        // ---------- like / unlike ----------
 
         [Fact]
         public void LikeFromTheCardMenuTogglesTheTrackAndLogsEachChange()
@@ -507,7 +506,7 @@ namespace Veltator.Localfy.Tests
             Assert.Equal("Newest", catalog.FavoriteHistory.Last().Title);
         }
 
-        // ---------- D5 remove from Localfy ----------
+        // ---------- remove from Localfy ----------
 
         [Theory]
         [InlineData(true, false, true)]
@@ -543,7 +542,7 @@ namespace Veltator.Localfy.Tests
             AllDialogsAnswered();
         }
 
-        // ---------- D6 online album lookup (local data only) ----------
+        // ---------- online album lookup (local data only) ----------
 
         [Fact]
         public void AlbumLookupMatchUpdatesTheWholeLocalAlbumAndSavesTheCover()
@@ -633,7 +632,7 @@ namespace Veltator.Localfy.Tests
             Assert.Equal(valid, error == "");
         }
 
-        // ---------- D7 relink ----------
+        // ---------- relink ----------
 
         [Theory]
         [InlineData(true, true, 1)]
@@ -659,7 +658,7 @@ namespace Veltator.Localfy.Tests
             Assert.Equal(expectedLinked == 1 ? "chosen.wav" : track.FileName, ReadCatalog(Get<string>(form, "catalogPath")).Tracks[0].FileName);
         }
 
-        // ---------- D11 backup, D12 restore ----------
+        // ---------- backup, restore ----------
 
         [Fact]
         public void BackupHoldsTheCatalogWithArchivePathsAndEachAudioFileOnce()
@@ -794,7 +793,7 @@ namespace Veltator.Localfy.Tests
             Assert.Empty(Directory.GetFiles(Path.Combine(DataRoot, "Music")));
         }
 
-        // ---------- F6 weekly listening goal ----------
+        // ---------- weekly listening goal ----------
 
         [Fact]
         public void WeeklyGoalFromTheDialogIsSavedAndShownInTheStatus()

@@ -1,5 +1,5 @@
 /*
- * Main-window layout (jobs B1-B17): every view switched to through the window's own navigation
+ * Main-window layout: every view switched to through the window's own navigation
  * gets a non-empty area under the header inside the content panel, the track list keeps its
  * drawn column header on top of its rows, the player bar and header keep their zones apart at the
  * minimum and a wide size, album detail stacks its parts, the track selection fades between

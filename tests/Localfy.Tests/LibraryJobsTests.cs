@@ -1,12 +1,12 @@
 /*
- * Library jobs joined in MainForm.Library.cs: adding music from files, folders and drops (D1, D2),
- * the track lists of Your Library, Search, Liked Songs and playlists (B2, B4, B5, B9), album and
- * artist detail (B6, B7), shortcuts (G1), editing and adding to a playlist from a card menu (D3,
- * E3), smart playlists kept current (E2) and restoring a saved queue (C12); then the rules they rest on: duplicate and relink
- * detection on import, the sort order, the empty states and the path-containment test. Each test
- * runs a shown MainForm whose data lives under a private XDG_DATA_HOME (Mono's
- * LocalApplicationData); modal dialogs are answered by a UI timer. The audio files are small
- * files with audio extensions: importing hashes them and never decodes them.
+ * Library jobs joined in MainForm.Library.cs: adding music from files, folders and drops, the
+ * track lists of Your Library, Search, Liked Songs and playlists, album and artist detail,
+ * shortcuts, editing and adding to a playlist from a card menu, smart playlists kept current and
+ * restoring a saved queue; then the rules they rest on: duplicate and relink detection on import,
+ * the sort order, the empty states and the path-containment test. Each test runs a shown MainForm
+ * whose data lives under a private XDG_DATA_HOME (Mono's LocalApplicationData); modal dialogs are
+ * answered by a UI timer. The audio files are small files with audio extensions: importing hashes
+ * them and never decodes them.
  */
 using System;
 using System.Collections.Generic;
@@ -23,7 +23,7 @@ namespace Veltator.Localfy.Tests
     {
         public LibraryJobsTests() : base("localfy-librarytests-") { }
 
-        // ---------- D1 add music (files and folders) ----------
+        // ---------- add music (files and folders) ----------
 
         [Fact]
         public void ImportingAFolderAddsItsAudioInPlaceAndSavesTheCatalog()
@@ -47,7 +47,7 @@ namespace Veltator.Localfy.Tests
             AllDialogsAnswered();
         }
 
-        // ---------- D2 drag and drop ----------
+        // ---------- drag and drop ----------
 
         [Fact]
         public void DroppedFilesAreImportedThroughTheDropHandler()
@@ -63,7 +63,7 @@ namespace Veltator.Localfy.Tests
             AllDialogsAnswered();
         }
 
-        // ---------- B2 Your Library ----------
+        // ---------- Your Library ----------
 
         [Fact]
         public void YourLibraryListsEveryTrackNewestFirst()
@@ -82,7 +82,7 @@ namespace Veltator.Localfy.Tests
             Assert.Equal("2 tracks", StatusText(form));
         }
 
-        // ---------- B4 search ----------
+        // ---------- search ----------
 
         [Fact]
         public void TypingASearchOpensSearchAndFiltersTheList()
@@ -99,7 +99,7 @@ namespace Veltator.Localfy.Tests
             Assert.True(Get<Button>(form, "searchTracksTab").Visible);
         }
 
-        // ---------- B5 Liked Songs ----------
+        // ---------- Liked Songs ----------
 
         [Fact]
         public void LikedSongsListsOnlyLikedTracks()
@@ -114,7 +114,7 @@ namespace Veltator.Localfy.Tests
             Assert.Equal(new[] { "Loved" }, Rows(form).Select(row => row[1]).ToArray());
         }
 
-        // ---------- B9 playlist ----------
+        // ---------- playlist ----------
 
         [Fact]
         public void SelectingAPlaylistListsItsTracks()
@@ -131,7 +131,7 @@ namespace Veltator.Localfy.Tests
             Assert.Equal(new[] { "In list" }, Rows(form).Select(row => row[1]).ToArray());
         }
 
-        // ---------- B6 album detail ----------
+        // ---------- album detail ----------
 
         [Fact]
         public void AlbumDetailListsTracksInDiscOrderAndPlaysTheAlbum()
@@ -154,7 +154,7 @@ namespace Veltator.Localfy.Tests
             Assert.Equal(new[] { "First song", "Second song" }, Get<List<Track>>(form, "currentQueue").Select(track => track.Title).ToArray());
         }
 
-        // ---------- B7 artist detail ----------
+        // ---------- artist detail ----------
 
         [Fact]
         public void ArtistDetailListsOneRowPerAlbumWithSinglesLast()
@@ -177,7 +177,7 @@ namespace Veltator.Localfy.Tests
             Assert.Equal("Artist · 2 albums · 1 single · 4 tracks", Get<Control>(form, "collectionDetailMeta").Text);
         }
 
-        // ---------- G1 shortcuts ----------
+        // ---------- shortcuts ----------
 
         [Fact]
         public void NavigationShortcutsSwitchViews()
@@ -193,7 +193,7 @@ namespace Veltator.Localfy.Tests
             Assert.True(Get<Panel>(form, "homePanel").Visible);
         }
 
-        // ---------- D3 edit from a card ----------
+        // ---------- edit from a card ----------
 
         [Fact]
         public void CardMenuEditSavesTheNewDetails()
@@ -217,7 +217,7 @@ namespace Veltator.Localfy.Tests
             AllDialogsAnswered();
         }
 
-        // ---------- E3 add to playlist from a card ----------
+        // ---------- add to playlist from a card ----------
 
         [Fact]
         public void CardMenuAddsTheCardsTracksToAPlaylistOnce()
@@ -240,7 +240,7 @@ namespace Veltator.Localfy.Tests
             Assert.Equal(album.Select(track => track.Id).ToArray(), ReadCatalog(SavedCatalogPath()).Playlists[0].TrackIds.ToArray());
         }
 
-        // ---------- E2 smart playlist follows its rules and the library ----------
+        // ---------- smart playlist follows its rules and the library ----------
 
         [Fact]
         public void SmartPlaylistsFollowEditedRulesAndNewLikes()
@@ -274,7 +274,7 @@ namespace Veltator.Localfy.Tests
             AllDialogsAnswered();
         }
 
-        // ---------- C12 saved and recent queues ----------
+        // ---------- saved and recent queues ----------
 
         [Fact]
         public void RestoringASavedQueueReplacesTheQueueAndModes()
