@@ -230,7 +230,7 @@ namespace Veltator.Localfy
             }
             // Gets the same trim as listening history: the newest 10000 are kept and stored oldest
             // first.
-            result.FavoriteHistory = result.FavoriteHistory.OrderByDescending(record => record.ChangedUtc).Take(10000).OrderBy(record => record.ChangedUtc).ToList();
+            result.FavoriteHistory = result.FavoriteHistory.OrderByDescending(record => record.ChangedUtc).Take(ListeningStatsPolicy.MaximumHistoryRecords).OrderBy(record => record.ChangedUtc).ToList();
             if (result.TrackedPlayCount < 0) result.TrackedPlayCount = 0;
             if (double.IsNaN(result.TotalListenedSeconds) || double.IsInfinity(result.TotalListenedSeconds) || result.TotalListenedSeconds < 0) result.TotalListenedSeconds = 0;
             result.Volume = Math.Max(0, Math.Min(100, result.Volume));
